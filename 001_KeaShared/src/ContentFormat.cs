@@ -1,0 +1,7 @@
+namespace Kea.Shared
+{
+    public enum ContentFormat
+    {
+        Unknown, Definition, CSharp, IronPython, Python3
+    }
+}

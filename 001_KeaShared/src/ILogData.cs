@@ -1,0 +1,4 @@
+namespace Kea.Shared
+{
+    public interface ILogData { string Action { get; set; } }
+}
