@@ -46,7 +46,7 @@ namespace Kea.Shared
         }
 
         // Reads file: if it has magic -> decrypt AES; otherwise:
-        // 1. try DPAPI machine-scope unprotect, then decrypt; 2. if that fails, return plaintext
+        // 1. try DPAPI current-user unprotect, then decrypt; 2. if that fails, return plaintext
         public static string ReadProtectedFile(string path)
         {
             if (!File.Exists(path)) return null;
@@ -63,7 +63,7 @@ namespace Kea.Shared
             byte[] afterDpapi = null;
             try
             {
-                afterDpapi = ProtectedData.Unprotect(fileBytes, null, DataProtectionScope.LocalMachine);
+                afterDpapi = ProtectedData.Unprotect(fileBytes, null, DataProtectionScope.CurrentUser);
                 // If after unprotect we find magic, decrypt AES
                 if (afterDpapi.Length >= MagicHeader.Length && HeaderMatches(afterDpapi))
                 {

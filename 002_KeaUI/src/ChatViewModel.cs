@@ -155,9 +155,9 @@ namespace Kea.UI
           _context.Language = cm.Payload?.Language;
           // The order matters: "csharp" is tested before "iron" and "python3", and a language
           // matching none leaves Cf unchanged.
-          if(_context.Language.Contains("csharp")) _context.Cf = ContentFormat.csharp;
-          else if(_context.Language.Contains("iron")) _context.Cf = ContentFormat.iron;
-          else if(_context.Language.Contains("python3")) _context.Cf = ContentFormat.python3;
+          if(_context.Language.Contains("csharp")) _context.Cf = ContentFormat.CSharp;
+          else if(_context.Language.Contains("iron")) _context.Cf = ContentFormat.IronPython;
+          else if(_context.Language.Contains("python3")) _context.Cf = ContentFormat.Python3;
         }
       }
 
@@ -443,7 +443,7 @@ namespace Kea.UI
 
           // Waits up to 7000 ms for the solve to settle before reading diagnostics; a timeout
           // stops the run rather than feeding partial errors back.
-          var diag = await _bridge.RecomputeAndGetDiagnosticsAsync(settleMs: 7000, ct: _agentRunCts.Token);
+          var diag = await _bridge.RecomputeAndGetDiagnosticsAsync(timeoutMs: 7000, ct: _agentRunCts.Token);
           if (diag?.TimedOut == true)
           {
             songbirdNarration($"Iteration {iteration}: solve timed out. Stopping.", iteration);
