@@ -13,7 +13,7 @@ namespace Kea.Tests
             var read = await UiThread.Run(() =>
             {
                 UiThread.UseFreshHome();
-                Helper.SaveSettings(new Settings
+                Kea.Shared.Helper.SaveSettings(new Settings
                 {
                     LogDirectory = "/tmp/kea-logs",
                     TrackingConsent = false,
@@ -27,7 +27,7 @@ namespace Kea.Tests
                             ExtraSettings = new Dictionary<string, string> { ["ApiVersion"] = "2024-10-21" } },
                     }
                 });
-                return Helper.DeserialiseSettings(null);
+                return Kea.Shared.Helper.DeserialiseSettings(null);
             });
 
             Assert.Equal("/tmp/kea-logs", read.LogDirectory);

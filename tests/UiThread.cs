@@ -1,39 +1,59 @@
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Grasshopper.GUI;
 
 namespace Kea.Tests
 {
     /// <summary>
-    /// What the host sets up before the plug-in runs: a UI thread with a WinForms message loop,
-    /// on which Kea.Shared.Helper is first touched, and a fresh home for ~/.config/Kea.
+    /// The host started once for all tests, as the start command starts it: a UI thread with a
+    /// WinForms message loop running the stand-in Grasshopper with the plug-in loaded, and a fresh
+    /// home for ~/.config/Kea.
     /// </summary>
     public static class UiThread
     {
         static readonly SynchronizationContext context;
+        public static readonly GH_DocumentEditor Editor;
+        public static readonly string StartHome;
 
         static UiThread()
         {
-            UseFreshHome();
+            StartHome = UseFreshHome();
             var ready = new ManualResetEventSlim();
             SynchronizationContext ui = null;
+            GH_DocumentEditor editor = null;
+            Exception failed = null;
             // The thread touches no member of this class: its static constructor is still running.
             var thread = new Thread(() =>
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 ui = SynchronizationContext.Current;
-                RuntimeHelpers.RunClassConstructor(typeof(Kea.Shared.Helper).TypeHandle);
+                try { editor = GrasshopperHost.Program.Start(typeof(Kea.Loader).Assembly.Location); }
+                catch (Exception ex) { failed = ex; }
                 ready.Set();
                 Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
+            if (failed != null) throw failed;
             context = ui;
+            Editor = editor;
+
+            // The loader's start ends when the closed validation gate is logged in the log folder
+            // that the settings name (~/.config/Kea/Logs by default).
+            var logs = Path.Combine(StartHome, ".config", "Kea", "Logs");
+            for (var end = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < end && StartLog == null; Thread.Sleep(100))
+                if (Directory.Exists(logs))
+                    foreach (var file in Directory.GetFiles(logs))
+                        if (File.ReadAllText(file).Contains("Error retrieving user's domain or finding the plugin directory"))
+                            StartLog = file;
         }
+
+        /// <summary>The log file in which the loader recorded the closed gate, null if it did not.</summary>
+        public static readonly string StartLog;
 
         /// <summary>Points the settings folder (~/.config) at a new empty folder.</summary>
         public static string UseFreshHome()
@@ -58,5 +78,13 @@ namespace Kea.Tests
         }
 
         public static Task<T> Run<T>(Func<T> f) => Run(() => Task.FromResult(f()));
+
+        /// <summary>Waits, up to a bound, until the condition (checked on the UI thread) holds.</summary>
+        public static async Task<bool> WaitFor(Func<bool> condition, int seconds = 20)
+        {
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; await Task.Delay(50))
+                if (await Run(condition)) return true;
+            return false;
+        }
     }
 }

@@ -84,7 +84,7 @@ namespace Kea.Shared
         /// <param name="content">The text content of the message.</param>
         /// <param name="payload">The optional actionable payload.</param>
         /// <param name="utc">The optional timestamp in UTC.</param>
-        public ChatMessage(ChatRole role, string content, ActionablePayload payload = null, DateTime? utc = null)
+        public ChatMessage(ChatRole role, string content = null, ActionablePayload payload = null, DateTime? utc = null)
         {
             Role = role;
             // Null content becomes an empty string, so Content is non-null for every message built
@@ -120,7 +120,7 @@ namespace Kea.Shared
         /// <param name="content">Message text.</param>
         /// <param name="payload">Optional payload.</param>
         /// <returns>A new <see cref="ChatMessage"/> instance.</returns>
-        public static ChatMessage User(string content, ActionablePayload payload)
+        public static ChatMessage User(string content, ActionablePayload payload = null)
             => new ChatMessage(ChatRole.User, content, payload);
 
         /// <summary>

@@ -3,7 +3,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Special;
 using GH_IO.Serialization;
 using Kea.Shared;
-using Kea.Shared.Dtos;
 using Rhino;
 using System;
 using System.Collections.Generic;
@@ -373,6 +372,8 @@ namespace Kea
             return result;
         }
 
+        public static bool IsEmpty(this string s) => string.IsNullOrEmpty(s);
+
         public static string ToPascalCase(this string input)
         {
             // Non-alphanumeric characters other than '-' and '.' are removed first, so only '-'
@@ -435,16 +436,16 @@ namespace Kea
         {
             if (component == null)
             {
-                return Kea.Shared.ContentFormat.NotSupported;
+                return Kea.Shared.ContentFormat.Unknown;
             }
             var full = component.GetType()?.FullName;
             if (full.StartsWith("ScriptComponents"))
             {
-                return Kea.Shared.ContentFormat.Rhino7CSharp;
+                return Kea.Shared.ContentFormat.CSharp;
             }
             else if (full.StartsWith("GhPython"))
             {
-                return Kea.Shared.ContentFormat.Rhino7Python;
+                return Kea.Shared.ContentFormat.IronPython;
             }
             else if (full.StartsWith("RhinoCodePluginGH"))
             {
@@ -453,19 +454,19 @@ namespace Kea
                 // name ends with the other.
                 if (full.EndsWith("CSharpComponent"))
                 {
-                    return Kea.Shared.ContentFormat.Rhino7CSharp;
+                    return Kea.Shared.ContentFormat.CSharp;
                 }
                 else if (full.EndsWith("IronPython2Component"))
                 {
-                    return ContentFormat.Rhino7Python;
+                    return ContentFormat.IronPython;
                 }
                 else if (full.EndsWith("Python3Component"))
                 {
-                    return ContentFormat.Rhino8Python3;
+                    return ContentFormat.Python3;
                 }
             }
 
-            return ContentFormat.NotSupported;
+            return ContentFormat.Unknown;
         }
 
         public static bool IsRhino8(this IGH_Component component)
@@ -476,7 +477,7 @@ namespace Kea
         public static string? ScriptStorageString(this IGH_Component Component)
         {
             var contentFormat = Component.GetContentFormat();
-            if (contentFormat == Kea.Shared.ContentFormat.NotSupported)
+            if (contentFormat == Kea.Shared.ContentFormat.Unknown)
             {
                 return null;
             }
@@ -484,13 +485,13 @@ namespace Kea
             var r8 = Component.IsRhino8();
             if (!r8)
             {
-                if (contentFormat == ContentFormat.Rhino7Python)
+                if (contentFormat == ContentFormat.IronPython)
                 {
                     // The script text is not available from Rhino 7 Python components, so an empty
                     // string is returned, unlike the null for unsupported types.
                     return ""; /* <= NOT AVAILABLE IN RHINO7 */
                 }
-                else if (contentFormat == ContentFormat.Rhino7CSharp)
+                else if (contentFormat == ContentFormat.CSharp)
                 {
                     if (Component == null)
                     {

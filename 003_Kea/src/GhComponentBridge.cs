@@ -136,7 +136,7 @@ namespace Kea
         public bool ResetBlankContext()
         {
             blankContext = new ScriptContext(
-                ContentFormat.PythonOld,
+                ContentFormat.IronPython,
                 (string)null,
                 true,
                 (string)null, (string)null, (List<ScriptInput>)null, (List<ScriptOutput>)null)
@@ -223,7 +223,7 @@ namespace Kea
                 Guid? compId = null;
                 var reqLang = resp.Language.ToLower();
                 var python = true;
-                ContentFormat cf = ContentFormat.PythonOld;
+                ContentFormat cf = ContentFormat.IronPython;
                 IGH_Component ghComp = null;
 
                 // No component is selected, so a new script component is created beside the chat
@@ -249,9 +249,9 @@ namespace Kea
                         // request maps to PythonRhinoCode, and a non-Python request maps to
                         // CSharp.
                         if (reqLang?.Contains("iron") == true || reqLang?.Contains("ghp") == true)
-                            cf = ContentFormat.PythonNew;
+                            cf = ContentFormat.IronPython;
                         else
-                            cf = ContentFormat.PythonRhinoCode;
+                            cf = ContentFormat.Python3;
                     }
                     else
                     {

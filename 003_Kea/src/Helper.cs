@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Grasshopper;
@@ -21,6 +22,21 @@ namespace Kea
     public static class Helper
     {
         public static readonly object archiveLock = new object();
+
+        public static void InitialiseUiContext() => Kea.Shared.Helper.InitialiseUiContext();
+
+        public static Settings DeserialiseSettings(ILogger logger, string folderOverride = null) => Kea.Shared.Helper.DeserialiseSettings(logger, folderOverride);
+
+        /// <summary>
+        /// Runs the action on the UI thread; force waits for it to finish.
+        /// </summary>
+        public static void RunOnUiThread(Action action, bool force = true, ILogger logger = null,
+            [CallerMemberName] string caller = null, [CallerFilePath] string filePath = null, [CallerLineNumber] int lineNumber = 0)
+            => Kea.Shared.Helper.RunOnUiThread(action, force, logger, caller, filePath, lineNumber);
+
+        public static T RunOnUiThread<T>(Func<T> func, bool force = true, ILogger logger = null,
+            [CallerMemberName] string caller = null, [CallerFilePath] string filePath = null, [CallerLineNumber] int lineNumber = 0)
+            => Kea.Shared.Helper.RunOnUiThread(func, force, logger, caller, filePath, lineNumber);
         private static IServiceProvider serviceProvider;
         public static IServiceProvider ServiceProvider
         {

@@ -372,7 +372,7 @@ namespace Kea
                 }
 
                 // Deserialise into your typed model
-                var checkedPlatformInfo = new Dictionary<string, EnterprisePlatform>();
+                var checkedPlatformInfo = new Dictionary<string, EnterprisePlatformsTuple>();
 
                 var deserialisedSupportedPlatforms = verifiedJson.Deserialise<SupportedEnterprisePlatforms>();
                 if(deserialisedSupportedPlatforms is not null &&

@@ -342,9 +342,9 @@ namespace Kea
                                 _bridge = new Kea.GhComponentBridge(
                                     logger: logger,
                                     providerFactory: providerFactory,
-                                    publishAction: (window, log) => Kea.UI.DefinitionLibraryBridge.LaunchDefinitionLibraryPublish(window, log),
+                                    onPublishFn: (window, log) => Kea.UI.DefinitionLibraryBridge.LaunchDefinitionLibraryPublish(window, log),
                                     links: KeaInfo.Links,
-                                    permittedEPs: KeaInfo.PermittedEnterprisePlatformInfo
+                                    permittedEnterprisePlatformInfo: KeaInfo.PermittedEnterprisePlatformInfo
                                 );
                                 _bridge.Initialise();
                                 _bridge.ActionCompleted += (_, te) =>

@@ -74,7 +74,7 @@ namespace Kea
                 if (isRhino8Arg != null)
                 {
                     isRhino8 = (bool)isRhino8Arg;
-                    isPython = cf == ContentFormat.PythonScriptCode || cf == ContentFormat.Python3ScriptCode;
+                    isPython = cf == ContentFormat.IronPython || cf == ContentFormat.Python3;
                     if (!ContentFormatToLibNameCompType(cf, (bool)isRhino8Arg, out lngName, out compName))
                     {
                         // do nothing
@@ -106,9 +106,9 @@ namespace Kea
                 // for the new component to set.
                 if (nickName.IsEmpty() && existingComponent != null && !existingComponent.NickName.IsEmpty())
                 {
-                    if (((cf == ContentFormat.CSharpScriptCode && !existingComponent.NickName.Eq(CanvasContext.DefaultCSharpNickName)) ||
-                        (cf == ContentFormat.PythonScriptCode && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino7PythonNickName) && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8IronPythonNickName)) ||
-                        (cf == ContentFormat.Python3ScriptCode && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8Python3NickName))))
+                    if (((cf == ContentFormat.CSharp && !existingComponent.NickName.Eq(CanvasContext.DefaultCSharpNickName)) ||
+                        (cf == ContentFormat.IronPython && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino7PythonNickName) && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8IronPythonNickName)) ||
+                        (cf == ContentFormat.Python3 && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8Python3NickName))))
                     {
                         nickName = existingComponent.NickName;
                     }
@@ -222,7 +222,7 @@ namespace Kea
                 }
 
                 // same thing... gets overriden by Source Code
-                if (!isRhino8 && cf == ContentFormat.CSharpScriptCode)
+                if (!isRhino8 && cf == ContentFormat.CSharp)
                     ((dynamic)newObj).TooltipDesc = scriptDescription;
                 else if (isRhino8)
                 {

@@ -1,5 +1,6 @@
 using GH_IO.Reader;
 using GH_IO.Serialization;
+using Grasshopper;
 using Grasshopper.GUI;
 using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
@@ -10,7 +11,6 @@ using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel.Types;
 using Grasshopper.Kernel.Undo;
 using Grasshopper.Kernel.Undo.Actions;
-using Kea.Parameters;
 using Kea.Shared;
 using Kea.UI;
 using Rhino;
@@ -29,7 +29,6 @@ using System.Text;
 using System.Windows.Markup;
 using System.Xml.Linq;
 using static Grasshopper.Kernel.IGH_Param;
-using static Kea.ScriptRunner;
 using static Kea.ScriptComponentUtilities;
 
 namespace Kea
@@ -84,7 +83,7 @@ namespace Kea
 
             if (existingComponent is null)
             {
-                isPython = cf == ContentFormat.Rhino7Python || cf == ContentFormat.Rhino8Python;
+                isPython = cf == ContentFormat.IronPython || cf == ContentFormat.Python3;
                 if (!ContentFormatToLibNameCompType(cf, true, out libName, out newComponentTypeString))
                 {
                     // Don't treat this as a failure.  Rather, it's extremely likely that the code worked to reason out the language to use correct for the version of Rhino being run.
@@ -120,8 +119,8 @@ namespace Kea
                 // that language's default is not carried over, so the new component gets "<format>
                 // script" instead.
                 if (cf == ContentFormat.CSharp && !existingComponent.NickName.Eq(CanvasContext.DefaultCSharpNickName) ||
-                    cf == ContentFormat.Rhino7Python && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino7PythonNickName) && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8IronPythonNickName) ||
-                    cf == ContentFormat.Rhino8Python && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8Python3NickName))
+                    cf == ContentFormat.IronPython && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino7PythonNickName) && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8IronPythonNickName) ||
+                    cf == ContentFormat.Python3 && !existingComponent.NickName.Eq(CanvasContext.DefaultRhino8Python3NickName))
                 {
 
                     nickName = existingComponent.NickName;

@@ -175,7 +175,7 @@ namespace Kea
             // at the same time as other code that takes that lock.
             var result = Helper.RunOnUiThread(() =>
             {
-                lock (Kea.Shared.Helper.archiveLock)
+                lock (Helper.archiveLock)
                 {
                     try
                     {

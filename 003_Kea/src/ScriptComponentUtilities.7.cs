@@ -17,7 +17,7 @@ namespace Kea
 {
     static public partial class ScriptComponentUtilities
     {
-        private static (bool success, string errMsg, List<ParamSpec> paramSpecs)
+        private static Tuple<bool, string, List<ParamSpec>>
         GetParamSpecFromExistingComponent(
             IGH_Component scriptComponentObject,
             Func<IGH_Param, string> TypeHintStrFn,
@@ -75,12 +75,12 @@ namespace Kea
                     }
                 }
 
-                return (true, null, paramSpecs);
+                return Tuple.Create(true, (string)null, paramSpecs);
             }
             catch (Exception e)
             {
                 // paramSpecs may already hold the entries added before the exception.
-                return (false, e.Message, paramSpecs);
+                return Tuple.Create(false, e.Message, paramSpecs);
             }
         }
         /// <summary>

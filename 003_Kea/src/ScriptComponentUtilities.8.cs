@@ -318,10 +318,10 @@ namespace Kea
 
         private static string RawGhPythonSourceCode(IGH_Component component, ContentFormat cf)
         {
-            // A null component counts as Rhino 8, so only a Rhino 7 component with Python3 content
+            // A null component counts as Rhino 8, so only a Rhino 7 component with IronPython content
             // yields code here.
             var r8 = component?.IsRhino8() ?? true;
-            if (cf == ContentFormat.Python3 && !r8 && component != null)
+            if (cf == ContentFormat.IronPython && !r8 && component != null)
             {
                 var success = ExtractPythonCode_r7(component, out string ironPythonCode);
                 if (success != null && success.Item1) return ironPythonCode;
@@ -336,12 +336,12 @@ namespace Kea
 
             if (!isRhino8)
             {
-                if (cf == ContentFormat.Python3)
+                if (cf == ContentFormat.IronPython)
                 {
                     var code = RawGhPythonSourceCode(component, cf);
                     description = code == null ? null : PythonHeaderUtils.ReadInitialMarkdown(code);
                 }
-                else if (cf == ContentFormat.StaticCs)
+                else if (cf == ContentFormat.CSharp)
                 {
                     // Dynamic binding resolves TooltipDesc at runtime and throws a
                     // RuntimeBinderException if the component has no such member.
@@ -370,15 +370,15 @@ namespace Kea
             // A description equal to the stock default for its host and language is reported as
             // null, so untouched defaults never count as user text. Any other combination also
             // ends in null.
-            if (!isRhino8 && cf == ContentFormat.StaticCs && !description.Eq(CanvasContext.DefaultRhino7CSharpDescription))
+            if (!isRhino8 && cf == ContentFormat.CSharp && !description.Eq(CanvasContext.DefaultRhino7CSharpDescription))
                 return description;
-            if (!isRhino8 && cf == ContentFormat.Python3 && !description.Eq(CanvasContext.DefaultRhino7PythonDescription))
+            if (!isRhino8 && cf == ContentFormat.IronPython && !description.Eq(CanvasContext.DefaultRhino7PythonDescription))
                 return description;
-            if (isRhino8 && cf == ContentFormat.StaticCs && !description.Eq(CanvasContext.DefaultRhino8CSharpDescription))
+            if (isRhino8 && cf == ContentFormat.CSharp && !description.Eq(CanvasContext.DefaultRhino8CSharpDescription))
                 return description;
-            if (isRhino8 && cf == ContentFormat.Python3 && !description.Eq(CanvasContext.DefaultRhino8IronPythonDescription))
+            if (isRhino8 && cf == ContentFormat.IronPython && !description.Eq(CanvasContext.DefaultRhino8IronPythonDescription))
                 return description;
-            if (isRhino8 && cf == ContentFormat.DynamicScriptPy3 && !description.Eq(CanvasContext.DefaultRhino8Python3Tooltip))
+            if (isRhino8 && cf == ContentFormat.Python3 && !description.Eq(CanvasContext.DefaultRhino8Python3Tooltip))
                 return description;
             return null;
         }
@@ -394,15 +394,15 @@ namespace Kea
         public static string ScriptStorageString(this GH_Component Component)
         {
             var cf = Component.GetContentFormat();
-            if (cf == ContentFormat.Error) return null;
+            if (cf == ContentFormat.Unknown) return null;
 
             var isr8 = Component.IsRhino8();
 
             if (!isr8)
             {
                 // See PythonHeaderUtils.cs; we will do this elsewhere. We must ALWAYS marshal state in the python code itself
-                if (cf == ContentFormat.Python3) return "";
-                if (cf == ContentFormat.StaticCs) return Component?.Description;
+                if (cf == ContentFormat.IronPython) return "";
+                if (cf == ContentFormat.CSharp) return Component?.Description;
             }
             else if (isr8) return ((dynamic)Component)?.Tooltip;
             return null;

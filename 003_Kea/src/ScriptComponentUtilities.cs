@@ -139,11 +139,11 @@ namespace Kea
     }
 
 
-    static string TypeStr_r8(IGH_Param p, bool isPython, bool updatedLib)
+    static string TypeStr_r8(IGH_Param p, bool isPython, bool checkSpecific)
     {
       string? s = null;
       dynamic dp = p;
-      if (updatedLib)
+      if (checkSpecific)
       {
         // updated to a get selected strings approach
         try
@@ -241,17 +241,17 @@ namespace Kea
       if (compType.StartsWith("ScriptComponents") || compType.EndsWith("CSharpComponent"))
       {
         isPython = false;
-        cf = ContentFormat.comp_cs;
+        cf = ContentFormat.CSharp;
       }
       else if (compType.StartsWith("GhPython") || compType.EndsWith("IronPython2Component"))
       {
         isPython = true;
-        cf = ContentFormat.comp_py2;
+        cf = ContentFormat.IronPython;
       }
       else if (compType.EndsWith("Python3Component"))
       {
         isPython = true;
-        cf = ContentFormat.comp_py3;
+        cf = ContentFormat.Python3;
       }
       // This always returns true; an unmatched type leaves cf at its default and isPython false.
       return true;
@@ -267,27 +267,27 @@ namespace Kea
       // still returns true.
       if (!isRhino8)
       {
-        if (cf == ContentFormat.comp_cs)
+        if (cf == ContentFormat.CSharp)
         {
           compType = csR7CompName;
 
         }
-        else if (cf == ContentFormat.comp_py2)
+        else if (cf == ContentFormat.IronPython)
         {
           compType = pyCompName;
         }
       }
       else
       {
-        if (cf == ContentFormat.comp_cs)
+        if (cf == ContentFormat.CSharp)
         {
           compType = csR8CompName;
         }
-        else if (cf == ContentFormat.comp_py2)
+        else if (cf == ContentFormat.IronPython)
         {
           compType = py2CompName;
         }
-        else if (cf == ContentFormat.comp_py3)
+        else if (cf == ContentFormat.Python3)
         {
           compType = py3CompName;
         }

@@ -11,6 +11,7 @@ using Kea.Shared;
 using Kea.Shared.Prompts;
 namespace Kea.Deepseek
 {
+    using Extensions = Kea.Shared.Extensions;
     internal class DeepseekProvider : ILLMProvider, IDisposable
     {
         HttpClient httpClient;
@@ -146,7 +147,7 @@ namespace Kea.Deepseek
                 string? extracted = null;
                 // ExtractChatPortion returns the chat text and hands back the structured part
                 // through extracted; either may be empty.
-                responseMessage.Content = full.ExtractChatPortion(ref extracted);
+                responseMessage.Content = full.ExtractChatPortion(out extracted);
                 if (string.IsNullOrEmpty(responseMessage.Content))
                 {
                     logger?.Log("ExtractChatPortion produced empty content", "full", full);

@@ -59,7 +59,7 @@ namespace Kea.Google
             {
                 // Info messages are never sent. Only User and Assistant roles get through; any
                 // other role is dropped as well.
-                foreach (var m in context.Messages.Where(m => m.Role != ChatRole.Info))
+                foreach (var m in context.Messages.Where(m => m.Role != ChatRole.LocalSystem))
                 {
                     if (m.Role == ChatRole.User)
                     {

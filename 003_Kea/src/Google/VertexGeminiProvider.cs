@@ -1,7 +1,6 @@
 using Google.Apis.Auth.OAuth2;
 using Kea.Shared;
 using Kea.Shared.Prompts;
-using Kea.Shared.Utilities;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -442,9 +441,9 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
         var result = await SendRequest<object>(
             HttpMethod.Get,
             url,
-            content: null,
+            payload: null,
             // only here for the err handling:
-            errorsRoInit: new List<string>(),
+            errors: new List<string>(),
             ct: CancellationToken.None
         ).ConfigureAwait(false);
 

@@ -218,7 +218,7 @@ namespace Kea.Microsoft
             {
                 // Tool messages are never sent to the relay. System messages from the history are
                 // also dropped, because only User and Assistant roles are added below.
-                foreach (var m in context.Messages.Where(m => m.Role != ChatRole.Tool))
+                foreach (var m in context.Messages.Where(m => m.Role != ChatRole.LocalSystem))
                 {
                     if (m.Role == ChatRole.User) list.Add(m);
                     else if (m.Role == ChatRole.Assistant)

@@ -104,3 +104,8 @@ namespace Kea.Ollama
     }
   }
 }
+
+namespace Kea.Ollama
+{
+  internal enum OllamaStatus { NotRunning, RunningNoModels, RunningWithModels }
+}

@@ -90,7 +90,7 @@ namespace Kea.Ollama
       if (null != context.Messages)
       {
         // Error entries are dropped so they are never sent back to the model.
-        foreach (var message in context.Messages.Where(m => m.Role != ChatRole.Error))
+        foreach (var message in context.Messages.Where(m => m.Role != ChatRole.LocalSystem))
         {
           // only add a json payload(system) if it has code and is being sent from the user
           if (message.Role == ChatRole.User)

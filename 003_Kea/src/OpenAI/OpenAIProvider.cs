@@ -15,6 +15,7 @@ using static Kea.OpenAI.OpenAIProvider;
 
 namespace Kea.OpenAI
 {
+    using Extensions = Kea.Shared.Extensions;
     internal class OpenAIProvider : ILLMProvider, IDisposable
     {
         #region OpenAiParsing
@@ -157,13 +158,13 @@ namespace Kea.OpenAI
                 // Developer-role messages are dropped, and the system prompt built from the
                 // current script replaces them. Roles other than user and assistant are also never
                 // forwarded.
-                foreach (var message in context.Messages.Where(m => m.Role != ChatRole.developer))
+                foreach (var message in context.Messages.Where(m => m.Role != ChatRole.System))
                 {
-                    if (message.Role == ChatRole.user)
+                    if (message.Role == ChatRole.User)
                     {
                         messages.Add(message);
                     }
-                    else if (message.Role == ChatRole.assistant)
+                    else if (message.Role == ChatRole.Assistant)
                     {
                         if (message.Payload == null)
                         {
@@ -232,7 +233,7 @@ namespace Kea.OpenAI
         {
             // A placeholder reply is created up front so every early return still carries the
             // provider, model and an Errors list.
-            var msg = new ChatMessage(ChatRole.assistant, null, null, null)
+            var msg = new ChatMessage(ChatRole.Assistant, null, null, null)
             {
                 Payload = new ActionablePayload
                 {
@@ -313,7 +314,7 @@ namespace Kea.OpenAI
                 MaxCompletionTokens = legacyParam ? null : effectiveMaxTokens,
             };
 
-            var msg = new ChatMessage(ChatRole.assistant, null, null, null)
+            var msg = new ChatMessage(ChatRole.Assistant, null, null, null)
             {
                 Payload = new ActionablePayload
                 {
@@ -394,7 +395,7 @@ namespace Kea.OpenAI
         {
             // This default is returned only when building the prompt throws before either endpoint
             // runs. Otherwise it is replaced by the endpoint's own message.
-            var msg = new ChatMessage(ChatRole.assistant, null, null, null)
+            var msg = new ChatMessage(ChatRole.Assistant, null, null, null)
             {
                 Payload = new ActionablePayload
                 {

@@ -112,7 +112,7 @@ namespace Kea.xAI
 
             if (context.Messages != null)
             {
-                foreach (var message in context.Messages.Where(m => m.Role != ChatRole.Error))
+                foreach (var message in context.Messages.Where(m => m.Role != ChatRole.LocalSystem))
                 {
                     if (message.Role == ChatRole.User)
                     {
