@@ -217,7 +217,7 @@ namespace Kea.Shared
                 var codeEnd = full.IndexOf("```", codeStart, StringComparison.Ordinal);
                 // With no closing fence the candidate runs to the end of the text.
                 if (codeEnd < 0)
-                    codeEnd = full.Length - 1; // Fallback if markdown closing is missing
+                    codeEnd = full.Length;
                     
                 // Requires at least three characters between the markers before attempting a
                 // parse.

@@ -149,7 +149,7 @@ namespace Kea {
                 else if (ps.ExtraSettings.ContainsKey("ApiVersion"))
                 {
                     if (!string.IsNullOrEmpty(ps.ExtraSettings["ApiVersion"]?.Trim()))
-                        apiVersion = ps.ExtraSettings["ApiVersion"]?.Trim();
+                        retProviderSettings.ExtraSettings["ApiVersion"] = apiVersion = ps.ExtraSettings["ApiVersion"]?.Trim();
                 }
 
                 string deploymentName = urlValidation.DeploymentName?.Trim();

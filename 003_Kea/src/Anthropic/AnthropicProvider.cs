@@ -46,7 +46,10 @@ namespace Kea.Anthropic
         {
             if (key.Eq("MaxTokens"))
                 return int.TryParse(value, out maxTokens);
-            return false;
+            if (!key.Eq("BaseUrl"))
+                return false;
+            BaseUrl = value.Trim().TrimEnd('/');
+            return true;
         }
 
         public async Task<List<string>> GetAvailableModels()

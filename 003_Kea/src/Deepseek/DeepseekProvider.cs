@@ -15,7 +15,7 @@ namespace Kea.Deepseek
     internal class DeepseekProvider : ILLMProvider, IDisposable
     {
         HttpClient httpClient;
-        const string BaseUrl = "https://api.deepseek.com/v1";
+        string BaseUrl = "https://api.deepseek.com/v1";
         private string apiKey;
         private readonly ILogger? logger;
 
@@ -45,9 +45,13 @@ namespace Kea.Deepseek
         }
 
         /// <summary>
-        /// This provider has no extra settings; every key is accepted and ignored.
+        /// Only BaseUrl is used; every other key is accepted and ignored.
         /// </summary>
-        public bool UpsertExtraSetting(string key, string value) => true;
+        public bool UpsertExtraSetting(string key, string value)
+        {
+            if (key.Eq("BaseUrl")) BaseUrl = value.Trim().TrimEnd('/');
+            return true;
+        }
 
         public async Task<List<string>?> GetAvailableModels()
         {
@@ -57,7 +61,7 @@ namespace Kea.Deepseek
             var errors = new List<string>();
             try
             {
-                var res = await SendRequest(HttpMethod.Get, "https://api.deepseek.com/v1/models", errors, CancellationToken.None);
+                var res = await SendRequest(HttpMethod.Get, $"{BaseUrl}/models", errors, CancellationToken.None);
                 if (!(res?.Item1 ?? false) || string.IsNullOrEmpty(res.Item2))
                     return null;
                 try
@@ -90,9 +94,9 @@ namespace Kea.Deepseek
             }
             if (context?.Messages != null)
             {
-                // System messages from the history are dropped so that only the freshly built
-                // prompt, with the current script, is sent as the system message.
-                toSend.AddRange(context.Messages.Where(m => !(m.Role == ChatRole.System)));
+                // Only user and assistant turns are sent: the freshly built prompt, with the current
+                // script, is the only system message, and local status lines stay local.
+                toSend.AddRange(context.Messages.Where(m => m.Role == ChatRole.User || m.Role == ChatRole.Assistant));
             }
             return toSend;
         }

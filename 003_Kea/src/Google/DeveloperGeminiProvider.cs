@@ -12,7 +12,7 @@ namespace Kea.Google
     // Developer / API-key based Gemini provider (Google AI Studio style)
     internal class DeveloperGeminiProvider : AbstractGeminiProvider
     {
-        private const string BaseUrl = "https://generativelanguage.googleapis.com/v1beta/";
+        private string BaseUrl = "https://generativelanguage.googleapis.com/v1beta/";
         public static int DefaultMaxTokens = 5000;
         private int maxTokens = DefaultMaxTokens;
 
@@ -45,6 +45,11 @@ namespace Kea.Google
                 if (int.TryParse(value, out var mt) && mt > 0) 
                     maxTokens = mt;
                 return true; // handled
+            }
+            if (string.Equals(key, "BaseUrl", StringComparison.OrdinalIgnoreCase))
+            {
+                BaseUrl = value.Trim().TrimEnd('/') + "/";
+                return true;
             }
             return false;
         }

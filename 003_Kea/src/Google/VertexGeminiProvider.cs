@@ -26,6 +26,7 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
     private string location;
     private string endpointId;
     private string serviceAccountFile;
+    private string baseUrl;
     private int maxTokens = DefaultMaxTokens;
 
     public VertexGeminiProvider(ILogger logger) : base(logger) { }
@@ -82,6 +83,10 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
             case "Location":
             case "location":
                 location = value;
+                return true;
+            case "BaseUrl":
+            case "baseUrl":
+                baseUrl = value.Trim().TrimEnd('/');
                 return true;
             case "EndpointId":
             case "endpointId":
@@ -407,10 +412,11 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
             }
         }
 
-        // The local list replaces chatMessage.Errors only when it holds something.
+        // The local list follows the errors that SendRequest already wrote, so the HTTP
+        // details stay.
         if (Errors is not null && Errors.Any())
         {
-            chatMessage.Errors = Errors;
+            chatMessage.Errors.AddRange(Errors);
         }
 
         return chatMessage;
@@ -434,7 +440,7 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
             httpClient.DefaultRequestHeaders.Accept.ParseAdd("application/json");
 
         // Publisher catalog endpoint (v1beta1)
-        var url = "https://aiplatform.googleapis.com/v1beta1/publishers/google/models";
+        var url = $"{baseUrl ?? "https://aiplatform.googleapis.com"}/v1beta1/publishers/google/models";
 
         // This errors list is thrown away; it only meets SendRequest's need for a list to write
         // into.
@@ -468,10 +474,10 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
     }
 
     private string BuildPublisherBaseUrlV1beta1()
-        => $"https://aiplatform.googleapis.com/v1beta1/projects/{projectId}/locations/{location}/";
+        => $"{baseUrl ?? "https://aiplatform.googleapis.com"}/v1beta1/projects/{projectId}/locations/{location}/";
 
     private string BuildPublisherBaseUrl()
-        => $"https://aiplatform.googleapis.com/v1/projects/{projectId}/locations/{location}/";
+        => $"{baseUrl ?? "https://aiplatform.googleapis.com"}/v1/projects/{projectId}/locations/{location}/";
 
     /// <summary>
     /// Regional endpoints carry the location in the host name, such as
@@ -484,7 +490,7 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
             ? "aiplatform.googleapis.com"
             : $"{location}-aiplatform.googleapis.com";
 
-        return $"https://{host}/v1/projects/{projectId}/locations/{location}/";
+        return $"{baseUrl ?? "https://" + host}/v1/projects/{projectId}/locations/{location}/";
     }
 }
 

@@ -19,7 +19,7 @@ namespace Kea.Ollama
   /// </summary>
   internal class OllamaProvider : ILLMProvider, IDisposable
   {
-    private const string BaseUrl = "http://localhost:11434";
+    private string BaseUrl = "http://localhost:11434";
     private static string systemPrompt;
 
     private bool isRunning = false;
@@ -36,12 +36,18 @@ namespace Kea.Ollama
 
     public bool UpsertExtraSetting(string key, string value)
     {
+      if (key.Eq("BaseUrl"))
+      {
+        BaseUrl = value.Trim().TrimEnd('/');
+        isRunning = OllamaDiagnostics.CheckOllamaStatus(BaseUrl) != OllamaStatus.NotRunning;
+      }
       return true;
     }
 
     public OllamaProvider(ILogger logger)
     {
       this.logger = logger;
+      isRunning = OllamaDiagnostics.CheckOllamaStatus(BaseUrl) != OllamaStatus.NotRunning;
     }
 
     /// <summary>
@@ -251,28 +257,8 @@ namespace Kea.Ollama
 
     public static string ExtractChatPortion(string full, out string json)
     {
-      json = null;
-      // naive: find last '{' and assume that's JSON start
-      var lastBrace = full.LastIndexOf("{");
-      if (lastBrace < 0)
-      {
-        return full;
-      }
-
-      var candidate = full.Substring(lastBrace);
-      try
-      {
-        // quick validation
-        var _ = candidate.Deserialise<Object>();
-        // The candidate is only checked to parse; no schema is checked here.
-        json = candidate;
-        return full.Substring(0, lastBrace).TrimEnd();
-
-      }
-      catch
-      {
-        return full;
-      }
+      // The shared extraction takes the fenced JSON block, or else a trailing JSON object.
+      return full.ExtractChatPortion(out json);
     }
 
 
@@ -285,7 +271,7 @@ namespace Kea.Ollama
       // nothing more to do
     }
   }
-  internal class OllamaChatRequest
+  public class OllamaChatRequest
   {
     public string model { get; set; }
     public List<ChatMessage> messages { get; set; }
@@ -305,18 +291,18 @@ namespace Kea.Ollama
     }
   }
 
-  internal class OllamaChatResponse
+  public class OllamaChatResponse
   {
     public ChatMessage message { get; set; } // in non-streaming, may contain content
     public bool done { get; set; }
   }
 
-  internal class OllamaTagsResponse
+  public class OllamaTagsResponse
   {
     public List<OllamaModelInfo> models { get; set; }
   }
 
-  internal class OllamaModelInfo
+  public class OllamaModelInfo
   {
     public string name { get; set; }
   }

@@ -42,7 +42,7 @@ namespace Kea.OpenAI
         #endregion
 
         HttpClient? httpClient = null;
-        const string BaseUrl = "https://api.openai.com/v1";
+        string BaseUrl = "https://api.openai.com/v1";
         private string? systemPrompt;
         private readonly ILogger logger;
         private string apiKey;
@@ -97,6 +97,12 @@ namespace Kea.OpenAI
             // Temperature is accepted but not sent
             if (normalizedKey == "temperature" || normalizedKey == "temp")
             {
+                return true;
+            }
+
+            if (normalizedKey == "baseurl")
+            {
+                BaseUrl = value.Trim().TrimEnd('/');
                 return true;
             }
 

@@ -21,7 +21,7 @@ namespace Kea.xAI
         private readonly ILogger logger;
         private string apiKey;
         private HttpClient httpClient;
-        private const string BaseUrl = "https://api.x.ai/v1";
+        private string BaseUrl = "https://api.x.ai/v1";
         private string systemPrompt;
 
         public string Id => "xai";
@@ -48,11 +48,12 @@ namespace Kea.xAI
         }
 
         /// <summary>
-        /// There are no extra settings; every key and value is accepted and ignored, and the call
+        /// Only BaseUrl is used; every other key and value is accepted and ignored, and the call
         /// always reports success.
         /// </summary>
         public bool UpsertExtraSetting(string key, string value)
         {
+            if (key.Eq("BaseUrl")) BaseUrl = value.Trim().TrimEnd('/');
             return true;
         }
 
@@ -70,7 +71,7 @@ namespace Kea.xAI
             if (apiKey == null) return new List<string>();
 
             var errors = new List<string>();
-            var request = await SendRequest(HttpMethod.Get, "https://api.x.ai/v1/models", errors, CancellationToken.None);
+            var request = await SendRequest(HttpMethod.Get, $"{BaseUrl}/models", errors, CancellationToken.None);
             var succeeded = request?.Item1 ?? false;
             var response = request?.Item2;
             if (!succeeded) return null;
