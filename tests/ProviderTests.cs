@@ -56,7 +56,7 @@ namespace Kea.Tests
         [InlineData("azure_openai", null, "relay", "kea-mini", "kea-gpt4o,kea-mini")]
         [InlineData("google_vertex", null, null, "gemini-2.5-flash", "gemini-2.5-flash,gemini-2.5-pro")]
         [InlineData("google_vertex", null, "endpoint", "gemini-2.5-pro", "gemini-2.5-flash,gemini-2.5-pro")]
-        public async Task ProviderListsModelsAndGeneratesAPayload(string id, string path, string variant, string model, string models)
+        public async Task ProviderListsModelsAndGeneratesAPayload(string id, string? path, string? variant, string model, string models)
         {
             var provider = await Provider(Settings(id, path, variant), variant == "relay");
 
@@ -92,7 +92,7 @@ namespace Kea.Tests
             var reply = await openai.Generate(Context("Add inputs a and b"), "gpt-5", CancellationToken.None);
 
             Assert.Equal("a + b", reply.Payload.Code.Split('=').Last().Trim());
-            Assert.Equal("openai/v1/responses", Llm.Server.Requests.Last());
+            Assert.Equal("openai/v1/responses gpt-5", Llm.Server.Requests.Last());
         }
 
         [Fact]

@@ -1272,7 +1272,7 @@ namespace Kea.UI
                             googleStudioProviderSettings.ApiKey = googleStudioApiKeyBox.Text;
                             int gToks = (int)_googleStudioMaxTokensBox.Value;
                             if (gToks != defaultGoogleStudioMaxTokens)
-                                googleStudioProviderSettings.ExtraSettings.Add("MaxTokens", gToks.ToString());
+                                googleStudioProviderSettings.ExtraSettings = new Dictionary<string, string> { ["MaxTokens"] = gToks.ToString() };
                         }
 
                         // XAI
@@ -1285,9 +1285,9 @@ namespace Kea.UI
                             xAIProviderSettings.ApiKey = xAIApiKeyBox.Text;
                         }
 
-                        // Vertex and Azure are rewritten only when shared settings are explicitly
-                        // off. A null value counts as on, so those entries are left as they were.
-                        if (!(localSettings.UseSharedSettings ?? true) && permittedEnterprisePlatformInfo != null
+                        // Vertex and Azure are rewritten only when shared settings are not in use:
+                        // there are none, or they are off (a null value counts as on).
+                        if (!(hasSharedSettings && (localSettings.UseSharedSettings ?? true)) && permittedEnterprisePlatformInfo != null
                             && permittedEnterprisePlatformInfo.ContainsKey("google_vertex"))
                         {
                             if (permittedEnterprisePlatformInfo["google_vertex"] == null ||
@@ -1336,7 +1336,7 @@ namespace Kea.UI
                                 }
                             }
                         }
-                        if (!(localSettings.UseSharedSettings ?? true) && permittedEnterprisePlatformInfo != null
+                        if (!(hasSharedSettings && (localSettings.UseSharedSettings ?? true)) && permittedEnterprisePlatformInfo != null
                             && permittedEnterprisePlatformInfo.ContainsKey("azure_openai"))
                         {
                             if (permittedEnterprisePlatformInfo["azure_openai"] == null ||
@@ -1675,6 +1675,7 @@ namespace Kea.UI
                                 break;
                             }
                         case ChatRole.System:
+                        case ChatRole.LocalSystem:
                             {
                                 var measured = MeasureTextDimensions(message.ToString(), userMsgWidth, defaultFont);
                                 var label = new Label()
@@ -1720,7 +1721,7 @@ namespace Kea.UI
                     bool hasRun = !string.IsNullOrWhiteSpace(m.AgentRunId);
                     bool isUserRunning = m.Role == ChatRole.User && hasRun;
                     bool isPayloadAssistant = m.Role == ChatRole.Assistant && hasRun && m.Payload != null;
-                    bool isPayloadSystem = m.Role == ChatRole.System && hasRun;
+                    bool isPayloadSystem = (m.Role == ChatRole.System || m.Role == ChatRole.LocalSystem) && hasRun;
                     // A narration is an assistant message in a run that has no payload. Each one
                     // becomes a collapsible header.
                     bool isNarration = m.Role == ChatRole.Assistant && hasRun && m.Payload == null;
@@ -1817,7 +1818,7 @@ namespace Kea.UI
                                     mm.Payload != null);
                                 generatedNoticeForIteration = list.LastOrDefault(mm =>
                                     mm != null &&
-                                    mm.Role == ChatRole.System &&
+                                    (mm.Role == ChatRole.System || mm.Role == ChatRole.LocalSystem) &&
                                     !string.IsNullOrWhiteSpace(mm.AgentRunId) &&
                                     string.Equals(mm.AgentRunId, narrationRunId, StringComparison.Ordinal) &&
                                     !string.IsNullOrWhiteSpace(mm.Content) &&
@@ -1841,7 +1842,7 @@ namespace Kea.UI
 
                                 bool isMsgOnly = childMsg.Role == ChatRole.User;
                                 bool isArtifact = childMsg.Role == ChatRole.Assistant && childMsg.Payload != null;
-                                bool isSystem = childMsg.Role == ChatRole.System;
+                                bool isSystem = childMsg.Role == ChatRole.System || childMsg.Role == ChatRole.LocalSystem;
                                 // Narration messages of the same run are skipped here, so one
                                 // expanded narration does not list the others.
                                 if (!(isMsgOnly || isArtifact || isSystem)) continue;

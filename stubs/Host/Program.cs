@@ -1,5 +1,5 @@
-// Stand-in for the host's start: a UI thread with a WinForms message loop, the editor and its
-// canvas, the component libraries and the plug-in loaded, each GH_AssemblyPriority's PriorityLoad
+// Stand-in for the host's start: a UI thread with a WinForms message loop, Rhino's Eto platform,
+// the editor and its canvas, the component libraries and the plug-in loaded, each GH_AssemblyPriority's PriorityLoad
 // called, CanvasCreated raised and the editor shown. This is what Grasshopper does, and no more.
 using System;
 using System.IO;
@@ -26,6 +26,7 @@ namespace GrasshopperHost
         /// <summary>Starts Grasshopper on the current (UI) thread with the plug-in at the given path.</summary>
         public static GH_DocumentEditor Start(string pluginPath)
         {
+            Rhino.UI.HeadlessPlatform.Start();
             var editor = new GH_DocumentEditor();
             var components = Path.Combine(Path.GetDirectoryName(typeof(GH_Document).Assembly.Location), "Components");
             foreach (var library in Directory.GetFiles(components, "*.dll"))

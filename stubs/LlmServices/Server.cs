@@ -39,7 +39,9 @@ namespace LlmServices
         /// <summary>The key every API expects.</summary>
         public string ApiKey { get; }
         public string Url { get; }
-        /// <summary>The path of each request received, e.g. "openai/v1/responses".</summary>
+        /// <summary>Requests are answered while this is set; a test may reset it to hold them.</summary>
+        public ManualResetEventSlim Gate { get; } = new ManualResetEventSlim(true);
+        /// <summary>The path and model of each request received, e.g. "openai/v1/responses gpt-5".</summary>
         public ConcurrentQueue<string> Requests { get; } = new ConcurrentQueue<string>();
         /// <summary>The Application Insights events received, as JSON.</summary>
         public ConcurrentQueue<JObject> Events { get; } = new ConcurrentQueue<JObject>();
@@ -91,7 +93,8 @@ namespace LlmServices
                 var api = segments[0];
                 var path = string.Join("/", segments.Skip(1));
                 var json = Reply.Json(body);
-                Requests.Enqueue(api + "/" + path);
+                Requests.Enqueue($"{api}/{path} {json?["model"]}".Trim());
+                Gate.Wait(TimeSpan.FromSeconds(30));
                 switch (api)
                 {
                     case "openai": case "xai": case "deepseek":

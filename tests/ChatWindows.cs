@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Eto.Forms;
+using Grasshopper;
+using Kea.Shared;
+using Kea.UI;
+
+namespace Kea.Tests
+{
+    /// <summary>Behind the closed gate: what the menu click creates, and the window's controls.</summary>
+    internal static class ChatWindows
+    {
+        internal static GhComponentBridge Bridge;
+
+        /// <summary>
+        /// A new session (fresh home with these settings and permitted platforms), then the menu
+        /// click's code: factory, bridge, window positioned over the editor and shown.
+        /// </summary>
+        public static Task<ChatWindow> Open(Settings settings = null, Dictionary<string, List<string>> permitted = null) => UiThread.Run(() =>
+        {
+            UiThread.UseFreshHome();
+            if (settings != null) Kea.Shared.Helper.SaveSettings(settings);
+            KeaInfo.PermittedEnterprisePlatformInfo = permitted ?? new Dictionary<string, List<string>>();
+            // One window per Rhino session: a new session starts without one.
+            typeof(ChatWindow).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(ChatWindow).GetField("alteredProviders", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+
+            var logger = new Logger(Path.GetTempPath(), null);
+            var factory = new LLMProviderFactory(KeaInfo.PermittedEnterprisePlatformInfo, logger);
+            Bridge = new GhComponentBridge(logger, factory, (w, l) => DefinitionLibraryBridge.LaunchDefinitionLibraryPublish(w, l), KeaInfo.Links, KeaInfo.PermittedEnterprisePlatformInfo);
+            Bridge.Initialise();
+            var window = Bridge.GetWindowInstance();
+            var editor = Instances.DocumentEditor;
+            window.PositionOverGrasshopper(editor.Left, editor.Top, editor.Width, editor.Height);
+            window.Show();
+            return window;
+        }).ContinueWith(async opened =>
+        {
+            // Shown ends by choosing the default provider, once the lists are filled.
+            var window = opened.Result;
+            if (settings?.Providers.Any() == true)
+                await UiThread.WaitFor(() => typeof(ChatWindow).GetField("defaultProvider", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window) != null);
+            return window;
+        }).Unwrap();
+
+        public static ProviderSettings Provider(string id, string path, bool key = true) => new ProviderSettings
+        {
+            ProviderId = id,
+            ApiKey = key ? Llm.Key : null,
+            ExtraSettings = new Dictionary<string, string> { ["BaseUrl"] = Llm.Url + path }
+        };
+
+        public static T Find<T>(this Container root, Func<T, bool> match = null) where T : Control
+            => root.Children.OfType<T>().First(match ?? (_ => true));
+
+        public static TabControl Tabs(this ChatWindow w) => w.Find<TabControl>();
+        public static TabPage Page(this ChatWindow w, string text) => w.Tabs().Pages.First(p => p.Text == text);
+        public static DropDown Drop(this ChatWindow w, int index) => w.Page("Chat").Children.OfType<DropDown>().ElementAt(index);
+        public static TextArea Input(this ChatWindow w) => w.Page("Chat").Find<TextArea>(t => !t.ReadOnly);
+        public static Button Button(this Container c, string text) => c.Find<Button>(b => b.Text == text);
+        public static List<string> Items(this ListControl list) => list.DataStore?.Cast<object>().Select(o => o.ToString()).ToList() ?? new List<string>();
+
+        /// <summary>The lines the chat shows, top to bottom.</summary>
+        public static List<string> Lines(this ChatWindow w)
+            => w.Page("Chat").Find<Scrollable>().Children.OfType<TextControl>().Select(t => t.Text).ToList();
+
+        /// <summary>Waits until the condition holds; on timeout fails with what the window shows.</summary>
+        public static async Task Until(this ChatWindow w, Func<bool> condition)
+        {
+            if (!await UiThread.WaitFor(condition))
+                throw new Xunit.Sdk.XunitException(await UiThread.Run(() =>
+                    $"Timed out: tab {w.Tabs().SelectedPage?.Text}, providers [{string.Join(",", w.Drop(0).Items())}] #{w.Drop(0).SelectedIndex}, " +
+                    $"models [{string.Join(",", w.Drop(1).Items())}] #{w.Drop(1).SelectedIndex}, chat [{string.Join(" | ", w.Lines())}]"));
+        }
+
+        public static void Raise(this Control control, string method, EventArgs e)
+            => typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
+    }
+}
