@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Eto.Forms;
 using Grasshopper;
+using Grasshopper.Kernel;
 using Kea.Shared;
 using Kea.UI;
 
@@ -15,21 +16,29 @@ namespace Kea.Tests
     internal static class ChatWindows
     {
         internal static GhComponentBridge Bridge;
+        public static string LogFolder;
+
+        /// <summary>What the session logged so far.</summary>
+        public static string Log() => Directory.Exists(LogFolder) ? string.Concat(Directory.GetFiles(LogFolder).Select(File.ReadAllText)) : "";
 
         /// <summary>
-        /// A new session (fresh home with these settings and permitted platforms), then the menu
-        /// click's code: factory, bridge, window positioned over the editor and shown.
+        /// A new session of the given Rhino version (a fresh home with these settings and permitted
+        /// platforms and an empty canvas, unless the user goes on with the same document), then the
+        /// menu click's code:
+        /// factory, bridge, window positioned over the editor and shown.
         /// </summary>
-        public static Task<ChatWindow> Open(Settings settings = null, Dictionary<string, List<string>> permitted = null) => UiThread.Run(() =>
+        public static Task<ChatWindow> Open(Settings settings = null, Dictionary<string, List<string>> permitted = null, string rhino = "8.18", bool keepDocument = false) => UiThread.Run(() =>
         {
-            UiThread.UseFreshHome();
+            if (!keepDocument) LogFolder = Path.Combine(UiThread.UseFreshHome(), "logs");
+            Rhino.RhinoApp.Version = Version.Parse(rhino);
+            if (!keepDocument) Instances.ActiveCanvas.Document = null;
             if (settings != null) Kea.Shared.Helper.SaveSettings(settings);
             KeaInfo.PermittedEnterprisePlatformInfo = permitted ?? new Dictionary<string, List<string>>();
             // One window per Rhino session: a new session starts without one.
             typeof(ChatWindow).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(ChatWindow).GetField("alteredProviders", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
 
-            var logger = new Logger(Path.GetTempPath(), null);
+            var logger = new Logger(LogFolder, null);
             var factory = new LLMProviderFactory(KeaInfo.PermittedEnterprisePlatformInfo, logger);
             Bridge = new GhComponentBridge(logger, factory, (w, l) => DefinitionLibraryBridge.LaunchDefinitionLibraryPublish(w, l), KeaInfo.Links, KeaInfo.PermittedEnterprisePlatformInfo);
             Bridge.Initialise();
@@ -76,6 +85,26 @@ namespace Kea.Tests
                     $"Timed out: tab {w.Tabs().SelectedPage?.Text}, providers [{string.Join(",", w.Drop(0).Items())}] #{w.Drop(0).SelectedIndex}, " +
                     $"models [{string.Join(",", w.Drop(1).Items())}] #{w.Drop(1).SelectedIndex}, chat [{string.Join(" | ", w.Lines())}]"));
         }
+
+        /// <summary>Types the prompt, clicks send and waits for the reply and what follows it.</summary>
+        public static async Task Send(this ChatWindow w, string prompt, string reply = null)
+        {
+            await UiThread.Run(() => { w.Input().Text = prompt; w.Button("↑").PerformClick(); return 0; });
+            await w.Until(() => w.Page("Chat").Children.OfType<Button>().Any(b => b.Text == "↑" && b.Enabled) && w.Lines().Any(l => reply != null ? l == reply : l.StartsWith("Here is") && l.EndsWith(prompt)));
+        }
+
+        /// <summary>Selects the object (nothing for null) as a click on the canvas does.</summary>
+        public static Task Select(IGH_DocumentObject target) => UiThread.Run(() =>
+        {
+            foreach (var o in Instances.ActiveCanvas.Document.Objects) o.Attributes.Selected = o == target;
+            Instances.ActiveCanvas.Raise("OnMouseDown", new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, 0, 0, 0));
+            return 0;
+        });
+
+        public static IGH_Component Component() => Instances.ActiveCanvas.Document.Objects.OfType<IGH_Component>().Single(c => c.IsScriptingComponent());
+
+        public static void Raise(this System.Windows.Forms.Control control, string method, EventArgs e)
+            => typeof(System.Windows.Forms.Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });
 
         public static void Raise(this Control control, string method, EventArgs e)
             => typeof(Control).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { e });

@@ -8,7 +8,7 @@ namespace Kea.Shared
         public int Index { get; set; } = -1;
         public int LastIndex => Count - 1;
         public int Count => _states.Count;
-        public ActionablePayload Current => _states[Index];
+        public ActionablePayload Current => Index >= 0 ? _states[Index] : null;
         private List<ActionablePayload> _states = new List<ActionablePayload>();
 
         public void Push(ActionablePayload resp)

@@ -55,10 +55,10 @@ namespace Kea.Shared
         {
             // Written to whole seconds with a literal Z, so fractional seconds are lost. The value
             // is formatted as-is without converting to UTC.
-            get => CompletionDate.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            get => CompletionDate.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
             // DateTime.Parse of a Z-suffixed string returns Local time, which is why the loader
             // calls ToUniversalTime. An unparseable value throws and the whole line is skipped.
-            set => CompletionDate = DateTime.Parse(value);
+            set => CompletionDate = DateTime.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

@@ -221,7 +221,7 @@ namespace Kea
                 DateTime start = DateTime.Now;
                 var paramSpecs = GetParamSpecs(resp);
                 Guid? compId = null;
-                var reqLang = resp.Language.ToLower();
+                var reqLang = resp.Language?.ToLower();
                 var python = true;
                 ContentFormat cf = ContentFormat.IronPython;
                 IGH_Component ghComp = null;
@@ -230,7 +230,7 @@ namespace Kea
                 // window, in a new document if the canvas has none.
                 if (!CurrentComponentId.HasValue)
                 {
-                    python = reqLang.Contains("py");
+                    python = reqLang == null || reqLang.Contains("py");
                     if (Instances.ActiveCanvas.Document == null)
                     {
                         var newDoc = new GH_Document();
@@ -466,8 +466,8 @@ namespace Kea
                 durationMilliseconds = (int)(DateTime.Now - start).TotalMilliseconds;
                 ld = new LogDataBasic(
                     undo ? "Undo" : "Redo",
-                    resp.ProviderId,
-                    resp.Model,
+                    resp?.ProviderId,
+                    resp?.Model,
                     context?.Id,
                     context?.Language,
                     durationMilliseconds,

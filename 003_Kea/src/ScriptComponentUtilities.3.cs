@@ -58,7 +58,7 @@ namespace Kea
             try
             {
             var libInfo = Extensions.EnsureGrasshopperPluginLoaded(ghTypeName, logger);
-            if (libInfo == null)
+            if (libInfo.Item1 == null)
             {
                 return new Tuple<bool, List<string>>(false, new List<string>() { libInfo.Item2 });
             }

@@ -86,11 +86,11 @@ namespace Kea
         /// <summary>
         /// Maps a type name to a Grasshopper type hint. The name is trimmed, lowercased and
         /// stripped of one leading "system.", so "System.Int32" and " int " both give
-        /// GH_IntegerHint_CS. Unknown names give null. A null name throws.
+        /// GH_IntegerHint_CS. Unknown and null names give null.
         /// </summary>
         public static IGH_TypeHint GetTypeHint(string typeString, bool isPython = false)
         {
-            var typeStringNormalized = typeString.Trim().ToLowerInvariant();
+            var typeStringNormalized = (typeString ?? "").Trim().ToLowerInvariant();
             // Remove "System." prefix if it exists.
             if (typeStringNormalized.StartsWith("system."))
             {

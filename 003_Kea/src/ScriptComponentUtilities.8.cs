@@ -416,9 +416,8 @@ namespace Kea
 
             var t = component.GetType();
             var updatedLib = Helper.NewRhinoCodePluginFunctionality;
-            // The language is read from the type name suffix. A Rhino 7 Python component does not
-            // match these suffixes, so isPython is false here.
-            var isPython = t.Name.EndsWith("IronPython2Component") || t.Name.EndsWith("Python3Component");
+            // The language is read from the type name suffix.
+            var isPython = t.Name.EndsWith("IronPython2Component") || t.Name.EndsWith("Python3Component") || t.Name.EndsWith("ZuiPythonComponent");
             var isRhino8 = component.IsRhino8();
             var language = ScriptContext.ToLanguage(isPython, isRhino8);
             Func<IGH_Param, string> TypeStr = (p) => isRhino8 ? TypeStr_r8(p, isPython, updatedLib) : TypeStr_r7(p, isPython);

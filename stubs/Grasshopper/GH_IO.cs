@@ -1,7 +1,9 @@
 // Stand-in for Grasshopper's GH_IO archive: objects write themselves into a tree of named chunks
 // holding named items; the tree is serialised as XML (chunk and item elements with a name
 // attribute), and the binary form is the same XML as UTF-8 bytes.
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
@@ -38,6 +40,15 @@ namespace GH_IO.Serialization
         public void SetString(string name, string value) => items[name] = value;
         public string GetString(string name) => items.TryGetValue(name, out var v) ? v : null;
         public bool ItemExists(string name) => items.ContainsKey(name);
+
+        /// <summary>The item's value, or the fallback when the item is missing.</summary>
+        public T Get<T>(string name, T fallback)
+        {
+            var text = GetString(name);
+            if (text == null) return fallback;
+            if (typeof(T) == typeof(Guid)) return (T)(object)Guid.Parse(text);
+            return typeof(T).IsEnum ? (T)Enum.Parse(typeof(T), text) : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        }
 
         internal XElement ToXml(string element) => new XElement(element, new XAttribute("name", Name),
             items.Where(i => i.Value != null).Select(i => new XElement("item", new XAttribute("name", i.Key), i.Value)),

@@ -117,7 +117,7 @@ namespace Grasshopper.Kernel
 
         public virtual bool Read(GH_Chunk reader)
         {
-            InstanceGuid = Guid.Parse(reader.GetString("InstanceGuid"));
+            InstanceGuid = reader.Get("InstanceGuid", InstanceGuid);
             Name = reader.GetString("Name");
             NickName = reader.GetString("NickName");
             Description = reader.GetString("Description");
@@ -183,11 +183,11 @@ namespace Grasshopper.Kernel
         public override bool Read(GH_Chunk reader)
         {
             base.Read(reader);
-            Access = (GH_ParamAccess)Enum.Parse(typeof(GH_ParamAccess), reader.GetString("Access"));
-            Reverse = bool.Parse(reader.GetString("Reverse"));
-            Simplify = bool.Parse(reader.GetString("Simplify"));
-            Optional = bool.Parse(reader.GetString("Optional"));
-            DataMapping = (GH_DataMapping)Enum.Parse(typeof(GH_DataMapping), reader.GetString("Mapping"));
+            Access = reader.Get("Access", Access);
+            Reverse = reader.Get("Reverse", Reverse);
+            Simplify = reader.Get("Simplify", Simplify);
+            Optional = reader.Get("Optional", Optional);
+            DataMapping = reader.Get("Mapping", DataMapping);
             PersistentData = GH_Structure<IGH_Goo>.Read(reader.FindChunk("PersistentData"));
             return true;
         }

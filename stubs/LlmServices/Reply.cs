@@ -32,7 +32,7 @@ namespace LlmServices
             var inputs = Ports(prompt, "inputs?", context["inputs"], true) ?? new JArray(Port("x", "object", "item"));
             var outputs = Ports(prompt, "outputs?", context["outputs"], false) ?? new JArray(Port("a", "object", null));
             var python = language.Contains("python");
-            var comment = (python ? "# " : "// ") + prompt.Split('\n')[0];
+            var comment = string.Join("\n", prompt.Split('\n').Select(l => (python ? "# " : "// ") + l.TrimEnd('\r')));
             var sum = inputs.Count == 0 ? (python ? "None" : "null") : string.Join(" + ", inputs.Select(i => (string)i["name"]));
             var code = comment + "\n" + string.Join("\n", outputs.Select(o => $"{o["name"]} = {sum}" + (python ? "" : ";")));
 
