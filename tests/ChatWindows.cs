@@ -29,15 +29,7 @@ namespace Kea.Tests
         /// </summary>
         public static Task<ChatWindow> Open(Settings settings = null, Dictionary<string, List<string>> permitted = null, string rhino = "8.18", bool keepDocument = false) => UiThread.Run(() =>
         {
-            if (!keepDocument) LogFolder = Path.Combine(UiThread.UseFreshHome(), "logs");
-            Rhino.RhinoApp.Version = Version.Parse(rhino);
-            if (!keepDocument) Instances.ActiveCanvas.Document = null;
-            if (settings != null) Kea.Shared.Helper.SaveSettings(settings);
-            KeaInfo.PermittedEnterprisePlatformInfo = permitted ?? new Dictionary<string, List<string>>();
-            // One window per Rhino session: a new session starts without one.
-            typeof(ChatWindow).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            typeof(ChatWindow).GetField("alteredProviders", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-
+            NewSession(settings, permitted, rhino, keepDocument);
             var logger = new Logger(LogFolder, null);
             var factory = new LLMProviderFactory(KeaInfo.PermittedEnterprisePlatformInfo, logger);
             Bridge = new GhComponentBridge(logger, factory, (w, l) => DefinitionLibraryBridge.LaunchDefinitionLibraryPublish(w, l), KeaInfo.Links, KeaInfo.PermittedEnterprisePlatformInfo);
@@ -55,6 +47,20 @@ namespace Kea.Tests
                 await UiThread.WaitFor(() => typeof(ChatWindow).GetField("defaultProvider", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window) != null);
             return window;
         }).Unwrap();
+
+        /// <summary>The state a new Rhino session of this version starts with; no window yet.</summary>
+        public static void NewSession(Settings settings, Dictionary<string, List<string>> permitted = null, string rhino = "8.18", bool keepDocument = false)
+        {
+            if (!keepDocument) LogFolder = Path.Combine(UiThread.UseFreshHome(), "logs");
+            Rhino.RhinoApp.Version = Version.Parse(rhino);
+            if (!keepDocument) Instances.ActiveCanvas.Document = null;
+            if (settings != null) Kea.Shared.Helper.SaveSettings(settings);
+            KeaInfo.PermittedEnterprisePlatformInfo = permitted ?? new Dictionary<string, List<string>>();
+            typeof(ChatWindow).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(ChatWindow).GetField("alteredProviders", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+        }
+
+        public static ChatWindow Current => (ChatWindow)typeof(ChatWindow).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         public static ProviderSettings Provider(string id, string path, bool key = true) => new ProviderSettings
         {

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using Grasshopper.Kernel;
 using Xunit;
 
@@ -10,13 +8,10 @@ namespace Kea.Tests
     public class LoaderTests
     {
         [Fact]
-        public async Task StartLeavesTheCheckingPlaceholderAsTheGateStaysClosed()
+        public void StartLeavesTheCheckingPlaceholderAsTheGateStaysClosed()
         {
-            var items = await UiThread.Run(() => UiThread.Editor.MainMenuStrip.Items.OfType<ToolStripMenuItem>()
-                .Single(m => m.Text == "View").DropDownItems.OfType<ToolStripMenuItem>().Select(i => (i.Text, i.Enabled)).ToList());
-
             Assert.NotNull(UiThread.StartLog);
-            Assert.Equal(new[] { ("Checking Kea …", false) }, items);
+            Assert.Equal(new[] { ("Checking Kea …", false) }, UiThread.StartViewMenu);
 
             var infoType = typeof(Loader).Assembly.GetTypes().Single(t => t.IsSubclassOf(typeof(GH_AssemblyInfo)));
             var info = (GH_AssemblyInfo)Activator.CreateInstance(infoType, true);

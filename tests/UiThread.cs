@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -21,6 +23,8 @@ namespace Kea.Tests
         static UiThread()
         {
             StartHome = UseFreshHome();
+            // Telemetry goes to the LLM services stand-in on this machine.
+            KeaInfo.KeaAppInsightsConnStr = $"InstrumentationKey=00000000-0000-0000-0000-000000000001;IngestionEndpoint={Llm.Url}/appinsights/";
             var ready = new ManualResetEventSlim();
             SynchronizationContext ui = null;
             GH_DocumentEditor editor = null;
@@ -50,7 +54,16 @@ namespace Kea.Tests
                     foreach (var file in Directory.GetFiles(logs))
                         if (File.ReadAllText(file).Contains("Error retrieving user's domain or finding the plugin directory"))
                             StartLog = file;
+            List<(string, bool)> menu = null;
+            ui.Send(_ => menu = editor.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Single(m => m.Text == "View")
+                .DropDownItems.OfType<ToolStripMenuItem>().Select(i => (i.Text, i.Enabled)).ToList(), null);
+            StartViewMenu = menu;
         }
+
+        public static ToolStripMenuItem ViewMenu() => Editor.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Single(m => m.Text == "View");
+
+        /// <summary>The View menu's items, and whether each is enabled, once the start had ended.</summary>
+        public static readonly List<(string, bool)> StartViewMenu;
 
         /// <summary>The log file in which the loader recorded the closed gate, null if it did not.</summary>
         public static readonly string StartLog;

@@ -752,8 +752,9 @@ namespace Kea
         private void UpdateSelected()
         {
             var selected = _activeDoc?.SelectedObjects();
-            // Nothing selected and nothing current means there is nothing to change.
-            if (_activeDoc == null || (!CurrentComponentId.HasValue && (selected == null || !selected.Any())))
+            // Nothing selected and nothing current means there is nothing to change; with no
+            // document, a current component is let go.
+            if (!CurrentComponentId.HasValue && (selected == null || !selected.Any()))
                 return;
 
             // Only the first selected scripting component is tracked. Other selected objects are

@@ -133,6 +133,7 @@ namespace Kea
                 // Telemetry fields fall back to "(unknown)" when an identity value is empty, so
                 // events are never sent with blank identity fields.
                 tracker = new Kea.Tracking.Tracker();
+                if (logger is Logger fileLogger) fileLogger.Tracker = tracker;
                 tracker.SetFieldValue("ConnectionString", KeaInfo.KeaAppInsightsConnStr);
                 tracker.SetFieldValue("PluginVersion", KeaInfo.PluginVersion);
                 tracker.SetFieldValue("UserHash", string.IsNullOrEmpty(KeaInfo.UserHash) ? "(unknown)" : KeaInfo.UserHash);

@@ -114,8 +114,8 @@ namespace Kea
                     }
                 }
 
-                // The exception is sent to telemetry only when a tracker is set. The constructor
-                // receives whatever the Loader's tracker was at that moment.
+                // The exception is sent to telemetry only when a tracker is set; the Loader hands
+                // its tracker over once telemetry is set up.
                 if (tracker != null)
                 {
                     var data = new LogDataBasic(ex.Message, ex.StackTrace);
@@ -240,8 +240,7 @@ namespace Kea
         // Add message and type from 'directly thrown' exception to the end of the collection
         private string[] UpsertExceptionDetails(Exception ex, object[] keyValues = null)
         {
-            // Message and type go at the end. Union removes duplicates, so an entry that repeats
-            // an earlier string disappears and can misalign the key/value pairs.
+            // Message and type go at the end, after the caller's key/value pairs.
             var additionalDetails = new string[] { "ExceptionMessage", ex.Message, "ExceptionType", ex.GetType().Name };
             if (keyValues == null || !keyValues.Any())
                 return additionalDetails;
@@ -254,7 +253,7 @@ namespace Kea
                 return s;
             }
    ).Cast<object>()
-   .Union(additionalDetails)
+   .Concat(additionalDetails)
    .ToArray();
 
             return mergedArray.Cast<string>().ToArray();

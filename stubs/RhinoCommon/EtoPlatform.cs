@@ -42,13 +42,18 @@ namespace Rhino.UI
     public class HandlerBag : DispatchProxy
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        readonly Dictionary<string, int> calls = new Dictionary<string, int>();
         int timer;
+
+        /// <summary>How often the widget called this handler method, e.g. BringToFront.</summary>
+        public int Calls(string method) => calls.TryGetValue(method, out var n) ? n : 0;
 
         Widget Widget => values.TryGetValue("Widget", out var w) ? (Widget)w : null;
 
         protected override object Invoke(MethodInfo method, object[] args)
         {
             var name = method.Name;
+            calls[name] = Calls(name) + 1;
             if (name.StartsWith("set_") && args.Length == 1)
             {
                 Set(name.Substring(4), args[0]);
@@ -100,6 +105,13 @@ namespace Rhino.UI
 
         void Set(string name, object value)
         {
+            // Width and Height are the two halves of Size.
+            if (name == "Width" || name == "Height")
+            {
+                var size = (Size)Get("Size", typeof(Size));
+                Set("Size", name == "Width" ? new Size((int)value, size.Height) : new Size(size.Width, (int)value));
+                return;
+            }
             var old = values.TryGetValue(name, out var o) ? o : null;
             if (name == "DataStore")
                 KeepSelection(old as IEnumerable, value as IEnumerable);
@@ -118,6 +130,8 @@ namespace Rhino.UI
 
         object Get(string name, Type type)
         {
+            if (name == "Width" || name == "Height")
+                return name == "Width" ? ((Size)Get("Size", typeof(Size))).Width : ((Size)Get("Size", typeof(Size))).Height;
             if (values.TryGetValue(name, out var value)) return value;
             return values[name] = Default(name, type);
         }

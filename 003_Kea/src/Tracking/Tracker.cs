@@ -50,12 +50,12 @@ namespace Kea.Tracking
 
 
         /// <summary>
-        /// Returns at once until ReviewSetup has built a client; events tracked before then are
-        /// dropped, not queued.
+        /// Returns at once until ReviewSetup has built a client, or when the user does not allow
+        /// tracking; such events are dropped, not queued.
         /// </summary>
         public Task TrackAction(ILogData data)
         {
-            if (!this.valid)
+            if (!this.valid || !(Helper.DeserialiseSettings(null)?.TrackingConsent ?? true))
             {
                 return Task.CompletedTask;
             }
