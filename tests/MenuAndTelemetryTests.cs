@@ -15,8 +15,15 @@ namespace Kea.Tests
     public class MenuAndTelemetryTests
     {
         /// <summary>The plug-in's loader, as the host started it.</summary>
-        static Loader Loader => UiThread.Editor == null ? null : ((Delegate)typeof(Instances).GetField("CanvasCreated", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
-            .GetInvocationList().Select(d => d.Target).OfType<Loader>().Single();
+        static Loader Loader
+        {
+            get
+            {
+                _ = UiThread.Editor;
+                return ((Delegate)typeof(Instances).GetField("CanvasCreated", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+                    .GetInvocationList().Select(d => d.Target).OfType<Loader>().Single();
+            }
+        }
 
         /// <summary>The View menu's item, as the loader adds it once validation has passed.</summary>
         static ToolStripMenuItem MenuItem()

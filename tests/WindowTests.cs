@@ -71,13 +71,16 @@ namespace Kea.Tests
             var saved = Kea.Shared.Helper.DeserialiseSettings(null);
             Assert.Equal(("anthropic", "claude-sonnet-4-5", true), (saved.ActiveProviderId, saved.ActiveModel, saved.UseAgentMode));
 
-            // In agent mode the send button stops the run while it lasts.
+            // In agent mode the send button is a stop button while the run lasts, and stops it.
             Llm.Server.Gate.Reset();
             await UiThread.Run(() => { window.Input().Text = "Add inputs a and b"; window.Button("↑").PerformClick(); return 0; });
             await window.Until(() => window.Page("Chat").Children.OfType<Button>().Any(b => b.Text == "■"));
+            await UiThread.Run(() => { window.Button("■").PerformClick(); return 0; });
+            await window.Until(() => window.Lines().Contains("cancelling ..."));
             Llm.Server.Gate.Set();
-            await window.Until(() => window.Lines().Contains("Here is a python3 script for: Add inputs a and b"));
+            await window.Until(() => window.Page("Chat").Children.OfType<Button>().Any(b => b.Text == "↑" && b.Enabled));
             Assert.Equal("anthropic/v1/messages claude-sonnet-4-5", Llm.Server.Requests.Last());
+            Assert.Equal(new[] { "Add inputs a and b" }, await UiThread.Run(() => window.Lines()));
         }
 
         [Fact]
