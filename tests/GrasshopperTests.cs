@@ -52,7 +52,7 @@ namespace Kea.Tests
             Assert.EndsWith("total = a + b" + (language == "C#" ? ";" : ""), context.LastReadCode);
             var (a, b) = rhino == "8.10" && language == "C#" ? ("System.Double", "System.Int32") : ("double", "int");
             Assert.Equal($"a:{a}:item,b:{b}:list -> total", Ports(context));
-            Assert.Contains("Generated ", string.Join("|", await UiThread.Run(() => window.Lines())));
+            await window.Until(() => window.Lines().Any(l => l.StartsWith("Generated ")));
         }
 
         [Theory]

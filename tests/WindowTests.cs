@@ -80,7 +80,7 @@ namespace Kea.Tests
             Llm.Server.Gate.Set();
             await window.Until(() => window.Page("Chat").Children.OfType<Button>().Any(b => b.Text == "↑" && b.Enabled));
             Assert.Equal("anthropic/v1/messages claude-sonnet-4-5", Llm.Server.Requests.Last());
-            Assert.Equal(new[] { "Add inputs a and b" }, await UiThread.Run(() => window.Lines()));
+            await window.Until(() => window.Lines().SequenceEqual(new[] { "Add inputs a and b" }));
         }
 
         [Fact]
