@@ -11,6 +11,21 @@ namespace Kea.Tests
         public const string Key = "kea-test-key";
         public static readonly LlmServices.Server Server = new LlmServices.Server(LlmServices.Server.FreePort(), Key);
         public static string Url => Server.Url;
+        /// <summary>The Azure OpenAI resource https://kea.openai.azure.com, reached through https_proxy.</summary>
+        public static readonly LlmServices.AzureProxy Azure = new LlmServices.AzureProxy(Url + "/azure");
+
+        /// <summary>
+        /// Sends HTTPS through the Azure stand-in's proxy and trusts its certificate in the Mono
+        /// store under the given config folder, where Mono looks it up by its subject's OpenSSL
+        /// hash ("openssl x509 -hash").
+        /// </summary>
+        public static void UseAzureProxy(string configHome)
+        {
+            Environment.SetEnvironmentVariable("https_proxy", Azure.Url);
+            var trust = Directory.CreateDirectory(Path.Combine(configHome, ".mono", "new-certs", "Trust"));
+            File.WriteAllText(Path.Combine(trust.FullName, "13a22832.0"), "-----BEGIN CERTIFICATE-----\n"
+                + Convert.ToBase64String(Azure.Certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+        }
 
         /// <summary>A service-account file with a throwaway key whose token_uri is the stand-in.</summary>
         public static string VertexCredentials()

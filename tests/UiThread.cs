@@ -75,6 +75,7 @@ namespace Kea.Tests
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            Llm.UseAzureProxy(Path.Combine(home, ".config"));
             return home;
         }
 

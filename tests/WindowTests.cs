@@ -124,7 +124,7 @@ namespace Kea.Tests
         }
 
         [Fact]
-        public async Task AzureEndpointIsNormalisedAndADeploymentRemoved()
+        public async Task AzureEndpointIsNormalisedAndDeploymentsAddedAndRemoved()
         {
             var azure = new ProviderSettings
             {
@@ -139,6 +139,20 @@ namespace Kea.Tests
 
             await UiThread.Run(() => Box(0).Text = "https://kea.openai.azure.com/openai/deployments/Kea-GPT4o/chat/completions?api-version=2024-10-21");
             await window.Until(() => Box(0).Text == "https://kea.openai.azure.com/" && Box(1).Text == "2024-10-21" && Box(2).Text == "kea-gpt4o");
+
+            // "Add" validates the deployment at the normalised endpoint's resource, whose stand-in
+            // answers through the proxy.
+            await UiThread.Run(() =>
+            {
+                Box(2).Text = "Kea-Mini";
+                Deployments().SelectedIndex = 1;
+                window.Page("Settings").Button("Remove").PerformClick();
+                window.Page("Settings").Button("Add →").PerformClick();
+                return 0;
+            });
+            await window.Until(() => Box(2).Text == "");
+            Assert.Contains("azure/openai/deployments/kea-mini/chat/completions", Llm.Server.Requests);
+            Assert.Equal("kea-gpt4o,kea-mini", await UiThread.Run(() => string.Join(",", Deployments().Items())));
 
             await UiThread.Run(() =>
             {
