@@ -87,13 +87,14 @@ namespace Kea.Tests
         public async Task SavedSettingsLandInTheFilesAndRebuildTheProviders()
         {
             var credentials = Llm.VertexCredentials();
-            var window = await ChatWindows.Open(WithProviders("ollama", ChatWindows.Provider("ollama", "/ollama", key: false)),
+            // OpenAI's entry points at the stand-in and has no key yet: Save keeps its BaseUrl.
+            var window = await ChatWindows.Open(WithProviders("ollama", ChatWindows.Provider("ollama", "/ollama", key: false), ChatWindows.Provider("openai", "/openai/v1", key: false)),
                 new Dictionary<string, List<string>> { ["google_vertex"] = null });
             await UiThread.Run(() =>
             {
                 var page = window.Page("Settings");
                 var keys = page.Children.OfType<PasswordBox>().ToList();
-                keys[0].Text = "sk-openai";
+                keys[0].Text = Llm.Key;
                 keys[1].Text = "sk-anthropic";
                 keys[3].Text = "sk-google";
                 var steppers = page.Children.OfType<NumericStepper>().ToList();
@@ -117,10 +118,14 @@ namespace Kea.Tests
             var read = Kea.Shared.Helper.DeserialiseSettings(null);
             Assert.Equal(("/tmp/kea-logs", 3, false), (read.LogDirectory, read.AgentMaxIterations, read.TrackingConsent));
             var p = read.Providers.ToDictionary(s => s.ProviderId);
-            Assert.Equal(("sk-openai", "sk-anthropic", "8192", "sk-google", "1024"),
+            Assert.Equal((Llm.Key, "sk-anthropic", "8192", "sk-google", "1024"),
                 (p["openai"].ApiKey, p["anthropic"].ApiKey, p["anthropic"].ExtraSettings["MaxTokens"], p["google_studio"].ApiKey, p["google_studio"].ExtraSettings["MaxTokens"]));
             Assert.Equal(("kea-test", "us-central1", credentials), (p["google_vertex"].ExtraSettings["ProjectId"], p["google_vertex"].ExtraSettings["Location"], p["google_vertex"].ExtraSettings["CredentialsPath"]));
             Assert.True(File.Exists(Path.Combine(Settings.AppDataFolder, "apikey-anthropic.txt")));
+
+            await UiThread.Run(() => window.Drop(0).SelectedIndex = 1);
+            await window.Until(() => (string)window.Drop(1).SelectedValue == "gpt-4o");
+            await window.Send("Make a python adder with inputs a, b and output total");
         }
 
         [Fact]

@@ -1223,6 +1223,10 @@ namespace Kea.UI
                         localSettings.LogDirectory = logDirBox.Text;
                         localSettings.AgentMaxIterations = Math.Max(1, (int)agentMaxIterationsStepper.Value);
 
+                        // BaseUrl has no control on the form, so each rebuilt entry takes it from
+                        // the entry it replaces (see below the rebuild).
+                        var entriesBefore = localSettings.Providers?.ToList();
+
                         // ── OpenAI ──
                         var existingOpenAi = localSettings.Providers?.FirstOrDefault(sp => sp.ProviderId.Eq("openai"));
                         // Each provider entry is removed and rebuilt from the form. Clearing a key
@@ -1392,6 +1396,9 @@ namespace Kea.UI
                                 }
                             }
                         }
+                        foreach (var sp in localSettings.Providers)
+                            if (entriesBefore?.FirstOrDefault(e => e.ProviderId.Eq(sp.ProviderId))?.ExtraSettings?.TryGetValue("BaseUrl", out var baseUrl) == true)
+                                (sp.ExtraSettings ??= new Dictionary<string, string>())["BaseUrl"] = baseUrl;
                         // Validate active provider / model pair to avoid arguement exceptions when models/providers are removed
                         if (localSettings.ActiveProviderId == null || 
                             !localSettings.Providers.Any(sp => sp.ProviderId.Eq(localSettings.ActiveProviderId)))
