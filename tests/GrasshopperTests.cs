@@ -131,6 +131,15 @@ namespace Kea.Tests
             Assert.DoesNotContain("EXCEPTION", ChatWindows.Log());
         }
 
+        [Fact]
+        public void CuttingTheSequenceBelowItsCurrentStateStepsBackToItsLast()
+        {
+            var sequence = new ScriptActionSequence();
+            foreach (var code in new[] { "a", "b", "c" }) sequence.Push(new ActionablePayload { Code = code });
+            sequence.RemoveAfter(0);
+            Assert.Equal(("a", null), (sequence.Current.Code, sequence.Undo()));
+        }
+
         [Theory]
         [InlineData("7.0")]
         [InlineData("8.10")]

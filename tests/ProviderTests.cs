@@ -96,10 +96,21 @@ namespace Kea.Tests
         }
 
         [Fact]
-        public void ReplyCutOffBeforeItsClosingFenceStillGivesThePayload()
+        public void ReplyCutOffBeforeItsClosingFenceOrEndingInARawNestedObjectStillGivesThePayload()
         {
             var chat = "Done.\n```json\n{\"code\": \"a = 1\"}".ExtractChatPortion(out var json);
             Assert.Equal(("Done.", "{\"code\": \"a = 1\"}"), (chat, json));
+            var raw = "Done. {\"code\": \"if (a) { b(); }\", \"inputs\": [{\"name\": \"a\"}]}";
+            Assert.Equal(("Done.", raw.Substring(6)), (raw.ExtractChatPortion(out json), json));
+        }
+
+        [Fact]
+        public async Task AContextWithoutALanguageStillGetsAReply()
+        {
+            var context = Context("Add inputs a and b");
+            context.Language = null;
+            var reply = await (await Provider(Settings("openai", "/openai/v1"))).Generate(context, "gpt-4o", CancellationToken.None);
+            Assert.Equal((null, "a + b"), (reply.Errors?.FirstOrDefault(), reply.Payload?.Code.Split('=').Last().Trim()));
         }
 
         [Fact]

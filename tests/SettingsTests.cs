@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Kea.Shared;
 using Xunit;
@@ -37,6 +39,32 @@ namespace Kea.Tests
             Assert.Equal("sk-one", read.Providers[0].ApiKey);
             Assert.Equal("az-two", read.Providers[1].ApiKey);
             Assert.Equal("2024-10-21", read.Providers[1].ExtraSettings["ApiVersion"]);
+
+            // A cleared key stays cleared after a restart.
+            read.Providers[0].ApiKey = "";
+            Kea.Shared.Helper.SaveSettings(read);
+            Assert.Null(Kea.Shared.Helper.DeserialiseSettings(null).Providers[0].ApiKey);
+        }
+
+        [Fact]
+        public void HelperFirstTouchedOffTheUiThreadStaysUsable()
+        {
+            var domain = AppDomain.CreateDomain("fresh", null, AppDomain.CurrentDomain.SetupInformation);
+            try { domain.DoCallBack(TouchHelperOnAThreadWithoutContext); }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        static void TouchHelperOnAThreadWithoutContext()
+        {
+            Exception failed = null;
+            var thread = new Thread(() =>
+            {
+                try { Assert.True(Kea.Shared.Helper.IsLocalOrNetworkPath("/tmp")); }
+                catch (Exception ex) { failed = ex; }
+            });
+            thread.Start();
+            thread.Join();
+            Assert.Null(failed);
         }
     }
 }

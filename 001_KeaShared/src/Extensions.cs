@@ -244,21 +244,24 @@ namespace Kea.Shared
             // Without any brace there can be no trailing JSON object.
             if (lastBrace < 0) return full;
             
-            // Uses the last '{' only, so nested objects fail here: in "x {\"a\":{\"b\":1}}" the
-            // suffix is "{\"b\":1}}", which does not parse, and the whole text comes back as chat.
-            var jsonSuffix = full.Substring(lastBrace);
-            
-            try
+            // Tries each '{' from the last one back, so a trailing object that holds nested
+            // objects, as in "x {\"a\":{\"b\":1}}", is found whole.
+            for (; lastBrace >= 0; lastBrace = lastBrace > 0 ? full.LastIndexOf('{', lastBrace - 1) : -1)
             {
-                Deserialise<object>(jsonSuffix);
-                json = jsonSuffix;
-                return full.Substring(0, lastBrace).TrimEnd();
+                var jsonSuffix = full.Substring(lastBrace);
+                try
+                {
+                    Deserialise<object>(jsonSuffix);
+                    json = jsonSuffix;
+                    return full.Substring(0, lastBrace).TrimEnd();
+                }
+                catch
+                {
+                    // Not a whole object from here; try the brace before
+                }
             }
-            catch
-            {
-                // Malformed JSON, treat entire string as chat text
-                return full;
-            }
+            // Malformed JSON, treat entire string as chat text
+            return full;
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Kea.Shared
         /// </summary>
         public static void InitialiseUiContext()
         {
-            // Re-captures the context explicitly; the static constructor has already required one.
+            // Re-captures the context explicitly; the static constructor takes it only when on the UI thread.
             UiContext = SynchronizationContext.Current
                 ?? throw new InvalidOperationException("InitializeUiContext must be called on the UI thread.");
         }
@@ -49,10 +49,8 @@ namespace Kea.Shared
         /// </summary>
         static Helper()
         {
-            // The static constructor throws when the type is first touched off the UI thread,
-            // which leaves Helper unusable for the rest of the process.
-            UiContext = SynchronizationContext.Current
-                        ?? throw new InvalidOperationException("Must capture on UI thread!");
+            // Off the UI thread there is no context yet; InitialiseUiContext captures it later.
+            UiContext = SynchronizationContext.Current;
 
             var handler = new HttpClientHandler
             {
@@ -77,8 +75,9 @@ namespace Kea.Shared
                 // save API keys individually using SimpleFileProtection
                 if (S.Providers != null)
                 {
-                    // Providers with an empty key are skipped, so their existing key files stay on
-                    // disk unchanged.
+                    // A provider whose key was cleared loses its key file, so the old key is not read back.
+                    foreach (var provider in S.Providers.Where(p => string.IsNullOrEmpty(p.ApiKey)))
+                        File.Delete(GetApiKeyFilePath(provider.ProviderId));
                     foreach (var provider in S.Providers.Where(p => !string.IsNullOrEmpty(p.ApiKey)))
                     {
                         // These two provider ids are written with usePersistent false; every other

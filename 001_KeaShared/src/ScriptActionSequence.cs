@@ -50,6 +50,7 @@ namespace Kea.Shared
             }
 
             _states = _states.Take(newLastIndex + 1).ToList();
+            Index = System.Math.Min(Index, LastIndex);
         }
     }
 }

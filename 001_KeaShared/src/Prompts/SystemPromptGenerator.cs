@@ -41,6 +41,8 @@ namespace Kea.Shared.Prompts
             }
 
             string result = cachedSystemPromptTemplate;
+            // A context without a language gets the fallback description and the default example.
+            langValue ??= string.Empty;
 
             // Base replacements that apply to all languages
             result = result.Replace("{{LANGUAGE_VALUE}}", langValue);
