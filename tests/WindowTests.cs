@@ -57,6 +57,32 @@ namespace Kea.Tests
             Assert.True(Kea.Shared.Helper.DeserialiseSettings(null).SendOnEnter);
         }
 
+        /// <summary>Runs what is posted to it at once and keeps what it throws, as a host would see it.</summary>
+        class ThrowRecorder : System.Threading.SynchronizationContext
+        {
+            public readonly List<Exception> Thrown = new List<Exception>();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) { try { d(state); } catch (Exception e) { Thrown.Add(e); } }
+        }
+
+        [Fact]
+        public async Task SendBeforeTheViewModelIsBoundDoesNothing()
+        {
+            var recorder = new ThrowRecorder();
+            await UiThread.Run(() =>
+            {
+                ChatWindows.NewSession(null);
+                var window = ChatWindow.GetInstance(null, new LLMProviderFactory(null, null), _ => { }, "1.0", "domain", new Dictionary<string, string>(),
+                    new Dictionary<string, Dictionary<string, object>>(), null, null);
+                window.Input().Text = "Add inputs a and b";
+                var ui = System.Threading.SynchronizationContext.Current;
+                System.Threading.SynchronizationContext.SetSynchronizationContext(recorder);
+                try { window.Button("↑").PerformClick(); }
+                finally { System.Threading.SynchronizationContext.SetSynchronizationContext(ui); }
+                return 0;
+            });
+            Assert.Empty(recorder.Thrown);
+        }
+
         [Fact]
         public async Task ProviderModelAndModeAreSavedAndTheNextSendUsesThem()
         {
@@ -168,8 +194,9 @@ namespace Kea.Tests
             });
             await window.Until(() => window.Tabs().SelectedPage.Text == "Chat");
             var saved = Kea.Shared.Helper.DeserialiseSettings(null).Providers.Single(s => s.ProviderId == "azure_openai");
-            Assert.Equal(("https://kea.openai.azure.com/", "2024-10-21", "kea-mini", false),
-                (saved.ExtraSettings["Endpoint"], saved.ExtraSettings["ApiVersion"], saved.ExtraSettings["Deployment_01"], saved.ExtraSettings.ContainsKey("Deployment_02")));
+            // Max Tokens showed Azure's own default, so it is not stored as a choice.
+            Assert.Equal(("https://kea.openai.azure.com/", "2024-10-21", "kea-mini", false, false),
+                (saved.ExtraSettings["Endpoint"], saved.ExtraSettings["ApiVersion"], saved.ExtraSettings["Deployment_01"], saved.ExtraSettings.ContainsKey("Deployment_02"), saved.ExtraSettings.ContainsKey("MaxTokens")));
         }
 
         [Fact]

@@ -248,7 +248,7 @@ namespace Kea.UI
         _context = _bridge.GetCurrentContext();
         if(_context == null)
         {
-          AddMessageToContext(ChatMessage.LocalSystem("TEMP: no selected script object"));
+          ObservableMessages.Add(ChatMessage.LocalSystem("TEMP: no selected script object"));
           return;
         }
 
@@ -569,7 +569,7 @@ namespace Kea.UI
     /// </summary>
     private static string[] ToWords(string input) =>
       input.ToLowerInvariant()
-        .Split(new[] { ' ', '\t', '\n', '.', ',', ';', ':', '-', '_', '(', ')', '[', ']', '{', '}', '/', '\\', '"' },
+        .Split(new[] { ' ', '\t', '\r', '\n', '.', ',', ';', ':', '-', '_', '(', ')', '[', ']', '{', '}', '/', '\\', '"' },
                StringSplitOptions.RemoveEmptyEntries);
 
     private static List<string> singleWordAliasesCSharp   = new List<string> { "c#", "csharp", "cs" };

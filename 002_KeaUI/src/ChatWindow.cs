@@ -136,7 +136,7 @@ namespace Kea.UI
                 _tabs.Pages.Add(_aboutPage);
                 Content = _tabs;
 
-                _sendBtn.Click += async (_, __) => await _viewModel?.Send();
+                _sendBtn.Click += async (_, __) => { if (_viewModel != null) await _viewModel.Send(); };
                 _undoBtn.Click += (_, __) => _viewModel?.Undo();
                 _redoBtn.Click += (_, __) => _viewModel?.Redo();
                 _pubishBtn.Click += (_, __) =>
@@ -589,6 +589,7 @@ namespace Kea.UI
                 if (providerDefaults.ContainsKey("anthropic")
                   && providerDefaults["anthropic"].ContainsKey("MaxTokens"))
                     int.TryParse(providerDefaults["anthropic"]["MaxTokens"].ToString(), out anthropicMaxTokens);
+                int defaultAnthropicMaxTokens = anthropicMaxTokens;
 
                 var anthSp = localSettings.Providers
                              .FirstOrDefault(sp => sp.ProviderId.Eq("anthropic"));
@@ -678,7 +679,7 @@ namespace Kea.UI
                     var sharedSettingsRow = new DynamicLayout { Padding = new Padding(10), DefaultSpacing = new Size(4, 4) };
                     useSharedSettingsChk = new CheckBox
                     {
-                        Checked = localSettings?.UseSharedSettings ?? false
+                        Checked = localSettings?.UseSharedSettings ?? true
                     };
                     useSharedSettingsChk.CheckedChanged += (_, __) =>
                     {
@@ -1022,7 +1023,6 @@ namespace Kea.UI
                             // validation.
                             if (isUpdatingEndpoint)
                                 return;
-                            isUpdatingEndpoint = true;
                             try
                             {
                                 var ps = new ProviderSettings
@@ -1034,7 +1034,9 @@ namespace Kea.UI
                                     }
                                 };
                                 var endpointResult = await providerFactory.ValidateProviderSettings(ps, null);
-                                if (endpointResult.Item1 && endpointResult.Item3 != null && endpointResult.Item3.ExtraSettings != null && endpointResult.Item3.ExtraSettings.Any())
+                                // A result for text the user has since changed is dropped.
+                                isUpdatingEndpoint = azureOpenAIEndpointTextBox.Text.Trim() == ps.ExtraSettings["Endpoint"];
+                                if (isUpdatingEndpoint && endpointResult.Item1 && endpointResult.Item3 != null && endpointResult.Item3.ExtraSettings != null && endpointResult.Item3.ExtraSettings.Any())
                                 {
                                     var validatedPs = endpointResult.Item3;
                                     if ( validatedPs.ExtraSettings.ContainsKey("Endpoint") && 
@@ -1127,6 +1129,7 @@ namespace Kea.UI
                             if (providerDefaults.ContainsKey("azure_openai")
                               && providerDefaults["azure_openai"].ContainsKey("MaxTokens"))
                                 int.TryParse(providerDefaults["azure_openai"]["MaxTokens"].ToString(), out defaultAzureOpenAIMaxTokens);
+                            azureOpenAIMaxTokens = defaultAzureOpenAIMaxTokens;
                             if (azureOpenAISettings != null
                               && azureOpenAISettings.ExtraSettings != null
                               && azureOpenAISettings.ExtraSettings.Any()
@@ -1250,7 +1253,7 @@ namespace Kea.UI
                             int anthMaxToks = (int)_anthropicMaxTokensBox.Value;
                             // A value equal to the default is not stored, so a later change to the
                             // default still applies to users who never changed it.
-                            if (anthMaxToks != defaultMaxTokens)
+                            if (anthMaxToks != defaultAnthropicMaxTokens)
                                 anthropicProviderSettings.ExtraSettings = new Dictionary<string, string> { ["MaxTokens"] = anthMaxToks.ToString() };
                             localSettings.Providers.Add(anthropicProviderSettings);
                             anthropicProviderSettings.ApiKey = anthropicApiKeyBox.Text;
@@ -1401,7 +1404,7 @@ namespace Kea.UI
                                 (sp.ExtraSettings ??= new Dictionary<string, string>())["BaseUrl"] = baseUrl;
                         // Validate active provider / model pair to avoid arguement exceptions when models/providers are removed
                         if (localSettings.ActiveProviderId == null || 
-                            !localSettings.Providers.Any(sp => sp.ProviderId.Eq(localSettings.ActiveProviderId)))
+                            !CompileLocalAndSharedProviderSettings(localSettings).Any(sp => sp.ProviderId.Eq(localSettings.ActiveProviderId)))
                         {
                             localSettings.ActiveProviderId = localSettings.Providers?.FirstOrDefault()?.ProviderId;
                             localSettings.ActiveModel = null;
@@ -1902,7 +1905,8 @@ namespace Kea.UI
         private TextDimensions MeasureTextDimensions(string text, float maxWidth, Font font)
         {
             float vPad = 6f;
-            var graphics = GetDummyGraphics();
+            using var bitmap = new Bitmap(1, 1, PixelFormat.Format32bppRgb);
+            using var graphics = new Graphics(bitmap);
             var wrappedLines = WrapText(text, maxWidth - vPad, graphics, font, out float maxActualWidth);
             return new TextDimensions()
             {
@@ -1957,10 +1961,10 @@ namespace Kea.UI
                                 maxActualWidth = currentWidth;
                             lines.Add(current);
                             current = word;
-                            // The new line's width is reset to 0 rather than measured. A line
-                            // holding one word that is never followed by another reports width 0
-                            // to maxActualWidth.
-                            currentWidth = 0f;
+                            // The new line starts with the word's own width.
+#pragma warning disable CS0618 // Graphics. MeasureString(Font, String) is obsolete: "This method has been deprecated due to potentially inaccurate results."
+                            currentWidth = graphics.MeasureString(font, word).Width;
+#pragma warning restore CS0618 // Graphics.MeasureString(Font, String) is obsolete: "This method has been deprecated due to potentially inaccurate results."
                         }
                         else
                         {

@@ -66,7 +66,7 @@ namespace Kea.UI
       // method; otherwise the menu fallback runs.
       if (_isPublishButtonVisible.HasValue && _isPublishButtonVisible.Value && showDefinitionLibraryPublishWindowFn != null)
       {
-        try { showDefinitionLibraryPublishWindowFn?.Invoke(null, new object[] { parentWindow }); }
+        try { showDefinitionLibraryPublishWindowFn?.Invoke(null, new object[] { parentWindow }); return true; }
         catch (Exception ex)
         {
           logger?.Log("Unable to aunch DefinitionLibrary publish dialog", ex);

@@ -76,7 +76,7 @@ namespace Kea.UI
       // Set final position in logical pixels
       window.Location = new Eto.Drawing.Point(
           (int)(newLeft / scale),
-          (int)((newTop - (window.Height / 2)) / scale)
+          (int)(newTop / scale) - window.Height / 2
       );
     }
 
