@@ -140,6 +140,33 @@ namespace Kea.Tests
             Assert.Equal(("a", null), (sequence.Current.Code, sequence.Undo()));
         }
 
+        [Fact]
+        public void AFreeSpotLeavesTheMarginPastTheObjectInTheWay()
+        {
+            var inTheWay = new GH_Param();
+            inTheWay.CreateAttributes();
+            inTheWay.Attributes.Bounds = new System.Drawing.RectangleF(-20, -30, 50, 60);
+            var centre = Kea.Helper.FindNonOverlappingPosition(0, 0, new System.Drawing.RectangleF(0, 0, 100, 60), new[] { inTheWay }, 20);
+            Assert.Equal(30 + 20 + 50, centre);
+        }
+
+        [Fact]
+        public async Task AnEarlierDiagnosticsRequestTimingOutLeavesTheNewerOneWaiting()
+        {
+            await ChatWindows.Open(OpenAi());
+            await Create("python3", "total = a + b");
+            GH_Document.EnableSolutions = false;
+            try
+            {
+                var (older, newer) = await UiThread.Run(() => (ChatWindows.Bridge.RecomputeAndGetDiagnosticsAsync(500, default), ChatWindows.Bridge.RecomputeAndGetDiagnosticsAsync(10000, default)));
+                Assert.True((await older).TimedOut);
+                GH_Document.EnableSolutions = true;
+                await UiThread.Run(() => { Instances.ActiveCanvas.Document.NewSolution(false); return 0; });
+                Assert.True((await newer).SolveObserved);
+            }
+            finally { GH_Document.EnableSolutions = true; }
+        }
+
         [Theory]
         [InlineData("7.0")]
         [InlineData("8.10")]

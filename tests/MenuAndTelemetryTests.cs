@@ -115,6 +115,8 @@ namespace Kea.Tests
         [Fact]
         public async Task ALoggedExceptionLandsInTheConfiguredLogFolderAndAsAnEvent()
         {
+            // Settings that an earlier test left (tracking off, say) do not apply.
+            UiThread.UseFreshHome();
             var from = Llm.Server.Events.Count;
             var logger = (ILogger)typeof(Loader).GetField("logger", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Loader);
             Assert.True(await logger.Log("Settings file could not be read", new InvalidOperationException("disk gone"), "file", "settings.json", "backup", "settings.json"));

@@ -111,6 +111,8 @@ namespace Kea.Tests
             context.Language = null;
             var reply = await (await Provider(Settings("openai", "/openai/v1"))).Generate(context, "gpt-4o", CancellationToken.None);
             Assert.Equal((null, "a + b"), (reply.Errors?.FirstOrDefault(), reply.Payload?.Code.Split('=').Last().Trim()));
+            // No context at all: the prompt carries an empty context block.
+            Assert.NotNull(await (await Provider(Settings("google_vertex"))).Generate(null, "gemini-2.5-flash", CancellationToken.None));
         }
 
         [Fact]

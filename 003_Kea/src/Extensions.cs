@@ -241,6 +241,7 @@ namespace Kea
                                 // return false.
                                 archive.AppendObject(obj, counter.ToString());
                                 appendedAtLeastOne = true;
+                                counter++;
 
                                 if (objCopy is GH_Group)
                                 {
@@ -260,9 +261,8 @@ namespace Kea
                             {
                                 logger?.Log("Error in append object or adding to lists or dictionaries", ex, tn ?? "null");
                             }
-                            // The counter only moves when objCopy is non-null, so keys stay dense
-                            // even when some objects are skipped.
-                            counter++;
+                            // The counter only moves when an object was appended, so keys stay
+                            // dense even when some objects are skipped or fail to append.
                         }
                     }
 
@@ -340,11 +340,11 @@ namespace Kea
                             foreach (Guid id in grp.ObjectIDs.ToList())
                             {
                                 // Cluster copies are built fresh rather than extracted, so their
-                                // new IDs are added to the group explicitly. The original ID is
-                                // not removed because it is a key of origById.
+                                // new IDs take the place of the original cluster's in the group.
                                 if (origById.ContainsKey(id) && origById[id] is GH_Cluster && mappings.ContainsKey(id))
                                 {
                                     grp.AddObject(mappings[id]);
+                                    grp.RemoveObject(id);
                                 }
 
                                 // Members not part of this copy batch are dropped, so a group copy

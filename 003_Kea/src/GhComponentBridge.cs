@@ -576,8 +576,8 @@ namespace Kea
                     catch (TaskCanceledException)
                     {
                         // Detach the handler on timeout so a later solve does not complete a
-                        // request nobody awaits.
-                        CleanupPendingDiagnosticsSubscription();
+                        // request nobody awaits; a newer request's handler stays.
+                        CleanupPendingDiagnosticsSubscription(tcs);
                         return new ComponentDiagnosticsResult
                         {
                             SolveObserved = false,
@@ -615,14 +615,16 @@ namespace Kea
 
             // Unsubscribe before completing, so only the first matching SolutionEnd produces a
             // result.
-            CleanupPendingDiagnosticsSubscription();
+            CleanupPendingDiagnosticsSubscription(tcs);
             tcs.TrySetResult(result);
         }
 
-        private void CleanupPendingDiagnosticsSubscription()
+        private void CleanupPendingDiagnosticsSubscription(TaskCompletionSource<ComponentDiagnosticsResult> request)
         {
             lock (_agentSolveLock)
             {
+                if (_pendingDiagnosticsTcs != request)
+                    return;
                 if (_pendingDiagnosticsDoc != null)
                 {
                     _pendingDiagnosticsDoc.SolutionEnd -= OnPendingDiagnosticsSolutionEnd;
@@ -740,6 +742,7 @@ namespace Kea
                 return;
             if (_activeDoc != null)
             {
+                Instances.ActiveCanvas.MouseUp -= ActiveCanvas_MouseUp;
                 Instances.ActiveCanvas.MouseUp += ActiveCanvas_MouseUp;
             }
             _activeDoc = doc;

@@ -380,8 +380,8 @@ namespace Kea
                 if (!overlapFound)
                     break;
 
-                // Adjust X so the replacement object is placed to the right of the largest overlapping object
-                x = furtherRight + margin;
+                // Adjust the centre X so the box's left edge lands a margin right of the largest overlapping object
+                x = furtherRight + margin + width / 2;
                 testRect.X = x - width/2; // make room for a selection
             }
 
@@ -393,7 +393,7 @@ namespace Kea
         /// Ie. it is RhinoCommon 8.18+
         /// </summary>
         public static bool NewRhinoCodePluginFunctionality =>
-            RhinoApp.Version.Major == 8 && RhinoApp.Version.Minor >= 18;
+            RhinoApp.Version.Major > 8 || (RhinoApp.Version.Major == 8 && RhinoApp.Version.Minor >= 18);
         
         /// <summary>
         /// Returns the domain part of the user's email if, and only if, it differs

@@ -255,10 +255,10 @@ namespace Kea
                 if (existingComponent == null)
                 {
                     // An exact (0, 0) is read as "no position given", so a new component is never
-                    // placed at the origin. It goes to a free spot on the active canvas instead.
+                    // placed at the origin. It goes to a free spot in its document instead.
                     if (x == 0 && y == 0)
                     {
-                        Kea.Helper.ApplyFreeSpotRepositioning(Grasshopper.Instances.ActiveCanvas.Document, newObj, 200f, CanvasContext.SpaceFindingIncrement);
+                        Kea.Helper.ApplyFreeSpotRepositioning(doc, newObj, 200f, CanvasContext.SpaceFindingIncrement);
                     }
                     else
                     {

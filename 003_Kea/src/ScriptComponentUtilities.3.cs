@@ -402,7 +402,7 @@ namespace Kea
 
                 if (x == 0f && y == 0f)  // if the x and y weren't really passed in, then try and find an empty spot
                 {
-                    Helper.ApplyFreeSpotRepositioning(Instances.ActiveCanvas.Document, scriptComponentObject, 200, CanvasContext.SpaceFindingIncrement);
+                    Helper.ApplyFreeSpotRepositioning(doc, scriptComponentObject, 200, CanvasContext.SpaceFindingIncrement);
                 }
                 else
                 {

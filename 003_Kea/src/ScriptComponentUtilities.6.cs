@@ -75,11 +75,11 @@ namespace Kea
             if (codeLines.Length > 1)
             {
                 // The indent to strip is taken from the second line only, because the first line
-                // arrives without its indent. Leading spaces count 1 each, and any spaces or tabs
-                // after them count 4 each. For "  \t\tx" that is 2 + 2*4 = 10.
+                // arrives without its indent. It counts characters, as the stripping below does:
+                // "  \t\tx" gives 4.
                 int currentBaseIndent = codeLines[1].TakeWhile(c => c == ' ').Count();
                 int currentRemainingIndent = codeLines[1].TakeWhile(c => c == ' ' || c == '\t').Count() - currentBaseIndent;
-                baseIndent = currentBaseIndent + currentRemainingIndent * 4;
+                baseIndent = currentBaseIndent + currentRemainingIndent;
             }
 
             // first line - manually add an indent, since, well, it's the first line...

@@ -290,8 +290,7 @@ namespace Kea
 
         /// <summary>
         /// Turns a default-value text into Grasshopper data for the given type name. Numbers are
-        /// parsed with the current culture, so "1.5" may fail where the decimal separator is a
-        /// comma. Any value that fails to parse, and any unknown type, falls through to a
+        /// parsed with the invariant culture, so "1.5" reads the same on every machine. Any value that fails to parse, and any unknown type, falls through to a
         /// GH_ObjectWrapper holding the trimmed text. A null value or type name throws.
         /// </summary>
         private static IGH_Goo ConvertValue(string valueStr, string typeString)
@@ -305,7 +304,7 @@ namespace Kea
                 || lower.Equals("float", StringComparison.InvariantCultureIgnoreCase)
                 || lower.Equals("system.single", StringComparison.InvariantCultureIgnoreCase))
             {
-                if (double.TryParse(valueStr, out var dVal))
+                if (double.TryParse(valueStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dVal))
                     return new GH_Number(dVal);
             }
             else if (lower.Equals("system.int32", StringComparison.InvariantCultureIgnoreCase)
@@ -353,7 +352,7 @@ namespace Kea
             //python special cases for default
             else if (lower.Eq("python.float"))
             {
-                if (double.TryParse(valueStr, out var dVal))
+                if (double.TryParse(valueStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var dVal))
                     return new GH_Number(dVal);
             }
             else if (lower.Eq("python.int"))

@@ -87,7 +87,7 @@ namespace Kea.Anthropic
                 {
                     if (message.Payload != null && string.IsNullOrEmpty(message.PayloadStr))
                         message.PayloadStr = message.Payload.Serialise();
-                    messages.Add(message.Payload == null ? message : ChatMessage.Assistant(message.Content + "\r\n\r\n```json" + message.PayloadStr + "```"));
+                    messages.Add(message.Payload == null ? message : ChatMessage.Assistant(message.Content + "\r\n\r\n```json\r\n" + message.PayloadStr + "\r\n```"));
                 }
             }
             return messages;

@@ -84,7 +84,7 @@ namespace Kea.Google
                             m.PayloadStr = m.Payload.Serialise(); // Fallback: serialize payload here if PayloadStr is missing
 
                         // Add detected functions as JSON
-                        fullMessage += "\r\n\r\n```json" + m.PayloadStr + "```";
+                        fullMessage += "\r\n\r\n```json\r\n" + m.PayloadStr + "\r\n```";
 
                         messagesToSend.Add(ChatMessage.Assistant(fullMessage));
                     }

@@ -154,7 +154,7 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
         // block.
         string currentScript = context?.CreateCurrentScriptPayload()?.Serialise(); //<- use null for new script.
         string systemPrompt = SystemPromptGenerator.GetSystemPrompt(
-            context.Language,
+            context?.Language,
             "shown below at the end of this system prompt.",
             "The current context is expressed in this JSON object:\r\n" +
             "```json\r\n" +

@@ -419,7 +419,7 @@ namespace Kea.Microsoft
                                 // An assistant payload is sent back inline as a fenced json block
                                 // after the chat text, so the model sees the code it produced
                                 // earlier.
-                                content = $"{content}\r\n\r\n```json{m.PayloadStr}```";
+                                content = $"{content}\r\n\r\n```json\r\n{m.PayloadStr}\r\n```";
                             }
 
                             messages.Add(ChatMessage.Assistant(content));

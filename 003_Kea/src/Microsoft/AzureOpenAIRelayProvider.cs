@@ -235,7 +235,7 @@ namespace Kea.Microsoft
                                 // The serialised payload is cached back onto the history message,
                                 // so it is serialised only once across later turns.
                                 if (string.IsNullOrEmpty(m.PayloadStr)) m.PayloadStr = m.Payload.Serialise();
-                                content += $"\r\n\r\n```json{m.PayloadStr}```";
+                                content += $"\r\n\r\n```json\r\n{m.PayloadStr}\r\n```";
                             }
                             list.Add(ChatMessage.Assistant(content));
                         }

@@ -130,7 +130,7 @@ namespace Kea.Ollama
                   // changed as a side effect.
                   message.PayloadStr = message.Payload.Serialise();
                 }
-                contentToUse += "\r\n\r\n```json" + message.PayloadStr + "```";
+                contentToUse += "\r\n\r\n```json\r\n" + message.PayloadStr + "\r\n```";
               }
               
               messages.Add(ChatMessage.Assistant(contentToUse));
@@ -190,7 +190,7 @@ namespace Kea.Ollama
 
         if (!response.IsSuccessStatusCode)
         {
-          var err = await response.Content.ReadAsStringAsync();
+          var err = await reader.ReadToEndAsync();
           msg.Errors.Add($"Ollama API error: {response.StatusCode} {err}");
           return msg;
         }

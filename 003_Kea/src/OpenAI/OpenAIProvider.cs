@@ -191,7 +191,7 @@ namespace Kea.OpenAI
                                 // earlier code in the format it is asked to produce. PayloadStr is
                                 // cached on the message object, which mutates the caller's
                                 // history.
-                                content += $"\r\n\r\n```json{message.PayloadStr}```";
+                                content += $"\r\n\r\n```json\r\n{message.PayloadStr}\r\n```";
                             }
 
                             messages.Add(ChatMessage.Assistant(content));

@@ -68,7 +68,7 @@ namespace Kea.xAI
         /// </summary>
         public async Task<List<string>> GetAvailableModels()
         {
-            if (apiKey == null) return new List<string>();
+            if (string.IsNullOrEmpty(apiKey)) return new List<string>();
 
             var errors = new List<string>();
             var request = await SendRequest(HttpMethod.Get, $"{BaseUrl}/models", errors, CancellationToken.None);
@@ -139,7 +139,7 @@ namespace Kea.xAI
                                 }
                                 // Appends the earlier code payload to the reply text in a json
                                 // fence, so the model sees the code it produced before.
-                                body += "\r\n\r\n```json" + message.PayloadStr + "```";
+                                body += "\r\n\r\n```json\r\n" + message.PayloadStr + "\r\n```";
                             }
                             messages.Add(ChatMessage.Assistant(body));
                         }
@@ -273,7 +273,7 @@ namespace Kea.xAI
         private async Task<Tuple<bool /*success*/, string>> SendRequest(
             HttpMethod method, string url, string reqJson, List<string> errors, CancellationToken ct)
         {
-            if (apiKey == null)
+            if (string.IsNullOrEmpty(apiKey))
             {
                 errors?.Add("No API Key");
                 return new Tuple<bool, string>(false, null);
