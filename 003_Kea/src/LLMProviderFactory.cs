@@ -131,7 +131,7 @@ namespace Kea {
             if (urlValidation == null)
                 error = "Failed to parse Azure OpenAI endpoint URL";
 
-            if (!urlValidation.IsValidUrl)
+            else if (!urlValidation.IsValidUrl)
                 error = "Invalid Azure OpenAI endpoint URL";
             else if (!urlValidation.IsAzureOpenAiDomain)
                 error = "Endpoint URL does not match Azure OpenAI domain";

@@ -390,10 +390,10 @@ namespace Kea
                                 var found = FindParameterByGuid(dest_guid, doc);
                                 if (found != null)
                                 {
-                                    // A recipient may already hold a source with the same name as
-                                    // this output. That source is dropped before the new output is
-                                    // added, so the recipient is not fed twice.
-                                    var matchingAlreadyFound = found.Sources.FirstOrDefault(s => s.Name == outp.Name);
+                                    // A recipient may still hold the old component's output of this
+                                    // name. That source is dropped before the new output is added,
+                                    // so the recipient is not fed twice; other sources stay.
+                                    var matchingAlreadyFound = found.Sources.FirstOrDefault(s => s.Name == outp.Name && existingComponent.Params.Output.Contains(s));
                                     if (matchingAlreadyFound != null)
                                     {
                                         found.RemoveSource(matchingAlreadyFound);

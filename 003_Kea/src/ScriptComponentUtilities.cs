@@ -161,10 +161,9 @@ namespace Kea
         s = isPython ? (dp?.Converter?.TypeName ?? "object") : (dp?.Converter?.TargetType.FullName ?? "System.Object");
       }
 
-      // This maps to "System.Object" for Python as well, and the Python rename only covers
-      // "string".
+      // No hint reads as the language's own object type, as the fallback above does.
       if (s.Eq("no type hint"))
-        s = "System.Object";
+        s = isPython ? "object" : "System.Object";
 
       if (isPython && s.Eq("string"))
         s = "str";

@@ -114,7 +114,7 @@ namespace Kea.OpenAI
         {
             // A missing key yields an empty list, while a failed request or parse yields null, so
             // callers can tell "not configured" apart from "failed".
-            if (apiKey == null) return new();
+            if (string.IsNullOrEmpty(apiKey)) return new();
 
             var err = new List<string>();
             var result = await SendRequest(HttpMethod.Get, $"{BaseUrl}/models", err, CancellationToken.None);
@@ -472,7 +472,7 @@ namespace Kea.OpenAI
         {
             // An empty key passes this check but creates no client, so the request below throws on
             // a null client and is reported as "Unexpected error".
-            if (apiKey == null)
+            if (string.IsNullOrEmpty(apiKey))
             {
                 errors?.Add("No API Key");
                 return new(false, null);
