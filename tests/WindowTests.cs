@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Eto;
 using Eto.Forms;
@@ -58,10 +59,10 @@ namespace Kea.Tests
         }
 
         /// <summary>Runs what is posted to it at once and keeps what it throws, as a host would see it.</summary>
-        class ThrowRecorder : System.Threading.SynchronizationContext
+        class ThrowRecorder : SynchronizationContext
         {
             public readonly List<Exception> Thrown = new List<Exception>();
-            public override void Post(System.Threading.SendOrPostCallback d, object state) { try { d(state); } catch (Exception e) { Thrown.Add(e); } }
+            public override void Post(SendOrPostCallback d, object state) { try { d(state); } catch (Exception e) { Thrown.Add(e); } }
         }
 
         [Fact]
@@ -74,10 +75,10 @@ namespace Kea.Tests
                 var window = ChatWindow.GetInstance(null, new LLMProviderFactory(null, null), _ => { }, "1.0", "domain", new Dictionary<string, string>(),
                     new Dictionary<string, Dictionary<string, object>>(), null, null);
                 window.Input().Text = "Add inputs a and b";
-                var ui = System.Threading.SynchronizationContext.Current;
-                System.Threading.SynchronizationContext.SetSynchronizationContext(recorder);
+                var ui = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(recorder);
                 try { window.Button("↑").PerformClick(); }
-                finally { System.Threading.SynchronizationContext.SetSynchronizationContext(ui); }
+                finally { SynchronizationContext.SetSynchronizationContext(ui); }
                 return 0;
             });
             Assert.Empty(recorder.Thrown);

@@ -39,7 +39,8 @@ namespace Kea.Shared
         /// </summary>
         public static void InitialiseUiContext()
         {
-            // Re-captures the context explicitly; the static constructor takes it only when on the UI thread.
+            // Re-captures the context explicitly; the static constructor takes it only when run
+            // on the UI thread.
             UiContext = SynchronizationContext.Current
                 ?? throw new InvalidOperationException("InitializeUiContext must be called on the UI thread.");
         }
@@ -75,7 +76,8 @@ namespace Kea.Shared
                 // save API keys individually using SimpleFileProtection
                 if (S.Providers != null)
                 {
-                    // A provider whose key was cleared loses its key file, so the old key is not read back.
+                    // A provider whose key was cleared loses its key file, so the old key is not
+                    // read back.
                     foreach (var provider in S.Providers.Where(p => string.IsNullOrEmpty(p.ApiKey)))
                         File.Delete(GetApiKeyFilePath(provider.ProviderId));
                     foreach (var provider in S.Providers.Where(p => !string.IsNullOrEmpty(p.ApiKey)))

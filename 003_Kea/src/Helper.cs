@@ -380,7 +380,8 @@ namespace Kea
                 if (!overlapFound)
                     break;
 
-                // Adjust the centre X so the box's left edge lands a margin right of the largest overlapping object
+                // Adjust the centre X so the box's left edge lands a margin to the right of the
+                // largest overlapping object
                 x = furtherRight + margin + width / 2;
                 testRect.X = x - width/2; // make room for a selection
             }

@@ -379,9 +379,11 @@ namespace Kea
                             {
                                 var canvas = Instances.ActiveCanvas;
                                 var bounds = selected.Attributes.Bounds; // RectangleF in canvas coords
-                                // Canvas units go to control pixels first: the canvas point at the control's origin and the zoom.
+                                // Canvas units go to control pixels first, from the canvas point at
+                                // the control's origin and the zoom.
                                 var origin = canvas.ScreenToCanvas(canvas.PointToScreen(System.Drawing.Point.Empty));
-                                var topLeftScreen = canvas.PointToScreen(new System.Drawing.Point((int)((bounds.Left - origin.X) * canvas.Viewport.Zoom), (int)((bounds.Top - origin.Y) * canvas.Viewport.Zoom)));
+                                var zoom = canvas.Viewport.Zoom;
+                                var topLeftScreen = canvas.PointToScreen(new System.Drawing.Point((int)((bounds.Left - origin.X) * zoom), (int)((bounds.Top - origin.Y) * zoom)));
                             
                                 // Only consider targeting left or right of the source material
                                 // if it's outside the editor then put it over the top of Grasshopper

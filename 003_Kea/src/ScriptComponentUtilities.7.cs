@@ -290,7 +290,8 @@ namespace Kea
 
         /// <summary>
         /// Turns a default-value text into Grasshopper data for the given type name. Numbers are
-        /// parsed with the invariant culture, so "1.5" reads the same on every machine. Any value that fails to parse, and any unknown type, falls through to a
+        /// parsed with the invariant culture, so "1.5" reads the same on every machine. Any value
+        /// that fails to parse, and any unknown type, falls through to a
         /// GH_ObjectWrapper holding the trimmed text. A null value or type name throws.
         /// </summary>
         private static IGH_Goo ConvertValue(string valueStr, string typeString)
