@@ -137,7 +137,7 @@ namespace Kea.Shared
         /// collapse those messages once the user confirms the result.
         /// </summary>
         /// <param name="content">Narration text shown to the user.</param>
-        /// <param name="runId">The ToolLoopInvoker.RunId for the current run.</param>
+        /// <param name="runId">The identifier of the current agent run.</param>
         /// <param name="iteration">The 0-based iteration index within that run.</param>
         public static ChatMessage AssistantNarration(string content, string runId = null, int? iteration = null)
             => new ChatMessage(ChatRole.Assistant, content) { AgentRunId = runId, AgentIteration = iteration };
@@ -177,8 +177,7 @@ namespace Kea.Shared
         private static string GetBaseFolder()
         {
             var appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            var folder = System.IO.Path.Combine(appData, "Kea", "Chats");
-            return folder;
+            return System.IO.Path.Combine(appData, "Kea", "Chats");
         }
 
         /// <summary>

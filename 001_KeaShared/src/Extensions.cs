@@ -28,8 +28,7 @@ namespace Kea.Shared
                 if (!File.Exists(filePath))
                     return null;
                 
-                var d = DeserialiseSettingsFromJson<Settings>(File.ReadAllText(filePath));
-                return d;
+                return DeserialiseSettingsFromJson<Settings>(File.ReadAllText(filePath));
             }
             catch
             {
@@ -49,9 +48,7 @@ namespace Kea.Shared
             {
                 var serializer = new DataContractJsonSerializer(typeof(T));
                 using var ms = new MemoryStream(Encoding.UTF8.GetBytes(content));
-                var result = (T)serializer.ReadObject(ms);
-              
-                return result;
+                return (T)serializer.ReadObject(ms);
             }
             catch
             {

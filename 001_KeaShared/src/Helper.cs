@@ -42,7 +42,7 @@ namespace Kea.Shared
             // Re-captures the context explicitly; the static constructor takes it only when run
             // on the UI thread.
             UiContext = SynchronizationContext.Current
-                ?? throw new InvalidOperationException("InitializeUiContext must be called on the UI thread.");
+                ?? throw new InvalidOperationException("InitialiseUiContext must be called on the UI thread.");
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Kea.Shared
 
             // API key files are written before the settings JSON, so a failure there leaves the
             // previous settings file untouched.
-            Helper.SaveSettings = delegate (Settings S)
+            Helper.SaveSettings = delegate (Settings settings)
             {
                 if (!Directory.Exists(Settings.AppDataFolder))
                 {
@@ -74,13 +74,13 @@ namespace Kea.Shared
 
 
                 // save API keys individually using SimpleFileProtection
-                if (S.Providers != null)
+                if (settings.Providers != null)
                 {
                     // A provider whose key was cleared loses its key file, so the old key is not
                     // read back.
-                    foreach (var provider in S.Providers.Where(p => string.IsNullOrEmpty(p.ApiKey)))
+                    foreach (var provider in settings.Providers.Where(p => string.IsNullOrEmpty(p.ApiKey)))
                         File.Delete(GetApiKeyFilePath(provider.ProviderId));
-                    foreach (var provider in S.Providers.Where(p => !string.IsNullOrEmpty(p.ApiKey)))
+                    foreach (var provider in settings.Providers.Where(p => !string.IsNullOrEmpty(p.ApiKey)))
                     {
                         // These two provider ids are written with usePersistent false; every other
                         // provider with true.
@@ -91,7 +91,7 @@ namespace Kea.Shared
                     }
                 }
 
-                var json = S.SerialiseSettingsToJson();
+                var json = settings.SerialiseSettingsToJson();
                 File.WriteAllText(Path.Combine(Settings.AppDataFolder, Settings.SettingsFileName), json);
             };
 

@@ -43,7 +43,7 @@ namespace Kea.Shared
         public int? AgentIteration { get; set; }
 
         /// <summary>
-        /// Not a data member itself; it reaches JSON only through rawCompletionDate below.
+        /// Not a data member itself; it reaches JSON only through RawCompletionDate below.
         /// </summary>
         public DateTime CompletionDate;
 
@@ -51,7 +51,7 @@ namespace Kea.Shared
         /// Gets or sets the raw string representation of the completion date and time.
         /// </summary>
         [DataMember(Name = "completionDate")]
-        public string rawCompletionDate
+        public string RawCompletionDate
         {
             // Written to whole seconds with a literal Z, so fractional seconds are lost. The value
             // is formatted as-is without converting to UTC.

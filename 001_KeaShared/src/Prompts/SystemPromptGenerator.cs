@@ -32,7 +32,7 @@ namespace Kea.Shared.Prompts
         {
             if (string.IsNullOrEmpty(cachedSystemPromptTemplate))
             {
-                cachedSystemPromptTemplate = GetResource($"system-prompt-template.md");
+                cachedSystemPromptTemplate = GetResource("system-prompt-template.md");
             }
 
             if (string.IsNullOrEmpty(cachedSystemPromptTemplate))
