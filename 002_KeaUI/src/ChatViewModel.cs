@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using kwm = Kea.Shared.Extensions;
 using Kea.Shared;
 
 namespace Kea.UI
@@ -410,7 +409,7 @@ namespace Kea.UI
       var maxIterations = Math.Max(1, AgentMaxIterations);
       var runId = Guid.NewGuid().ToString("N");
       var narration = new List<ChatMessage>();
-      ChatMessage songbirdNarration(string text, int? it) {
+      ChatMessage AddNarration(string text, int? it) {
         var m = ChatMessage.AssistantNarration(text, runId, it);
         AddMessageToContext(m);
         narration.Add(m);
@@ -437,7 +436,7 @@ namespace Kea.UI
           _agentRunCts.Token.ThrowIfCancellationRequested();
           if (!applied)
           {
-            songbirdNarration($"Iteration {iteration}: no applicable code update was produced. Stopping.", iteration);
+            AddNarration($"Iteration {iteration}: no applicable code update was produced. Stopping.", iteration);
             break;
           }
 
@@ -446,7 +445,7 @@ namespace Kea.UI
           var diag = await _bridge.RecomputeAndGetDiagnosticsAsync(timeoutMs: 7000, ct: _agentRunCts.Token);
           if (diag?.TimedOut == true)
           {
-            songbirdNarration($"Iteration {iteration}: solve timed out. Stopping.", iteration);
+            AddNarration($"Iteration {iteration}: solve timed out. Stopping.", iteration);
             break;
           }
 
@@ -459,7 +458,7 @@ namespace Kea.UI
 
           if (diag?.HasErrors != true)
           {
-            songbirdNarration($"Iteration {iteration}: no compile/runtime errors were found.", iteration);
+            AddNarration($"Iteration {iteration}: no compile/runtime errors were found.", iteration);
             break;
           }
 
@@ -470,7 +469,7 @@ namespace Kea.UI
             .Select((d, i) => $"{i + 1}. [{d.Category}] {d.Message}")
             .ToList();
 
-          songbirdNarration($"Iteration {iteration}: found {diag.Diagnostics?.Count ?? 0} issue(s). Preparing the next fix.", iteration);
+          AddNarration($"Iteration {iteration}: found {diag.Diagnostics?.Count ?? 0} issue(s). Preparing the next fix.", iteration);
           nextPrompt =
             "Please fix the script component compile/runtime issues shown below. " +
             "Keep changes minimal and preserve current IO contract unless strictly necessary.\r\n" +
@@ -500,7 +499,7 @@ namespace Kea.UI
           )?.Content;
         // Picks the last "Generated ..." summary of this run; only summaries tagged with the run
         // id match, which RunSingleTurn does when a run id is given.
-        var finalCode = _context?.Messages?
+        var generatedSummary = _context?.Messages?
           .LastOrDefault(m => m != null
             && m.Role == ChatRole.LocalSystem
             && !string.IsNullOrWhiteSpace(m.AgentRunId)
@@ -532,8 +531,8 @@ namespace Kea.UI
         if (!string.IsNullOrWhiteSpace(latestGeneratedText))
           AddMessageToContext(ChatMessage.Assistant(latestGeneratedText));
 
-        if (!string.IsNullOrWhiteSpace(finalCode))
-          AddMessageToContext(ChatMessage.LocalSystem(finalCode));
+        if (!string.IsNullOrWhiteSpace(generatedSummary))
+          AddMessageToContext(ChatMessage.LocalSystem(generatedSummary));
       }
       catch (OperationCanceledException)
       {

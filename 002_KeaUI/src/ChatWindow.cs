@@ -20,7 +20,7 @@ namespace Kea.UI
         private Eto.Forms.Button _sendBtn;
         private Eto.Forms.Button _undoBtn;
         private Eto.Forms.Button _redoBtn;
-        private Eto.Forms.Button _pubishBtn;
+        private Eto.Forms.Button _publishBtn;
         private Eto.Forms.TabControl _tabs;
         private Eto.Forms.TabPage _chatPage;
         private Eto.Forms.TabPage _settingsPage;
@@ -139,7 +139,7 @@ namespace Kea.UI
                 _sendBtn.Click += async (_, __) => { if (_viewModel != null) await _viewModel.Send(); };
                 _undoBtn.Click += (_, __) => _viewModel?.Undo();
                 _redoBtn.Click += (_, __) => _viewModel?.Redo();
-                _pubishBtn.Click += (_, __) =>
+                _publishBtn.Click += (_, __) =>
                 {
                     try { onPublishFn(this); } catch (Exception ex) { logger?.Log("OnPublish function error", ex); }
                 };
@@ -464,7 +464,7 @@ namespace Kea.UI
 
                 _undoBtn = new Button { Text = "↶", Height = buttonHeight };
                 _redoBtn = new Button { Text = "↷", Height = buttonHeight };
-                _pubishBtn = new Button { Text = "Publish to library", Width = 163, Height = buttonHeight };
+                _publishBtn = new Button { Text = "Publish to library", Width = 163, Height = buttonHeight };
                 var sendOnEnterChk = new CheckBox { Text = "Enter sends", Checked = (localSettings?.SendOnEnter ?? false) };
                 sendOnEnterChk.CheckedChanged += (_, __) =>
                 {
@@ -480,7 +480,7 @@ namespace Kea.UI
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
                     VerticalContentAlignment = VerticalAlignment.Center,
-                    Items = { _undoBtn, _redoBtn, _pubishBtn, new StackLayoutItem(new Eto.Forms.Panel(), true), new StackLayoutItem(sendOnEnterChk,false) }
+                    Items = { _undoBtn, _redoBtn, _publishBtn, new StackLayoutItem(new Eto.Forms.Panel(), true), new StackLayoutItem(sendOnEnterChk,false) }
                 };
 
                 var layout = new DynamicLayout { Padding = new Padding(4), DefaultSpacing = new Size(4, 4) };
@@ -601,7 +601,7 @@ namespace Kea.UI
                 {
                     int.TryParse(anthSp.ExtraSettings["MaxTokens"], out anthropicMaxTokens);
                 }
-                var _anthropicMaxTokensBox = new NumericStepper
+                var anthropicMaxTokensBox = new NumericStepper
                 {
                     MinValue = 256,
                     MaxValue = 200000,
@@ -632,7 +632,7 @@ namespace Kea.UI
                   && !string.IsNullOrEmpty(googleStudioProviderSettings.ExtraSettings["MaxTokens"]))
                     int.TryParse(googleStudioProviderSettings.ExtraSettings["MaxTokens"], out googleStudioMaxTokens);
 
-                var _googleStudioMaxTokensBox = new NumericStepper
+                var googleStudioMaxTokensBox = new NumericStepper
                 {
                     MinValue = 64,
                     MaxValue = 8192,
@@ -655,7 +655,7 @@ namespace Kea.UI
                                               Orientation = Orientation.Horizontal, 
                                               Items =
                                               {
-                                                  new StackLayoutItem(_anthropicMaxTokensBox, expand: false) 
+                                                  new StackLayoutItem(anthropicMaxTokensBox, expand: false) 
                                               }
                                           });
                 providerRowsLayout.AddRow(new Label { Text = "Deepseek API Key:" }, deepseekApiKeyBox);
@@ -666,7 +666,7 @@ namespace Kea.UI
                                               Orientation = Orientation.Horizontal,
                                               Items =
                                               {
-                                                  new StackLayoutItem(_googleStudioMaxTokensBox, expand: false)
+                                                  new StackLayoutItem(googleStudioMaxTokensBox, expand: false)
                                               }
                                           });
                 providerRowsLayout.AddRow(new Label { Text = "xAI API Key:" }, xAIApiKeyBox);
@@ -693,7 +693,7 @@ namespace Kea.UI
                 TextBox vertexLocationTextBox = null;
                 TextBox vertexEndpointIdTextBox = null;
                 CheckBox useOpenAICompatChk = null;
-                NumericStepper _googleVertexMaxTokensBox = null;
+                NumericStepper googleVertexMaxTokensBox = null;
                 int defaultGoogleVertexMaxTokens = defaultMaxTokens;
                 ProviderSettings googleVertexProviderSettings = null;
 
@@ -757,7 +757,7 @@ namespace Kea.UI
                         if (dlg.ShowDialog(this) == DialogResult.Ok)
                             vertexCredentialsPathTextBox.Text = dlg.FileName;
                     };
-                    _googleVertexMaxTokensBox = new NumericStepper
+                    googleVertexMaxTokensBox = new NumericStepper
                     {
                         MinValue = 64,
                         MaxValue = 8192,
@@ -781,7 +781,7 @@ namespace Kea.UI
                                   Orientation = Orientation.Horizontal,
                                   Items =
                                   {
-                                      new StackLayoutItem(_googleVertexMaxTokensBox, expand: false)
+                                      new StackLayoutItem(googleVertexMaxTokensBox, expand: false)
                                   }
                               });
                     var vertexGroup = new GroupBox
@@ -807,7 +807,7 @@ namespace Kea.UI
                 TextBox azureDeploymentNewText = null;
                 Button azureDeploymentAddBtn = null;
                 Button azureDeploymentRemoveBtn = null;
-                NumericStepper _azureOpenAIMaxTokensBox = null;
+                NumericStepper azureOpenAIMaxTokensBox = null;
                 PasswordBox azureOpenAIApiKeyBox = null;
                 int defaultAzureOpenAIMaxTokens = defaultMaxTokens;
                 ProviderSettings azureOpenAISettings = null;
@@ -950,7 +950,7 @@ namespace Kea.UI
                         azureOpenAIApiKeyBox.TextChanged += (_, __) => UpdateAzureOpenAIDeploymentsTabUI();
                         UpdateAzureOpenAIDeploymentsTabUI();
 
-                        _azureOpenAIMaxTokensBox = new NumericStepper
+                        azureOpenAIMaxTokensBox = new NumericStepper
                         {
                             MinValue = 64,
                             MaxValue = 8192,
@@ -1005,7 +1005,7 @@ namespace Kea.UI
                                             Orientation = Orientation.Horizontal, 
                                             Items = 
                                             { 
-                                                new StackLayoutItem(_azureOpenAIMaxTokensBox, expand: false)
+                                                new StackLayoutItem(azureOpenAIMaxTokensBox, expand: false)
                                             }
                                         });
                         var azureOpenAIGroup = new GroupBox
@@ -1150,8 +1150,8 @@ namespace Kea.UI
                             azureDeploymentAddBtn.Visible = !usingSharedAzureOpenAISettings;
                             azureDeploymentRemoveBtn.Visible = !usingSharedAzureOpenAISettings;
 
-                            _azureOpenAIMaxTokensBox.Value = azureOpenAIMaxTokens;
-                            _azureOpenAIMaxTokensBox.Enabled = !usingSharedAzureOpenAISettings;
+                            azureOpenAIMaxTokensBox.Value = azureOpenAIMaxTokens;
+                            azureOpenAIMaxTokensBox.Enabled = !usingSharedAzureOpenAISettings;
                             addInfoLabel.Text = usingSharedAzureOpenAISettings ? "" : addInfoLabelDefaultText;
                         }
                     }
@@ -1250,7 +1250,7 @@ namespace Kea.UI
                         if (!string.IsNullOrEmpty(anthropicApiKeyBox.Text))
                         { 
                             anthropicProviderSettings = new ProviderSettings { ProviderId = "anthropic" };
-                            int anthMaxToks = (int)_anthropicMaxTokensBox.Value;
+                            int anthMaxToks = (int)anthropicMaxTokensBox.Value;
                             // A value equal to the default is not stored, so a later change to the
                             // default still applies to users who never changed it.
                             if (anthMaxToks != defaultAnthropicMaxTokens)
@@ -1277,7 +1277,7 @@ namespace Kea.UI
                             googleStudioProviderSettings = new ProviderSettings { ProviderId = "google_studio" };
                             localSettings.Providers.Add(googleStudioProviderSettings);
                             googleStudioProviderSettings.ApiKey = googleStudioApiKeyBox.Text;
-                            int gToks = (int)_googleStudioMaxTokensBox.Value;
+                            int gToks = (int)googleStudioMaxTokensBox.Value;
                             if (gToks != defaultGoogleStudioMaxTokens)
                                 googleStudioProviderSettings.ExtraSettings = new Dictionary<string, string> { ["MaxTokens"] = gToks.ToString() };
                         }
@@ -1336,7 +1336,7 @@ namespace Kea.UI
                                         // for a non-empty ApiKey treat a configured Vertex entry
                                         // as having a key.
                                         googleVertexProviderSettings.ApiKey = credsPath;
-                                        int gToks = (int)_googleVertexMaxTokensBox.Value;
+                                        int gToks = (int)googleVertexMaxTokensBox.Value;
                                         if (gToks != defaultGoogleVertexMaxTokens)
                                             googleVertexProviderSettings.ExtraSettings.Add("MaxTokens", gToks.ToString());
                                     }
@@ -1392,7 +1392,7 @@ namespace Kea.UI
                                             azureOpenAISettings.ExtraSettings[key] = deployments[i];
                                         }
                                         azureOpenAISettings.ApiKey = azureOpenAIApiKeyBox.Text;
-                                        int aToks = (int)_azureOpenAIMaxTokensBox.Value;
+                                        int aToks = (int)azureOpenAIMaxTokensBox.Value;
                                         if (aToks != defaultAzureOpenAIMaxTokens)
                                             azureOpenAISettings.ExtraSettings.Add("MaxTokens", aToks.ToString());                                        
                                     }
@@ -1469,7 +1469,7 @@ namespace Kea.UI
                 _redoBtn.Enabled = !isProcessing && redo > 0;
                 // Publishing needs a non-blank context, meaning a script is selected. Undo and
                 // redo need a non-zero count, and all three are off while processing.
-                _pubishBtn.Enabled = !isProcessing && _viewModel != null && !_viewModel.IsBlankContext;
+                _publishBtn.Enabled = !isProcessing && _viewModel != null && !_viewModel.IsBlankContext;
             }
             catch (Exception ex) { logger?.Log("RefreshHistoryUI error", ex); }
         }
@@ -1513,7 +1513,7 @@ namespace Kea.UI
         {
             try
             {
-                // 1) Compile and fetch providers
+                // Compile and fetch providers
                 List<ProviderSettings> compilation = CompileLocalAndSharedProviderSettings(localSettings);
                 // GetAllProviders receives the merged local-plus-shared list, so a shared entry
                 // replaces a local one with the same provider id before any provider object is
@@ -1524,21 +1524,21 @@ namespace Kea.UI
 
                 if (hasProviders)
                 {
-                    // 3) Bind provider combo
+                    // Bind provider combo
                     _providerDrop.DataStore = _providers.Select(p => p.DisplayName).ToList();
                     _providerDrop.Enabled = _providers.Count > 1;
 
-                    // 4) Determine proposed provider index
+                    // Determine proposed provider index
                     _providerDrop.SelectedIndex = Math.Max(0, _providers.FindIndex(p => p.Id == localSettings.ActiveProviderId));
 
-                    // 6) Populate model combo for that provider
+                    // Populate model combo for that provider
                     var prov = _providers[_providerDrop.SelectedIndex];
                     // The model list is awaited before the view model is updated, so SelectedValue
                     // on the next lines already reflects the newly bound models. Reading it
                     // earlier would return the previous provider's model, or "Loading ...".
                     await PopulateModelDrop(prov);
 
-                    // 7) Starting selection for VM
+                    // Starting selection for VM
                     _viewModel.CurrentProvider = _providers[_providerDrop.SelectedIndex];
                     // SelectedValue is null when the model drop-down shows its "No models
                     // available" placeholder with no selection. In that case the view model
@@ -1547,7 +1547,7 @@ namespace Kea.UI
                 }
                 else
                 {
-                    // 9) Empty state
+                    // Empty state
                     _providerDrop.DataStore = null;
                     _providerDrop.Enabled = false;
 

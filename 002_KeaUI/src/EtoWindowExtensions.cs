@@ -39,7 +39,7 @@ namespace Kea.UI
       window.Location = new Eto.Drawing.Point((int)logicalX, (int)logicalY);
 
       /////////////////////////////////////////////////////////////////////////
-      // Adding some extra height to ensure the text boxt sizes itself correctly
+      // Adding some extra height to ensure the text box sizes itself correctly
       window.Height += (int)(18 / scale);
 
       /////////////////////////////////////////////////////////////////////////
@@ -65,18 +65,17 @@ namespace Kea.UI
       var activeScreen = System.Windows.Forms.Screen.FromPoint(new Point(refLeft, refTop)).WorkingArea;
 
       // Try the left side of the reference window in physical pixels
-      int rightCandidate = refLeft - (int)(window.Width * scale) - offset;
+      int leftOfReference = refLeft - (int)(window.Width * scale) - offset;
 
       // If there is no room on the left, go to the right
-      int leftCandidate = refRight + offset;
+      int rightOfReference = refRight + offset;
       // Only the left edge of the screen is checked; the right-hand placement is not clamped.
-      int newLeft = (rightCandidate < activeScreen.Left) ? leftCandidate : rightCandidate;
-      int newTop = refTop;
+      int newLeft = (leftOfReference < activeScreen.Left) ? rightOfReference : leftOfReference;
 
       // Set final position in logical pixels
       window.Location = new Eto.Drawing.Point(
           (int)(newLeft / scale),
-          (int)(newTop / scale) - window.Height / 2
+          (int)(refTop / scale) - window.Height / 2
       );
     }
 
@@ -99,16 +98,15 @@ namespace Kea.UI
 
       var activeScreen = System.Windows.Forms.Screen.FromPoint(new Point(physLeft, physTop)).WorkingArea;
 
-      int leftCandidate = physRight + gap;
-      int rightCandidate = physLeft - gap;
+      int rightOfWindow = physRight + gap;
+      int leftOfWindow = physLeft - gap;
       // 160 physical pixels are kept free left of the gap; if that space goes past the screen
       // edge, the point goes to the right of the window.
-      int canvasX = (rightCandidate - 160) >= activeScreen.Left
-          ? (rightCandidate - 160)
-          : leftCandidate;
+      int canvasX = (leftOfWindow - 160) >= activeScreen.Left
+          ? (leftOfWindow - 160)
+          : rightOfWindow;
 
-      int canvasY = physCenterY;
-      return new PointF(canvasX, canvasY);
+      return new PointF(canvasX, physCenterY);
     }
   }
 }
