@@ -71,7 +71,7 @@ namespace Kea
         {
             // Logs a publish event when the publish callback returns true, and an install event
             // otherwise.
-            var unsatisfiedChecker = new Action<object>((obj) =>
+            var onPublish = new Action<object>((obj) =>
             {
                 var context = GetCurrentContext();
                 var name = (OnPublishFn(obj, logger)) ? "DefinitionLibraryPublish" : "DefinitionLibraryInstall";
@@ -88,7 +88,7 @@ namespace Kea
                 { "azure_openai", new Dictionary<string, object> { { "MaxTokens", AzureOpenAIProvider.DefaultMaxTokens } } }
             };
 
-            var windowInstance = ChatWindow.GetInstance(logger, providerFactory, unsatisfiedChecker, pluginVersion, KeaInfo.DomainHash,
+            var windowInstance = ChatWindow.GetInstance(logger, providerFactory, onPublish, pluginVersion, KeaInfo.DomainHash,
                 links, allMaxTokens, permittedEnterprisePlatformInfo, KeaInfo.sharedProviderSettings
             );
 
@@ -137,9 +137,9 @@ namespace Kea
         {
             blankContext = new ScriptContext(
                 ContentFormat.IronPython,
-                (string)null,
+                null,
                 true,
-                (string)null, (string)null, (List<ScriptInput>)null, (List<ScriptOutput>)null)
+                null, null, null, null)
             {
                 Language = appIsRhino8 ? "blank8" : "blank7"
             };
@@ -239,15 +239,14 @@ namespace Kea
                     }
 
                     var screenPoint = GetWindowInstance().GetCanvasLocationBeside(20);
-                    var websocketPoint = Instances.ActiveCanvas.ScreenToCanvas(screenPoint);
+                    var canvasPoint = Instances.ActiveCanvas.ScreenToCanvas(screenPoint);
                     var newRhinoCodePlugins = Helper.NewRhinoCodePluginFunctionality;
 
 
                     if (python)
                     {
-                        // Languages containing "iron" or "ghp" map to PythonNew. Any other Python
-                        // request maps to PythonRhinoCode, and a non-Python request maps to
-                        // CSharp.
+                        // Languages containing "iron" or "ghp" map to IronPython. Any other Python
+                        // request maps to Python3, and a non-Python request maps to CSharp.
                         if (reqLang?.Contains("iron") == true || reqLang?.Contains("ghp") == true)
                             cf = ContentFormat.IronPython;
                         else
@@ -271,10 +270,10 @@ namespace Kea
                         // plugin functionality is present.
                         if (appIsRhino8 & newRhinoCodePlugins)
                             result = _activeDoc.CreateOrUpdateScriptComponent_Updated(resp.Code, paramSpecs, fixedDocumentation, logger,
-                                out compId, null, cf, null, resp.NickName, websocketPoint.X, websocketPoint.Y);
+                                out compId, null, cf, null, resp.NickName, canvasPoint.X, canvasPoint.Y);
                         else
                             result = _activeDoc.CreateOrUpdateScriptComponent(resp.Code, paramSpecs, fixedDocumentation, logger,
-                                out compId, null, appIsRhino8, cf, null, resp.NickName, resp.Usings, resp.Additional, websocketPoint.X, websocketPoint.Y);
+                                out compId, null, appIsRhino8, cf, null, resp.NickName, resp.Usings, resp.Additional, canvasPoint.X, canvasPoint.Y);
 
                         if (result != null && result.Item2 != null && result.Item2.Any())
                             errorMessages.AddRange(result.Item2); //add any new errors to list.
@@ -301,7 +300,7 @@ namespace Kea
                 {
                     ghComp = _activeDoc.FindComponent(CurrentComponentId.Value) as IGH_Component;
                     if (ghComp != null)
-                        if (ScriptComponentUtilities.InfoFromScriptComponent(ghComp, out cf, out python, out var isNewv8, out var nn, out var connectionStringFromXml))
+                        if (ScriptComponentUtilities.InfoFromScriptComponent(ghComp, out cf, out python, out var isRhino8, out _, out _))
                         {
                             context.Push(resp);
                             string connectionString = null;
@@ -314,7 +313,7 @@ namespace Kea
                             {
                                 connectionString = scriptStorageString?.Substring(connectionStringIndex + ScriptComponentUtilities.ConnectionStringSubstring.Length)?.Trim(new char[] { '\r', '\n' });
                             }
-                            else if (!isNewv8 && python)
+                            else if (!isRhino8 && python)
                             {
                                 var tup = ScriptComponentUtilities.ExtractPythonCode_r7(ghComp, out var code);
                                 if (tup != null && tup.Item1 && !string.IsNullOrEmpty(code))
@@ -328,7 +327,7 @@ namespace Kea
                             // The updated path applies only to Rhino 8 style components when the
                             // new plugin functionality is present. Otherwise the legacy path also
                             // passes usings and additional code.
-                            if (isNewv8 & newRhinoCodePlugins)
+                            if (isRhino8 & newRhinoCodePlugins)
                                 result = _activeDoc.CreateOrUpdateScriptComponent_Updated(resp.Code, paramSpecs, resp.Documentation, logger,
                                     out compId, connectionString, cf, ghComp, resp.NickName, 0f, 0f);
                             else
@@ -425,12 +424,12 @@ namespace Kea
                 // Undo or Redo moves the sequence's position. Current is then the payload
                 // rewritten into the component, and a null Current leaves the component untouched.
                 var resp = undo ? context.ActionSequence.Undo() : context.ActionSequence.Redo();
-                var acp = context.ActionSequence.Current;
-                var paramSpecs = GetParamSpecs(acp);
+                var currentPayload = context.ActionSequence.Current;
+                var paramSpecs = GetParamSpecs(currentPayload);
 
-                if (component != null && acp != null && ScriptComponentUtilities.InfoFromScriptComponent(component, out var cf, out var python, out var isNewv8, out var nn, out var connectionStringFromXml))
+                if (component != null && currentPayload != null && ScriptComponentUtilities.InfoFromScriptComponent(component, out var cf, out var python, out var isRhino8, out _, out _))
                 {
-                    string fixdoc = acp?.Documentation?.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+                    string fixedDocumentation = currentPayload?.Documentation?.Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
                     {
                         string connectionString = null;
                         var scriptStorageString = component.ScriptStorageString();
@@ -439,7 +438,7 @@ namespace Kea
                         {
                             connectionString = scriptStorageString?.Substring(connectionStringIndex + ScriptComponentUtilities.ConnectionStringSubstring.Length)?.Trim(new char[] { '\r', '\n' });
                         }
-                        else if (!isNewv8 && python)
+                        else if (!isRhino8 && python)
                         {
                             var tup = ScriptComponentUtilities.ExtractPythonCode_r7(component, out var code);
                             if (tup != null && tup.Item1 && !string.IsNullOrEmpty(code))
@@ -448,10 +447,10 @@ namespace Kea
                             }
                         }
                         var newRhinoCodePlugins = Helper.NewRhinoCodePluginFunctionality;
-                        if (isNewv8 & newRhinoCodePlugins)
-                            _activeDoc.CreateOrUpdateScriptComponent_Updated(acp.Code, paramSpecs, fixdoc, logger, out compId, connectionString, cf, component, null, 0f, 0f);
+                        if (isRhino8 & newRhinoCodePlugins)
+                            _activeDoc.CreateOrUpdateScriptComponent_Updated(currentPayload.Code, paramSpecs, fixedDocumentation, logger, out compId, connectionString, cf, component, null, 0f, 0f);
                         else
-                            _activeDoc.CreateOrUpdateScriptComponent(acp.Code, paramSpecs, fixdoc, logger, out compId, connectionString, null, cf, component, null, acp.Usings, acp.Additional, 0f, 0f);
+                            _activeDoc.CreateOrUpdateScriptComponent(currentPayload.Code, paramSpecs, fixedDocumentation, logger, out compId, connectionString, null, cf, component, null, currentPayload.Usings, currentPayload.Additional, 0f, 0f);
                     }
                     // Look the component up again after rewriting, because the update may have
                     // replaced the instance found earlier.

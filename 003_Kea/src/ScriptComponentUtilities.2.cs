@@ -68,23 +68,23 @@ namespace Kea
                     return new Tuple<bool, List<string>>(false, new List<string>() { "Unknown content format" });
                 }
 
-                string lngName = null;
+                string libName = null;
                 string compName = null;
                 Guid? existingInstanceGuid = existingComponent?.InstanceGuid;
                 if (isRhino8Arg != null)
                 {
                     isRhino8 = (bool)isRhino8Arg;
                     isPython = cf == ContentFormat.IronPython || cf == ContentFormat.Python3;
-                    if (!ContentFormatToLibNameCompType(cf, (bool)isRhino8Arg, out lngName, out compName))
+                    if (!ContentFormatToLibNameCompType(cf, (bool)isRhino8Arg, out libName, out compName))
                     {
                         // do nothing
                     }
                 }
                 else if (existingComponent != null)
                 {
-                    // With no explicit platform flag, cf, isPython, isRhino8, lngName and compName
+                    // With no explicit platform flag, cf, isPython, isRhino8, libName and compName
                     // all come from the existing component, and the caller's cf is overwritten.
-                    if (!InfoFromScriptComponent(existingComponent, out cf, out isPython, out isRhino8, out lngName, out compName))
+                    if (!InfoFromScriptComponent(existingComponent, out cf, out isPython, out isRhino8, out libName, out compName))
                     {
                         // do nothing
                     }
@@ -117,7 +117,7 @@ namespace Kea
                 List<GH_Group> groups = new List<GH_Group>();
 
                 if (existingComponent != null)
-                    groups = doc.Objects.OfType<GH_Group>()?.Cast<GH_Group>()?.Where(g => g.ObjectIDs.Contains(existingComponent.InstanceGuid))?.ToList();
+                    groups = doc.Objects.OfType<GH_Group>()?.Where(g => g.ObjectIDs.Contains(existingComponent.InstanceGuid))?.ToList();
 
                 // Create all the inputs and outputs that we can pick from the current one
                 Dictionary<Tuple<string, string>, List<Guid>> existingInputSources = new Dictionary<Tuple<string, string>, List<Guid>>();
@@ -128,9 +128,9 @@ namespace Kea
                 {
                     // This same type-string rule is used again when rewiring, so the keys built
                     // here and the keys looked up later agree.
-                    Func<IGH_Param, string> getTypString = p => isRhino8 ? TypeStr_r8(p, isPython, false) : TypeStr_r7(p, isPython);
+                    Func<IGH_Param, string> getTypeString = p => isRhino8 ? TypeStr_r8(p, isPython, false) : TypeStr_r7(p, isPython);
 
-                    var paramInfoFetch = GetParamSpecFromExistingComponent(existingComponent, getTypString, isPython);
+                    var paramInfoFetch = GetParamSpecFromExistingComponent(existingComponent, getTypeString, isPython);
                     if (paramInfoFetch == null)
                     {
                         logger?.Log("GetParamSpecFromExistingComponent was null");
@@ -148,13 +148,13 @@ namespace Kea
                         // Old wiring is only captured when the fetch succeeds with a non-empty
                         // list. Otherwise the component is rebuilt without reconnecting anything.
                         paramSpecs = paramInfoFetch.Item3.ToList();
-                        var existingInputs = existingComponent.Params.Input.Cast<IGH_Param>().ToList();
-                        var existingOutputs = existingComponent.Params.Output.Cast<IGH_Param>().ToList();
+                        var existingInputs = existingComponent.Params.Input.ToList();
+                        var existingOutputs = existingComponent.Params.Output.ToList();
 
                         //inputs
                         foreach (var existingInput in existingInputs)
                         {
-                            var typeStr = getTypString(existingInput);
+                            var typeStr = getTypeString(existingInput);
                             var key = new Tuple<string, string>(existingInput.Name, typeStr);
                             existingInputSources[key] = existingInput.Sources.Select(s => s.InstanceGuid).ToList();
                         }
@@ -192,7 +192,7 @@ namespace Kea
                 // relies on the finally block to lower it again.
                 ScriptComponentUtilities.UpdatingScriptComponents = true;
 
-                CreateBlankScriptComponentObject(lngName, compName, logger, out GH_Component newObj);
+                CreateBlankScriptComponentObject(libName, compName, logger, out GH_Component newObj);
 
                 // The input and output lists are copied and reversed, so parameters are
                 // unregistered last to first and the live collection is never iterated while it
@@ -348,23 +348,23 @@ namespace Kea
                 {
                     foreach (var group in groups)
                     {
-                        group.AddObject((Guid)newObj.InstanceGuid);
+                        group.AddObject(newObj.InstanceGuid);
                     }
                 }
 
                 // assign the sources of any inputs
                 if (newObj.Params.Input != null && newObj.Params.Input.Any())
                 {
-                    var newInps = ((IEnumerable<IGH_Param>)newObj.Params.Input).Cast<IGH_Param>().ToList();
+                    var newInps = newObj.Params.Input.ToList();
                     foreach (var inp in newInps)
                     {
                         var typeStr = isRhino8 ? TypeStr_r8(inp, isPython, false) : TypeStr_r7(inp, isPython);
                         var key = new Tuple<string, string>(inp.Name, typeStr);
                         if (existingInputSources.ContainsKey(key))
                         {
-                            foreach (var src_guid in existingInputSources[key])
+                            foreach (var sourceGuid in existingInputSources[key])
                             {
-                                var found = FindParameterByGuid(src_guid, doc);
+                                var found = FindParameterByGuid(sourceGuid, doc);
                                 if (found != null)
                                 {
                                     // This skips a source the input already holds, so running the
@@ -380,14 +380,14 @@ namespace Kea
                 // assign the recipients of any outputs
                 if (newObj.Params.Output != null && newObj.Params.Output.Any())
                 {
-                    var newOutps = ((IEnumerable<IGH_Param>)newObj.Params.Output).Cast<IGH_Param>().ToList(); ;
+                    var newOutps = newObj.Params.Output.ToList();
                     foreach (var outp in newOutps)
                     {
                         if (existingOutputRecipients.ContainsKey(outp.Name))
                         {
-                            foreach (var dest_guid in existingOutputRecipients[outp.Name])
+                            foreach (var recipientGuid in existingOutputRecipients[outp.Name])
                             {
-                                var found = FindParameterByGuid(dest_guid, doc);
+                                var found = FindParameterByGuid(recipientGuid, doc);
                                 if (found != null)
                                 {
                                     // A recipient may still hold the old component's output of this

@@ -138,7 +138,7 @@ namespace Kea
                 // Group membership is read while the old component is still in the document, keyed
                 // by its instance guid.
                 groupsOfComp =
-                    doc.Objects.OfType<GH_Group>()?.Cast<GH_Group>()?.Where(g => g.ObjectIDs.Contains(existingComponent.InstanceGuid)).ToList();
+                    doc.Objects.OfType<GH_Group>()?.Where(g => g.ObjectIDs.Contains(existingComponent.InstanceGuid)).ToList();
             }
 
             bool isParamsDefined = scriptCode.Contains("def RunScript(");
@@ -204,8 +204,8 @@ namespace Kea
                 {
                     existingSpecsFromExistingComponent = specsInfo.Item3.ToList();
 
-                    var existingParamsInput = existingComponent.Params.Input.Cast<IGH_Param>().ToList();
-                    var existingParamsOutput = existingComponent.Params.Output.Cast<IGH_Param>().ToList();
+                    var existingParamsInput = existingComponent.Params.Input.ToList();
+                    var existingParamsOutput = existingComponent.Params.Output.ToList();
 
                     foreach (var p in existingParamsInput)
                     {
@@ -334,7 +334,7 @@ namespace Kea
                 // Every input is made optional regardless of the spec.
                 optionalProperty.SetValue(inputParam, true);
 
-                (inputParam as IGH_DocumentObject).CreateAttributes();
+                inputParam.CreateAttributes();
 
                 scriptComponentObject.Params.RegisterInputParam(inputParam);
             }
@@ -379,7 +379,7 @@ namespace Kea
                 if (outputSpec.Flatten)
                     mapping = mapping | GH_DataMapping.Flatten;
                 dataMappingProperty.SetValue(outputParam, mapping);
-                (outputParam as IGH_DocumentObject).CreateAttributes();
+                outputParam.CreateAttributes();
                 scriptComponentObject.Params.RegisterOutputParam(outputParam);
             }
 
@@ -507,7 +507,6 @@ namespace Kea
                     scriptComponentObject
                     .Params
                     .Input
-                    .Cast<IGH_Param>()
                     .ToList();
 
                 foreach (var sci in scriptComponentInputs)
@@ -551,7 +550,6 @@ namespace Kea
                     scriptComponentObject
                     .Params
                     .Output
-                    .Cast<IGH_Param>()
                     .ToList();
 
                 foreach (var sco in scriptComponentOutputs)
@@ -705,7 +703,7 @@ namespace Kea
                     {
                         // Any serialization or extraction error is returned as a failure message
                         // instead of being thrown.
-                        return new Tuple<bool, string>(false, $"{ex.Message}");
+                        return new Tuple<bool, string>(false, ex.Message);
                     }
                 }
             }, logger: null);

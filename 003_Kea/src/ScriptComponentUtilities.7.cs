@@ -576,10 +576,9 @@ namespace Kea
             // 2. Check each component’s Inputs and Outputs
             foreach (var component in doc.Objects.OfType<GH_Component>())
             {
-                // Concatenate Input + Output, cast to IGH_Param, then find
+                // Concatenate Input + Output, then find
                 param = component.Params.Input
-                         .Cast<IGH_Param>()
-                         .Concat(component.Params.Output.Cast<IGH_Param>())
+                         .Concat(component.Params.Output)
                          .FirstOrDefault(p =>
                              p.InstanceGuid == guid);
                 if (param != null)

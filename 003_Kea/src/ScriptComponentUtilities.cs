@@ -52,7 +52,6 @@ namespace Kea
             string content = null;
 
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var namespaces = assembly.GetManifestResourceNames();
 
 
             // A missing resource gives a null stream, so the reader throws and the catch block
@@ -67,7 +66,7 @@ namespace Kea
 
             if (string.IsNullOrEmpty(content))
             {
-              var msg = $"Unable to find template file";
+              var msg = "Unable to find template file";
               logger?.Log(msg);
               return new Tuple<bool, string>(false, msg);
             }
@@ -83,17 +82,17 @@ namespace Kea
               var obj = (GH_Component)Activator.CreateInstance(Type.GetType($"{typeNamesStr[i]}, RhinoCodePluginGH"));
               archive.ExtractObject(obj, typeNamesStr[i]);
               templateInputs.Add(typeNamesStr[i], new Dictionary<string, IGH_Param>());
-              foreach (var i1 in obj.Params.Input)
+              foreach (var param in obj.Params.Input)
               {
                 // Add throws on a repeated nickname, which also aborts the load.
-                templateInputs[typeNamesStr[i]].Add(i1.NickName, i1);
+                templateInputs[typeNamesStr[i]].Add(param.NickName, param);
               }
               templateOutputs.Add(typeNamesStr[i], new Dictionary<string, IGH_Param>());
-              foreach (var i1 in obj.Params.Output)
+              foreach (var param in obj.Params.Output)
               {
                 // Output keys drop trailing underscores, so "a__" is stored as "a". Input keys are
                 // kept as given.
-                templateOutputs[typeNamesStr[i]].Add(i1.NickName.TrimEnd('_'), i1);
+                templateOutputs[typeNamesStr[i]].Add(param.NickName.TrimEnd('_'), param);
               }
             }
 
@@ -102,7 +101,7 @@ namespace Kea
           }
           catch (Exception ex)
           {
-            logger?.Log($"Error in PopulateFromTemplate", ex);
+            logger?.Log("Error in PopulateFromTemplate", ex);
             return new Tuple<bool, string>(false, ex.Message);
           }
         }
@@ -173,24 +172,24 @@ namespace Kea
 
     static string TypeStr_r7(IGH_Param p, bool isPython)
     {
-      if (p is Param_ScriptVariable)
+      if (p is Param_ScriptVariable variable)
       {
         if (isPython)
         {
-          string ret = ((Param_ScriptVariable)p).TypeHint?.TypeName;
+          string ret = variable.TypeHint?.TypeName;
           // For Python, only "System.Object" is renamed; any other hint falls through to the same
           // TypeName below.
           if (ret.Eq("System.Object"))
             return "object";
         }
 
-        var renames = ((Param_ScriptVariable)p)?.TypeHint?.TypeName;
+        var typeName = variable.TypeHint?.TypeName;
 
-        if (renames == null)
+        if (typeName == null)
         {
           return isPython ? "object" : "System.Object";
         }
-        return renames;
+        return typeName;
       }
       else
       {
@@ -262,7 +261,7 @@ namespace Kea
     {
       libName = null;
       compType = null;
-      // No Rhino 7 type is mapped for comp_py3, so compType and libName stay null while the method
+      // No Rhino 7 type is mapped for Python3, so compType and libName stay null while the method
       // still returns true.
       if (!isRhino8)
       {
@@ -296,8 +295,7 @@ namespace Kea
 
       if (!string.IsNullOrEmpty(compType))
       {
-        var tmp = compType.Split('.');
-        libName = tmp?.First();
+        libName = compType.Split('.').First();
       }
 
       return true;
