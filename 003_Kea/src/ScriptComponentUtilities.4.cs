@@ -250,8 +250,7 @@ namespace Kea
 
             // remove leading empty lines
             lines = lines.SkipWhile(l => string.IsNullOrEmpty(l)).ToArray();
-            var code = string.Join(Environment.NewLine, lines);
-            scriptCode = code;
+            scriptCode = string.Join(Environment.NewLine, lines);
             return Tuple.Create(true, (string)null);
         }
 
@@ -388,8 +387,7 @@ namespace Kea
             {
                 regexPattern = @"^//\s*@GHInput:\s*(\w+)(?:\s*\(\s*([^)]+)\s*\))?(?:\s*\[(.+)\])?\s*$";
             }
-            var paramSpecs = ExtractParamSpecs(code, sigParamSpecs, regexPattern, isInput: true, isPython);           
-            return paramSpecs;
+            return ExtractParamSpecs(code, sigParamSpecs, regexPattern, isInput: true, isPython);
         }
 
         private static List<ParamSpec> ExtractOutputParamSpecs(string code, List<ParamSpec> sigParamSpecs, bool isPython)
@@ -403,8 +401,7 @@ namespace Kea
             {
                 regexPattern = @"^//\s*@GHOutput:\s*(\w+)(?:\s*\(\s*([^)]+)\s*\))?\s*(?:\[(.+)\])?\s*$";
             }
-            var paramSpecs = ExtractParamSpecs(code, sigParamSpecs, regexPattern, isInput: false, isPython);           
-            return paramSpecs;
+            return ExtractParamSpecs(code, sigParamSpecs, regexPattern, isInput: false, isPython);
         }
 
         private static List<ParamSpec> ExtractParamSpecs(string code, List<ParamSpec> sigParamSpecs, string regexPattern, bool isInput, bool isPython)
@@ -486,14 +483,14 @@ namespace Kea
 
                         foreach (var branch in paramDefault.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            var match2 = branchRegex.Match(branch.Trim());
+                            var branchMatch = branchRegex.Match(branch.Trim());
                             // A branch that doesn't match is skipped silently. The same index
                             // given twice appends to one path, and an index too large for int
                             // makes int.Parse throw.
-                            if (match2.Success)
+                            if (branchMatch.Success)
                             {
-                                int branchIndex = int.Parse(match2.Groups[1].Value);
-                                string[] valueStrings = match2.Groups["values"].Value
+                                int branchIndex = int.Parse(branchMatch.Groups[1].Value);
+                                string[] valueStrings = branchMatch.Groups["values"].Value
                                     .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                                     .Select(v => v.Trim())
                                     .ToArray();
@@ -620,16 +617,16 @@ namespace Kea
                     var inputSpec = inputSpecs[i];
                     // A missing type or "object" maps to "System.Object" before it is turned into
                     // the template key.
-                    var param_type = string.IsNullOrEmpty(inputSpec.ParamType) || inputSpec.ParamType.Eq("object") ? "System.Object" : inputSpec.ParamType;
-                    var param_key = param_type.ToPascalCase();
+                    var paramType = string.IsNullOrEmpty(inputSpec.ParamType) || inputSpec.ParamType.Eq("object") ? "System.Object" : inputSpec.ParamType;
+                    var paramKey = paramType.ToPascalCase();
 
                     // Specs whose type has no template entry, or whose clone isn't an IGH_Param,
                     // are skipped, so the result can hold fewer inputs than specs.
-                    if (templateInputs[componentType].ContainsKey(param_key))
+                    if (templateInputs[componentType].ContainsKey(paramKey))
                     {
-                        usedParams.Add(param_key);
-                        var template_param = templateInputs[componentType][param_key];
-                        var param = template_param.CloneGhObject(logger) as IGH_Param;
+                        usedParams.Add(paramKey);
+                        var templateParam = templateInputs[componentType][paramKey];
+                        var param = templateParam.CloneGhObject(logger) as IGH_Param;
                         if (param == null)
                             continue;
                         // Each clone gets its own new instance id before it is named and
@@ -660,7 +657,7 @@ namespace Kea
             }
             catch (Exception ex)
             {
-                logger?.Log("Error in ParseInputs_r8", ex, "ComponentType", componentType);
+                logger?.Log("Error in CreateInputs_r8", ex, "ComponentType", componentType);
                 return null;
             }
         }

@@ -11,7 +11,7 @@ namespace Kea
     public static partial class ScriptComponentUtilities
     {
 
-        // This function parses the outputs of a component and returns a list of IGH_Param objects representing the outputs of the component
+        // This function creates the output parameters for the specs from the component type's template and returns them
         public static List<IGH_Param> CreateOutputs_r8(List<ParamSpec> newOutputSpecs, List<ParamSpec> existingOutputSpecs, string componentType, ILogger logger)
         {
             List<IGH_Param> outputs = new List<IGH_Param>();
@@ -51,34 +51,33 @@ namespace Kea
                         outputsUsed.Add(key);  // Track which cached outputs have been reused
 
                         // Clone the parameter and set its name, nickname, and data settings
-                        var input = templateOutputs[componentType][key].CloneGhObject(logger);
+                        var clone = templateOutputs[componentType][key].CloneGhObject(logger);
                         // A failed clone, or one that isn't a parameter, is skipped rather than
                         // aborting the whole list.
-                        if (input != null && input is IGH_Param)
+                        if (clone is IGH_Param param)
                         {
-                            var ptv = (IGH_Param)input;
                             // Gives the clone its own id so it doesn't share the template's
                             // instance id.
-                            ptv.NewInstanceGuid();
-                            ptv.Name = spec.Name;
-                            ptv.NickName = spec.Name;
-                            ptv.Simplify = spec.Simplify;
-                            ptv.Reverse = spec.Reverse;
+                            param.NewInstanceGuid();
+                            param.Name = spec.Name;
+                            param.NickName = spec.Name;
+                            param.Simplify = spec.Simplify;
+                            param.Reverse = spec.Reverse;
 
                             // Toggle on flattening if the spec requests it
                             if (spec.Flatten)
                             {
                                 // The flags are OR-ed in, so a spec with both Flatten and Graft
                                 // ends up with both bits set.
-                                ptv.DataMapping |= GH_DataMapping.Flatten;
+                                param.DataMapping |= GH_DataMapping.Flatten;
                             }
                             if (spec.Graft)
                             {
-                                ptv.DataMapping |= GH_DataMapping.Graft;
+                                param.DataMapping |= GH_DataMapping.Graft;
                             }
-                            ptv.Name = spec.Name;
+                            param.Name = spec.Name;
 
-                            outputs.Add(ptv);
+                            outputs.Add(param);
                         }
                     }
                 }
@@ -87,7 +86,7 @@ namespace Kea
             } catch (System.Exception e) { 
                 if (logger != null)
                 {
-                    logger.Log("Error in ParseOutputs_r8", e, "ComponentType", componentType);
+                    logger.Log("Error in CreateOutputs_r8", e, "ComponentType", componentType);
                 }
             }
 

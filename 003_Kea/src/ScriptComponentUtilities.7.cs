@@ -133,8 +133,8 @@ namespace Kea
                 case "guid":
                     if (isPython)
                     {
-                        var gHDocGuidHint = Type.GetType("GhPython.Component.GhDocGuidHint, GhPython");
-                        return (IGH_TypeHint)Activator.CreateInstance(gHDocGuidHint);
+                        var ghDocGuidHintType = Type.GetType("GhPython.Component.GhDocGuidHint, GhPython");
+                        return (IGH_TypeHint)Activator.CreateInstance(ghDocGuidHintType);
                     }
                     // Python components get the GhPython document-guid hint; others get the
                     // standard GH_GuidHint.
@@ -358,8 +358,8 @@ namespace Kea
             }
             else if (lower.Eq("python.int"))
             {
-                if (int.TryParse(valueStr, out var dVal))
-                    return new GH_Integer(dVal);
+                if (int.TryParse(valueStr, out var iVal))
+                    return new GH_Integer(iVal);
             }
             else if (lower.Eq("python.str"))
             {
@@ -388,7 +388,7 @@ namespace Kea
             }
 
             // We'll convert to PascalCase or standard name
-            string BaseTypeName = "object";
+            string baseTypeName = "object";
 
             // Only the spellings listed here are recognised. Any other name becomes "object",
             // including forms such as "point" or "vector" that the other type maps accept.
@@ -396,67 +396,67 @@ namespace Kea
             {
                 case "int32":
                 case "int":
-                    BaseTypeName = "int";
+                    baseTypeName = "int";
                     break;
                 case "float":
                 case "double":
-                    BaseTypeName = "double";
+                    baseTypeName = "double";
                     break;
                 case "str":
                 case "string":
-                    BaseTypeName = "string";
+                    baseTypeName = "string";
                     break;
                 case "boolean":
                 case "bool":
-                    BaseTypeName = "bool";
+                    baseTypeName = "bool";
                     break;
                 case "datetime":
-                    BaseTypeName = "DateTime";
+                    baseTypeName = "DateTime";
                     break;
                 case "color":
                 case "drawing.color":
-                    BaseTypeName = "Color";
+                    baseTypeName = "Color";
                     break;
                 case "guid":
-                    BaseTypeName = "Guid";
+                    baseTypeName = "Guid";
                     break;
                 case "point3d":
                 case "rhino.geometry.point3d":
-                    BaseTypeName = "Point3d";
+                    baseTypeName = "Point3d";
                     break;
                 case "vector3d":
                 case "rhino.geometry.vector3d":
-                    BaseTypeName = "Vector3d";
+                    baseTypeName = "Vector3d";
                     break;
                 case "line":
                 case "rhino.geometry.line":
-                    BaseTypeName = "Line";
+                    baseTypeName = "Line";
                     break;
                 case "plane":
                 case "rhino.geometry.plane":
-                    BaseTypeName = "Plane";
+                    baseTypeName = "Plane";
                     break;
                 case "circle":
                 case "rhino.geometry.circle":
-                    BaseTypeName = "Circle";
+                    baseTypeName = "Circle";
                     break;
                 case "curve":
                 case "rhino.geometry.curve":
-                    BaseTypeName = "Curve";
+                    baseTypeName = "Curve";
                     break;
                 case "surface":
                 case "rhino.geometry.surface":
-                    BaseTypeName = "Surface";
+                    baseTypeName = "Surface";
                     break;
                 case "mesh":
                 case "rhino.geometry.mesh":
-                    BaseTypeName = "Mesh";
+                    baseTypeName = "Mesh";
                     break;
                 case "brep":case "rhino.geometry.brep":
-                    BaseTypeName = "Brep";
+                    baseTypeName = "Brep";
                     break;
                 default:
-                    BaseTypeName = "object";
+                    baseTypeName = "object";
                     break;
             }
 
@@ -465,15 +465,15 @@ namespace Kea
             {
                 // A list-access parameter hinted "float" gives "List<double>". A tree-access
                 // parameter with no hint gives "DataTree<object>".
-                return $"DataTree<{BaseTypeName}>";
+                return $"DataTree<{baseTypeName}>";
             }
             else if (param.Access == GH_ParamAccess.list)
             {
-                return $"List<{BaseTypeName}>";
+                return $"List<{baseTypeName}>";
             }
             else
             {
-                return BaseTypeName;
+                return baseTypeName;
             }
         }
 
@@ -598,7 +598,7 @@ namespace Kea
         /// Index of the opening parenthesis (i.e. s[startIndex] should be '(').
         /// </param>
         /// <returns>The index of the matching closing parenthesis, or -1 if no match is found.</returns>
-        private static int FindMatchingParent(string s, int startIndex)
+        private static int FindMatchingParenthesis(string s, int startIndex)
         {
             // A null string throws NullReferenceException here rather than ArgumentException.
             if (startIndex < 0 || startIndex >= s.Length || s[startIndex] != '(')

@@ -80,7 +80,7 @@ namespace Kea
                     return specs;
                 
                 // Find the matching parenthesis.
-                int endIdx = FindMatchingParent(code, parenIdx);
+                int endIdx = FindMatchingParenthesis(code, parenIdx);
                 if (endIdx < 0)
                     return specs;
                 
@@ -350,20 +350,19 @@ namespace Kea
             }
             else
             {
-                var cache = component.ScriptStorageString();
-                if (string.IsNullOrEmpty(cache)) return null;
+                var storageString = component.ScriptStorageString();
+                if (string.IsNullOrEmpty(storageString)) return null;
                 {
                     // Important: we need to separate out the hidden stuff at the beginning of this tooltip string
-                    var ConnectionInfoBegins = cache.IndexOf(ConnectionStringSubstring);
-                    if (ConnectionInfoBegins < 0)
-                        description = cache;
+                    var connectionInfoBegins = storageString.IndexOf(ConnectionStringSubstring);
+                    if (connectionInfoBegins < 0)
+                        description = storageString;
                     else
                     {
                         // The text before the marker is the user description. Trim removes every
                         // leading and trailing '\r' and '\n' character, so
                         // "Note\r\nDefinitionLibrary connection string:..." gives "Note".
-                        var descriptionEntry = cache.Substring(0, ConnectionInfoBegins).Trim(Environment.NewLine.ToCharArray());
-                        description = descriptionEntry;
+                        description = storageString.Substring(0, connectionInfoBegins).Trim(Environment.NewLine.ToCharArray());
                     }
                 }
             }
@@ -389,22 +388,22 @@ namespace Kea
         /// Get the serializable string choice representation of the tooltip stored in the Rhino8Py or Rhino8CS components
         /// use this to obtain the definition library connection string as well as any user-set description for the tooltip.
         /// </summary>
-        /// <param name="Component"></param>
+        /// <param name="component"></param>
         /// <returns></returns>
-        public static string ScriptStorageString(this GH_Component Component)
+        public static string ScriptStorageString(this GH_Component component)
         {
-            var cf = Component.GetContentFormat();
+            var cf = component.GetContentFormat();
             if (cf == ContentFormat.Unknown) return null;
 
-            var isr8 = Component.IsRhino8();
+            var isRhino8 = component.IsRhino8();
 
-            if (!isr8)
+            if (!isRhino8)
             {
                 // See PythonHeaderUtils.cs; we will do this elsewhere. We must ALWAYS marshal state in the python code itself
                 if (cf == ContentFormat.IronPython) return "";
-                if (cf == ContentFormat.CSharp) return Component?.Description;
+                if (cf == ContentFormat.CSharp) return component?.Description;
             }
-            else if (isr8) return ((dynamic)Component)?.Tooltip;
+            else if (isRhino8) return ((dynamic)component)?.Tooltip;
             return null;
         }
 
@@ -427,36 +426,36 @@ namespace Kea
             if (component.Params.Input != null && component.Params.Input.Any())
             {
                 ci = new List<ScriptInput>();
-                foreach (var t0 in component.Params.Input)
+                foreach (var param in component.Params.Input)
                 {
                     ci.Add(new ScriptInput()
                     {
-                        Name = t0.Name,
-                        TypeHint = TypeStr(t0),
-                        ParamAccessStr = t0.Access.ToString()
+                        Name = param.Name,
+                        TypeHint = TypeStr(param),
+                        ParamAccessStr = param.Access.ToString()
                     });
                 }
             }
             if (component.Params.Output != null && component.Params.Output.Any())
             {
                 // Parameters named "out" are left out of the outputs.
-                var valid_outputs = component.Params.Output.Where(o => !o.Name.Eq("out"));
-                if (valid_outputs != null && valid_outputs.Any())
+                var validOutputs = component.Params.Output.Where(o => !o.Name.Eq("out"));
+                if (validOutputs != null && validOutputs.Any())
                 {
                     co = new List<ScriptOutput>();
-                    foreach (var t0 in valid_outputs)
+                    foreach (var param in validOutputs)
                     {
                         co.Add(new ScriptOutput()
                         {
-                            Name = t0.Name,
-                            TypeHint = TypeStr(t0),
-                            Hint = t0.Description
+                            Name = param.Name,
+                            TypeHint = TypeStr(param),
+                            Hint = param.Description
                         });
                     }
                 }
             }
             // This depends on the running Rhino, not on the component's own version.
-            var supports = Rhino.RhinoApp.Version.Major >= 8;
+            var appIsRhino8 = Rhino.RhinoApp.Version.Major >= 8;
 
             var cf = component.GetContentFormat();
 
@@ -464,7 +463,7 @@ namespace Kea
 
             var desc = ExtractDescription(component, cf, isRhino8);
 
-            var ret = new ScriptContext(cf, language, supports, code, desc, ci, co);
+            var ret = new ScriptContext(cf, language, appIsRhino8, code, desc, ci, co);
             // Fills the LastRead values right after construction. Its success flag is ignored
             // here.
             UpdateContext(ret, component, logger);
@@ -483,14 +482,13 @@ namespace Kea
             try
             {
                 if (component == null || !InfoFromScriptComponent(component, out var cf,
-                 out var isPython, out var isRhino8, out var ironPythonCode, out var desc))
+                 out var isPython, out var isRhino8, out _, out _))
                 { logger?.Log("component is null or InfoFromScriptComponent return false inside UpdateContext"); return false; }
 
                 // Get the code:
                 c.Cf = cf;
                 c.Language = ScriptContext.ToLanguage(isPython, isRhino8);
                 var updatedLib = Helper.NewRhinoCodePluginFunctionality;
-                var t = component.GetType();
                 Func<IGH_Param, string> TypeStr = (p) => isRhino8 ? TypeStr_r8(p, isPython, updatedLib) : TypeStr_r7(p, isPython);
 
                 var code = ExtractCode(component, isPython, isRhino8);
@@ -506,14 +504,14 @@ namespace Kea
                     if (component.Params.Input != null && component.Params.Input.Any())
                     {
                         var ci = new List<ScriptInput>();
-                        foreach (var t0 in component.Params.Input)
+                        foreach (var param in component.Params.Input)
                         {
                             var input = new ScriptInput()
                             {
-                                Name = t0.Name,
-                                TypeHint = TypeStr(t0),
-                                Hint = t0.Description,
-                                ParamAccessStr = t0.Access.ToString()
+                                Name = param.Name,
+                                TypeHint = TypeStr(param),
+                                Hint = param.Description,
+                                ParamAccessStr = param.Access.ToString()
                             };
                             ci.Add(input);
                         }
@@ -522,15 +520,15 @@ namespace Kea
                     if (component.Params.Output != null && component.Params.Output.Any())
                     {
                         var co = new List<ScriptOutput>();
-                        var valid_outputs = component.Params.Output?.Where(o => !o.Name.Eq("out"));
-                        if (valid_outputs != null && valid_outputs.Any())
+                        var validOutputs = component.Params.Output?.Where(o => !o.Name.Eq("out"));
+                        if (validOutputs != null && validOutputs.Any())
                         {
-                            foreach (var t0 in valid_outputs)
+                            foreach (var param in validOutputs)
                             {
                                 var output = new ScriptOutput()
                                 {
-                                    Name = t0.Name,
-                                    TypeHint = TypeStr(t0)
+                                    Name = param.Name,
+                                    TypeHint = TypeStr(param)
                                 };
                                 co.Add(output);
                             }
