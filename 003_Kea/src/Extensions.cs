@@ -65,14 +65,14 @@ namespace Kea
                 }
                 // Plugins are looked for only in the Components folder next to Grasshopper.dll; a
                 // .gha file wins over a .dll of the same name.
-                var commponentsFolder = Path.Combine(ghInstallFolder, "Components");
-                var gghPath = Path.Combine(commponentsFolder, pluginName + ".gha");
-                var dllPath = Path.Combine(commponentsFolder, pluginName + ".dll");
+                var componentsFolder = Path.Combine(ghInstallFolder, "Components");
+                var ghaPath = Path.Combine(componentsFolder, pluginName + ".gha");
+                var dllPath = Path.Combine(componentsFolder, pluginName + ".dll");
 
                 string assemblyLocation = null;
-                if (File.Exists(gghPath))
+                if (File.Exists(ghaPath))
                 {
-                    assemblyLocation = gghPath;
+                    assemblyLocation = ghaPath;
                 }
                 else
                 {
@@ -82,7 +82,7 @@ namespace Kea
                     }
                     else
                     {
-                        var erMsg = $"Can't find {pluginName} after checking {gghPath ?? "null"} and {dllPath ?? "null"}";
+                        var erMsg = $"Can't find {pluginName} after checking {ghaPath ?? "null"} and {dllPath ?? "null"}";
                         return new Tuple<Assembly, string>(null, erMsg);
                     }
                 }
@@ -108,7 +108,7 @@ namespace Kea
             }
             // Archive work runs on the UI thread under the shared archive lock, so clones made
             // from other threads do not interleave their serialisation.
-            var copy = Helper.RunOnUiThread(() =>
+            return Helper.RunOnUiThread(() =>
             {
                 lock (Helper.archiveLock)
                 {
@@ -125,9 +125,9 @@ namespace Kea
 
                         // The pivot is read before serialising so a parameter copy keeps its
                         // canvas position even if extraction leaves it unset.
-                        if (obj is IGH_Param && (obj as IGH_Param)?.Attributes?.Pivot != null)
+                        if (obj is IGH_Param param && param.Attributes?.Pivot != null)
                         {
-                            origPivot = ((IGH_Param)obj).Attributes.Pivot;
+                            origPivot = param.Attributes.Pivot;
                         }
 
                         var bytes = arch.Serialize_Binary().ToArray();
@@ -136,18 +136,18 @@ namespace Kea
                         newArch.Deserialize_Binary(bytes);
 
                         newArch.ExtractObject(newObj, "Obj");
-                        if (newObj is IGH_Param)
+                        if (newObj is IGH_Param newParam)
                         {
                             // Extraction can leave a parameter without attributes, and the pivot
                             // cannot be set until they exist.
-                            if (((IGH_Param)newObj).Attributes == null)
+                            if (newParam.Attributes == null)
                             {
-                                ((IGH_Param)newObj).CreateAttributes();
+                                newParam.CreateAttributes();
                             }
 
                             if (origPivot != null && origPivot.HasValue)
                             {
-                                ((IGH_Param)newObj).Attributes.Pivot = origPivot.Value;
+                                newParam.Attributes.Pivot = origPivot.Value;
                             }
                         }
 
@@ -155,16 +155,12 @@ namespace Kea
                     }
                     catch (Exception ex)
                     {
-                        var tn = obj?.GetType()?.Name;
-
-                        logger?.Log("CloneGhObject error", ex, "TypeName", tn);
+                        logger?.Log("CloneGhObject error", ex, "TypeName", obj?.GetType()?.Name);
 
                         return null;
                     }
                 }
             }, true);
-
-            return copy;
         }
 
         /// <summary>
@@ -195,14 +191,14 @@ namespace Kea
                     foreach (IGH_DocumentObject obj in objs)
                     {
                         IGH_DocumentObject? objCopy = null;
-                        string? tn = null;
+                        string? typeName = null;
 
                         if (obj is GH_Cluster)
                         {
                             // A cluster gets an empty new cluster with only its nickname and
                             // description; it is never extracted from the archive below.
                             objCopy = new GH_Cluster();
-                            tn = "GH_Cluster";
+                            typeName = "GH_Cluster";
                             objCopy.NickName = obj.NickName;
                             objCopy.Description = obj.Description;
                         }
@@ -212,7 +208,7 @@ namespace Kea
                             try
                             {
                                 type = obj.GetType();
-                                tn = type.Name;
+                                typeName = type.Name;
 
                                 // Placeholders stand for components whose plugin is not loaded, so
                                 // no instance is created for them.
@@ -227,7 +223,7 @@ namespace Kea
                             }
                             catch (Exception ex)
                             {
-                                logger?.Log("Unable to create instance", ex, "TypeName", tn ?? "null");
+                                logger?.Log("Unable to create instance", ex, "TypeName", typeName ?? "null");
                             }
                         }
 
@@ -243,9 +239,9 @@ namespace Kea
                                 appendedAtLeastOne = true;
                                 counter++;
 
-                                if (objCopy is GH_Group)
+                                if (objCopy is GH_Group group)
                                 {
-                                    groups.Add((GH_Group)objCopy);
+                                    groups.Add(group);
                                 }
                                 else
                                 {
@@ -259,7 +255,7 @@ namespace Kea
                             }
                             catch (Exception ex)
                             {
-                                logger?.Log("Error in append object or adding to lists or dictionaries", ex, tn ?? "null");
+                                logger?.Log("Error in append object or adding to lists or dictionaries", ex, typeName ?? "null");
                             }
                             // The counter only moves when an object was appended, so keys stay
                             // dense even when some objects are skipped or fail to append.
@@ -312,7 +308,7 @@ namespace Kea
                                         {
                                             copyOfOrigCmp.Params.Input[j].CreateAttributes();
                                         }
-                                        copyOfOrigCmp.Params.Input[j].Attributes.Pivot = new PointF(((GH_Component)origActuallyCopied[i]).Params.Input[j].Attributes.Pivot.X, ((GH_Component)origActuallyCopied[i]).Params.Input[j].Attributes.Pivot.Y);
+                                        copyOfOrigCmp.Params.Input[j].Attributes.Pivot = new PointF(origCmp.Params.Input[j].Attributes.Pivot.X, origCmp.Params.Input[j].Attributes.Pivot.Y);
                                         copyOfOrigCmp.Params.Input[j].Attributes.Bounds = new RectangleF(origCmp.Params.Input[j].Attributes.Bounds.X, origCmp.Params.Input[j].Attributes.Bounds.Y, origCmp.Params.Input[j].Attributes.Bounds.Width, origCmp.Params.Input[j].Attributes.Bounds.Height);
                                     }
                                 }
@@ -326,7 +322,7 @@ namespace Kea
                                             copyOfOrigCmp.Params.Output[j].CreateAttributes();
                                         }
 
-                                        copyOfOrigCmp.Params.Output[j].Attributes.Pivot = new PointF(((GH_Component)origActuallyCopied[i]).Params.Output[j].Attributes.Pivot.X, ((GH_Component)origActuallyCopied[i]).Params.Output[j].Attributes.Pivot.Y);
+                                        copyOfOrigCmp.Params.Output[j].Attributes.Pivot = new PointF(origCmp.Params.Output[j].Attributes.Pivot.X, origCmp.Params.Output[j].Attributes.Pivot.Y);
                                         copyOfOrigCmp.Params.Output[j].Attributes.Bounds = new RectangleF(origCmp.Params.Output[j].Attributes.Bounds.X, origCmp.Params.Output[j].Attributes.Bounds.Y, origCmp.Params.Output[j].Attributes.Bounds.Width, origCmp.Params.Output[j].Attributes.Bounds.Height);
                                     }
                                 }
@@ -474,16 +470,16 @@ namespace Kea
             return component?.GetType()?.FullName?.StartsWith("RhinoCodePluginGH") ?? false;
         }
 
-        public static string? ScriptStorageString(this IGH_Component Component)
+        public static string? ScriptStorageString(this IGH_Component component)
         {
-            var contentFormat = Component.GetContentFormat();
+            var contentFormat = component.GetContentFormat();
             if (contentFormat == Kea.Shared.ContentFormat.Unknown)
             {
                 return null;
             }
 
-            var r8 = Component.IsRhino8();
-            if (!r8)
+            var isRhino8 = component.IsRhino8();
+            if (!isRhino8)
             {
                 if (contentFormat == ContentFormat.IronPython)
                 {
@@ -493,20 +489,20 @@ namespace Kea
                 }
                 else if (contentFormat == ContentFormat.CSharp)
                 {
-                    if (Component == null)
+                    if (component == null)
                     {
                         return null;
                     }
 
-                    return Component.Description; /* <= CSHARP IS STORED IN DESCRIPTION */
+                    return component.Description; /* <= CSHARP IS STORED IN DESCRIPTION */
                 }
             }
-            else if (r8)
+            else if (isRhino8)
             {
                 // Rhino 8 script components expose their script through a Tooltip member, which is
                 // reached through dynamic binding because the type is not referenced at compile
                 // time.
-                return ((dynamic)Component)?.Tooltip;
+                return ((dynamic)component)?.Tooltip;
             }
 
             return null;

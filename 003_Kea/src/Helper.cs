@@ -28,15 +28,15 @@ namespace Kea
         public static Settings DeserialiseSettings(ILogger logger, string folderOverride = null) => Kea.Shared.Helper.DeserialiseSettings(logger, folderOverride);
 
         /// <summary>
-        /// Runs the action on the UI thread; force waits for it to finish.
+        /// Runs the action on the UI thread; waitForCompletion waits for it to finish.
         /// </summary>
-        public static void RunOnUiThread(Action action, bool force = true, ILogger logger = null,
+        public static void RunOnUiThread(Action action, bool waitForCompletion = true, ILogger logger = null,
             [CallerMemberName] string caller = null, [CallerFilePath] string filePath = null, [CallerLineNumber] int lineNumber = 0)
-            => Kea.Shared.Helper.RunOnUiThread(action, force, logger, caller, filePath, lineNumber);
+            => Kea.Shared.Helper.RunOnUiThread(action, waitForCompletion, logger, caller, filePath, lineNumber);
 
-        public static T RunOnUiThread<T>(Func<T> func, bool force = true, ILogger logger = null,
+        public static T RunOnUiThread<T>(Func<T> func, bool waitForCompletion = true, ILogger logger = null,
             [CallerMemberName] string caller = null, [CallerFilePath] string filePath = null, [CallerLineNumber] int lineNumber = 0)
-            => Kea.Shared.Helper.RunOnUiThread(func, force, logger, caller, filePath, lineNumber);
+            => Kea.Shared.Helper.RunOnUiThread(func, waitForCompletion, logger, caller, filePath, lineNumber);
         private static IServiceProvider serviceProvider;
         public static IServiceProvider ServiceProvider
         {

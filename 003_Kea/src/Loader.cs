@@ -174,7 +174,7 @@ namespace Kea
                             editor.Shown += onEditorReady;
                         }
                     }
-                }, force: true, logger: null, caller: nameof(OnCanvasCreated), filePath: @"D:\a\kea\kea\src\Kea\Loader.cs", lineNumber: 135); // UI thread - no log (avoids nested log which can crash)
+                }, waitForCompletion: true, logger: null); // UI thread - no log (avoids nested log which can crash)
             }
             catch (Exception ex)
             {
@@ -271,7 +271,7 @@ namespace Kea
                             editor.Shown += OnDocumentEditorLoadOrShown;
                         }
                     }
-                }, force: true, logger: null, caller: nameof(OnCanvasCreated), filePath: @"D:\a\kea\kea\src\Kea\Loader.cs", lineNumber: 223); // UI thread - no log (avoids nested log which can crash)
+                }, waitForCompletion: true, logger: null); // UI thread - no log (avoids nested log which can crash)
 
                 // Raises the process-wide limit on concurrent connections per host to 100.
                 System.Net.ServicePointManager.DefaultConnectionLimit = 100;
@@ -298,7 +298,7 @@ namespace Kea
             Helper.RunOnUiThread(() =>
             {
                 AddKeaMenu();
-            }, force: true, logger: null, caller: nameof(AddKeaMenuOnUiThread), filePath: @"D:\a\kea\kea\src\Kea\Loader.cs", lineNumber: 262);
+            }, waitForCompletion: true, logger: null);
             // UI thread - no log (avoids nested log which can crash)
         }
 
@@ -403,7 +403,7 @@ namespace Kea
                                     // The bounds width and height stay in canvas units and are not
                                     // scaled to screen pixels. At a canvas zoom other than 1 they
                                     // therefore differ from the size shown on screen.
-                                    var screenBounds = new System.Drawing.RectangleF((float)topLeftScreen.X, (float)topLeftScreen.Y, bounds.Width, bounds.Height);
+                                    var screenBounds = new System.Drawing.RectangleF(topLeftScreen.X, topLeftScreen.Y, bounds.Width, bounds.Height);
                                     const int gap = 10;
 
                                     // POSITION: Singular call does all the logic!
@@ -498,7 +498,7 @@ namespace Kea
             Helper.RunOnUiThread(() =>
             {
                 AddValidatingMenu();
-            }, force: true, logger: null, caller: nameof(AddValidatingMenuOnUiThread), filePath: @"D:\a\kea\kea\src\Kea\Loader.cs", lineNumber: 414);
+            }, waitForCompletion: true, logger: null);
             // UI thread - no log (avoids nested log which can crash)
         }
 
@@ -538,17 +538,17 @@ namespace Kea
         /// </summary>
         private void TrackFireAndForget(EventArgs e)
         {
-            if (e == null || !(e is TrackingArgs ta))
+            if (e == null || !(e is TrackingArgs trackingArgs))
             {
                 return;
             }
 
-            if (ta.Data == null)
+            if (trackingArgs.Data == null)
             {
                 return;
             }
 
-            tracker?.TrackAction(ta.Data);
+            tracker?.TrackAction(trackingArgs.Data);
         }
     }
 }

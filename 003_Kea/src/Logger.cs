@@ -207,12 +207,10 @@ namespace Kea
             {
                 // A null line appears as an empty label before the "|" separator.
                 var components = new List<string> { Prefix + " EXCEPTION - " + line, "|" };
-                object[] upsertedArray = UpsertExceptionDetails(ex, keyValues);
-                // Keys and values must alternate. Cast<string> only works because
-                // UpsertExceptionDetails has already turned every item into a string.
-                keyValues = upsertedArray;
+                // Keys and values must alternate; UpsertExceptionDetails has already turned every
+                // item into a string.
                 // Add class specified parameters - Implementation depends on params being pairs linked in order by key/value
-                AppendKeyValues(components, keyValues.Cast<string>().ToArray());
+                AppendKeyValues(components, UpsertExceptionDetails(ex, keyValues));
 
                 return string.Join(" ", components);
             }
@@ -245,18 +243,16 @@ namespace Kea
             if (keyValues == null || !keyValues.Any())
                 return additionalDetails;
 
-            var mergedArray = keyValues.Select(v =>
+            return keyValues.Select(v =>
             {
                 var s = v != null ? v.ToString() : null;
-                // A null entry becomes "null" so the later string cast cannot fail.
+                // A null entry becomes "null", so every key and value is a string.
                 if (s == null) s = "null";
                 return s;
             }
-   ).Cast<object>()
+   )
    .Concat(additionalDetails)
    .ToArray();
-
-            return mergedArray.Cast<string>().ToArray();
         }
 
         // Not for writing directly to log - this takes the key/value pairs provided and stuffs them onto a single "line"

@@ -72,9 +72,9 @@ namespace Kea.Tracking
                     this.AddBasicInfo(et);
                     // Only LogDataBasic carries the per-event properties; other ILogData kinds are
                     // sent with just the action name and basic fields.
-                    if (data is LogDataBasic)
+                    if (data is LogDataBasic basicData)
                     {
-                        this.AddInfo(et, (LogDataBasic)data);
+                        this.AddInfo(et, basicData);
                     }
                     // Send telemetry.
                     this.SendCompletedEventHandler(et);
@@ -224,8 +224,8 @@ namespace Kea.Tracking
                     {
                         // Stack traces are flattened into literal "\n" so the property holds a
                         // single line; CRLF is handled first so it becomes one marker, not two.
-                        var SST2 = data.ExceptionStackTrace.Replace("\r\n", "\\n").Replace("\n", "\\n");
-                        et.Properties.Add("ExceptionStackTrace", SST2);
+                        var stackTrace = data.ExceptionStackTrace.Replace("\r\n", "\\n").Replace("\n", "\\n");
+                        et.Properties.Add("ExceptionStackTrace", stackTrace);
                     }
                 }
             }
