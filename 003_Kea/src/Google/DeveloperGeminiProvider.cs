@@ -157,13 +157,13 @@ namespace Kea.Google
         {
             var listUrl = $"{BaseUrl}models";
             // Errors go to a throwaway list, so a failed listing just gives an empty result.
-            var tCall = await SendRequest<object>(HttpMethod.Get, listUrl, null, new List<string>(), System.Threading.CancellationToken.None).ConfigureAwait(false);
-            if (!tCall.Item1)
+            var result = await SendRequest<object>(HttpMethod.Get, listUrl, null, new List<string>(), System.Threading.CancellationToken.None).ConfigureAwait(false);
+            if (!result.Item1)
                 return new List<string>();
 
             try
             {
-                var parsed = tCall.Item2.Deserialise<ListDevModelsResponse>();
+                var parsed = result.Item2.Deserialise<ListDevModelsResponse>();
                 // Names such as "models/gemini-x" are cut down to the last segment, and empty ones
                 // are dropped. The result is sorted with the default string comparer.
                 return (parsed.Models ?? new DevModelInfo[0]).Select(m => (m.Name ?? "").Split('/').Last()).Where(s => !string.IsNullOrEmpty(s)).OrderBy(s => s).ToList();

@@ -459,14 +459,14 @@ internal class VertexGeminiProvider : AbstractGeminiProvider
             return new List<string>();
 
         // Deserialize: models have fields like name, versionId, launchStage
-        var pr = result.Item2
+        var publisherModels = result.Item2
             .Deserialise<ListPublisherModelsResponse>();
 
 
         // Model names are resource paths; the last segment is kept, so
         // "publishers/google/models/x" gives "x". Entries with no name are dropped and the list is
         // sorted.
-        var ids = (pr.PublisherModels ?? Array.Empty<PublisherModel>())
+        var ids = (publisherModels.PublisherModels ?? Array.Empty<PublisherModel>())
             .Select(m => (m.Name ?? "").Split('/').Last())
             .Where(s => !string.IsNullOrEmpty(s));
 

@@ -105,8 +105,8 @@ namespace Kea.Ollama
             // the latest code state is the most recent system message, as the prompt says.
             if (false == string.IsNullOrEmpty(message.Payload?.Code))
             {
-              var plstr = message.Payload.Serialise();
-              messages.Add(ChatMessage.System(plstr));
+              var payloadJson = message.Payload.Serialise();
+              messages.Add(ChatMessage.System(payloadJson));
             }
 
             messages.Add(message);
@@ -248,7 +248,7 @@ namespace Kea.Ollama
       }
       catch (Exception ex)
       {
-        logger?.Log("Error in OllamaProvider.GEnerate", ex);
+        logger?.Log("Error in OllamaProvider.Generate", ex);
         msg?.Errors?.Add(ex.Message);
       }
 

@@ -43,7 +43,6 @@ namespace Kea.OpenAI
 
         HttpClient? httpClient = null;
         string BaseUrl = "https://api.openai.com/v1";
-        private string? systemPrompt;
         private readonly ILogger logger;
         private string apiKey;
         private int? _maxTokens;
@@ -109,7 +108,7 @@ namespace Kea.OpenAI
             return false;
         }
 
-        #region IChatProvider Members
+        #region ILLMProvider Members
         public async Task<List<string>?> GetAvailableModels()
         {
             // A missing key yields an empty list, while a failed request or parse yields null, so
@@ -536,7 +535,7 @@ namespace Kea.OpenAI
 
                         default:
                             errors?.Add($"OpenAI API error {(int)resp.StatusCode} {resp.ReasonPhrase}");
-                            logger?.Log("Anthropic API error", "StatusCode", (int)(resp?.StatusCode ?? 0), "Reason", resp?.ReasonPhrase ?? "null");
+                            logger?.Log("OpenAI API error", "StatusCode", (int)(resp?.StatusCode ?? 0), "Reason", resp?.ReasonPhrase ?? "null");
                             break;
                     }
 
